@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+using mChat.Protocol;
+
+namespace mChat.Plugins.Icq
+{
+	// ICQEvent type
+	public delegate void fenlerenICQEvent( object Sender, object args );
+
+	// class for packet passing events
+	public delegate void fenlerenICQEventPacket( object Sender, fenlerenPacket packet );
+}
