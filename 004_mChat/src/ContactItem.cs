@@ -6,310 +6,291 @@ using System.Text;
 using System.Reflection;
 using System.Drawing;
 using mChat.Controls;
-using mChat.Core;
+using mChat.Controls.fenlerenView;
 
-namespace mChat
+namespace mChat.Core
 {
 	/// <summary>
 	/// Class, that holds all contact's internal data, like UIN, status, etc.
 	/// </summary>
 	public class ContactItem
 	{
-		// old fields
-		public string uin         = "";
-		public string nickname    = "";
+		public string ID          = ""; // UIN or JID
+		public string DisplayName = "";
 		public mChatProtocolStatus status    = mChatProtocolStatus.Offline;
-		public mChatProtocolStatus notifystatus = mChatProtocolStatus.Offline;
-		public string group       = "";
-		public int    grouptag    = 0;
-
-		// new fields for v2
-		public int ID             = 0; // no contact ID by default
-		public ContactIFace iface = null; // UI object, that holds contact.
-		public bool invList       = false; // marks this contact as invisible
-        public string pID = "ICQ";
-        // this is used to mark contacts, that are actually work on other protocol, not used "natively"
-        public string icoPrefix = string.Empty;
-        public bool AutoAdded = false; // contact, that was added automatically when we got incoming message
+		public mChatProtocolPlugin owner = null;
+		/// <summary>
+		/// Kept in the contact file: Proto, GroupName, ServerGrpID, ServerID (the item ID on the
+		/// server list), AutoAdded (added when a message came in), IPrefix (icons of another
+		/// protocol), DenySave (never saved), and others.
+		/// </summary>
+		public ContactOptions options = new ContactOptions();
+		/// <summary>Runtime data, not saved: Unread, TypingNotify, LastStatus, InvList, ...</summary>
+		public ContactOptions nsave = new ContactOptions();
+		public bool ClientSupportUnicode = false;
         // necessary to do a request cancel if used "natively"
         public int RequestID = 0;
+		private Hashtable objects = new Hashtable(); // "interface": the ContactIFace
+
+		public object this[string key]
+		{
+			get { return objects[key]; }
+			set { objects[key] = value; }
+		}
+
+		/// <summary>Unique across protocols: "&lt;Proto&gt;:&lt;ID&gt;".</summary>
+		public string FullID
+		{
+			get { return options["Proto"] + ":" + ID; }
+		}
+
+		/// <summary>
+		/// Index of the protocol's first status icon in treecontrol16.png
+		/// (interface_status_&lt;IPrefix or Proto&gt;_offset); the icon is that plus the status.
+		/// </summary>
+		public int ImageIndex
+		{
+			get
+			{
+				string v = null;
+				if (options["IPrefix"] != null)
+					v = ConfigParser.Instance["interface_status_" + options["IPrefix"] + "_offset"];
+				if (v == null)
+					v = ConfigParser.Instance["interface_status_" + options["Proto"] + "_offset"];
+				int i;
+				return Int32.TryParse(v, out i) ? i : 0;
+			}
+		}
+	}
+	/// <summary>
+	/// A contact's named string values; a missing one reads as null.
+	/// </summary>
+	public class ContactOptions
+	{
+		private Hashtable values = Hashtable.Synchronized(new Hashtable());
+
+		public string this[string key]
+		{
+			get { return values[key] as string; }
+			set { values[key] = value; }
+		}
+
+		public bool AsBool(string key)
+		{
+			return this[key] == Boolean.TrueString;
+		}
 	}
 	/// <summary>
 	/// Class, that holds contact's UI-related structure, like HistoryBox window and tray icon
 	/// </summary>
 	public class ContactIFace
 	{
-		public TreeNode ci       = null; // node in contact list
-		public TreeNode group    = null; // ci's parent group
-		public fenlerenList mltb      = null; // tabIndex = 1
+		public fenlerenViewTreeNode node  = null; // node in contact list
+		public fenlerenViewTreeNode group = null; // node's parent group
+		public GroupNode group_node = null;
+		public mChatDialog dialog = null; // the chat log
 		public GSTextBox stb     = null; // tabIndex = 2
 		public fenlerenTabItem tb     = null; // Window Icon (tb) 
 		public bool Visible      = false; // visible in contact list ?
-		public int cnt           = 0; // just serial number
+	}
+	/// <summary>
+	/// A group of the contact list: its node, its server tag and its counters.
+	/// </summary>
+	public class GroupNode
+	{
+		public fenlerenViewTreeNode tn;
+		public UInt64 gtag;
+		public string Key;  // the name, the key in ContactList.Groups
+		public string Text; // the caption without markup
+		public int Total, Online;
 	}
 	/// <summary>
 	/// Class, that holds whole contact list
 	/// </summary>
 	public class ContactList
 	{
-        private delegate void SortNodes( TreeNodeCollection tn );
-		public Hashtable glist = new Hashtable(); // GroupList
-		public Hashtable clist = new Hashtable(); // contactList
-		private TreeView cControl = null;
+		public Hashtable glist = new Hashtable(); // GroupList: name -> GroupNode
+		public Hashtable clist = Hashtable.Synchronized(new Hashtable()); // contactList: FullID -> ContactItem
 		
 		public ContactList ()
 		{
 		}
 
+		/// <summary>
+		/// The groups by name.
+		/// </summary>
+		public Hashtable Groups
+		{
+			get { return glist; }
+		}
 		
 		/// <summary>
 		/// Clears group and contact lists
 		/// </summary>
-		public void ClearList()
+		public void Clear()
 		{
 			glist.Clear();
 			clist.Clear();
 		}
+
+		/// <summary>
+		/// The contact with this FullID, or null.
+		/// </summary>
+		public ContactItem Find(string fullID)
+		{
+			return clist[fullID] as ContactItem;
+		}
+
+		public ContactItem Find(string id, string protoID)
+		{
+			return Find(protoID + ":" + id);
+		}
+
+		/// <summary>
+		/// Adds a contact; a contact with the same FullID makes it throw.
+		/// </summary>
+		public void Add(ContactItem ci)
+		{
+			clist.Add(ci.FullID, ci);
+		}
+
+		public void Remove(ContactItem ci)
+		{
+			clist.Remove(ci.FullID);
+		}
+
+		/// <summary>
+		/// Sets the status of every contact of the protocol.
+		/// </summary>
+		public void SetStatus(string protocol, mChatProtocolStatus status)
+		{
+			foreach (ContactItem ci in Contacts())
+				if (ci.options["Proto"] == protocol)
+					ci.status = status;
+		}
+
+		/// <summary>
+		/// Shows the client and x-status icons of the contact beside its status. No protocol of
+		/// this client reports them, so the node keeps its status icon alone.
+		/// </summary>
+		public void SetAdditionalIcons(fenlerenViewTreeNode node, ContactItem ci, bool xstatusAndClient, bool clientIco, bool xstatus, bool overrideStatusByXstatus)
+		{
+		}
+
+		private ArrayList Contacts()
+		{
+			lock (clist.SyncRoot)
+				return new ArrayList(clist.Values);
+		}
 		
 		/// <summary>
-		/// Loads groups and contacts from the CoontactList into tn TreeView
+		/// Loads groups and contacts into the contact-list tree
 		/// </summary>
-		/// <param name="elems">CoontactList</param>
-		/// <param name="tn">TreeView to add contacts and groups</param>
-		/// <param name="HideOffline">If true - don't add offline contacts to the list</param>
-		public void LoadList(Hashtable elems, TreeView tn, bool HideOffline)
+		/// <param name="tn">the tree to fill</param>
+		/// <param name="HideOffline">If true - offline contacts are hidden</param>
+		/// <param name="refresh">If true - the tree is laid out again at once</param>
+		public void Load(fenlerenViewTree tn, bool HideOffline, bool refresh)
 		{
-		    // The tree is hidden while it is rebuilt and sorted, and is shown again at the end. An
-		    // exception in between leaves it hidden.
-		    tn.Visible = false;
-			int cnt = 1;
-			cControl = tn;
-			
-			cControl.Nodes.Clear ();
-			glist.Clear();
-			clist.Clear();
-			
-			IDictionaryEnumerator ide = elems.GetEnumerator ();
-			while (ide.MoveNext())
-			{
-				ContactItem ci = (ContactItem) ide.Value;
-								
-				GroupNode gi = null;
-				if (ci.group != "")
-				{					
-					gi = null;
-					// Groups are looked up by grouptag, not by name, so the first contact seen
-					// with a tag decides the group caption. A later contact with the same tag but
-					// a different group name joins the existing node.
-					gi = (GroupNode) glist [ci.grouptag];
-					
-					// When groups are disabled, gi is forced to null and every contact goes
-					// straight under the tree root.
-					if ( !ConfigParser.Instance.settings_disablegroups )
-					{
-					    if (gi == null)
-					    {
-						    gi = new GroupNode ();
-						    gi.tn = new TreeNode ();
-							gi.tn.ImageIndex = Global.Images ["INTF_EMPTY"];
-							gi.tn.SelectedImageIndex = Global.Images ["INTF_EMPTY"];
-						    gi.tn.Text = ci.group;
-						    gi.gtag = ci.grouptag;
-						    gi.tn.Tag = ci.grouptag;
-						    tn.Nodes.Add (gi.tn);
-						    glist.Add (gi.gtag, gi); 
-					    }
-					} else
-					{
-					    gi = null;
-					}
-						
-				}
-				
-				ContactIFace si;
-				if (ci.iface == null)
-					si = new ContactIFace ();
-				else
-					si = ci.iface;
-				// cnt restarts at 1 on every load, so the serial number is only the order in this
-				// pass over the hashtable.
-				si.cnt = cnt; cnt ++;
-				TreeNode tnode = new TreeNode ();
-				
-                // use another icon prefix for "access to x-statuses via icq using its manner"  
-                if ( ci.icoPrefix != string.Empty )
-                    tnode.ImageIndex      = Global.GetStatusImageIndex ( ci.icoPrefix, "ICQ", ci.status );
-                else
-                    tnode.ImageIndex      = Global.GetStatusImageIndex ( ci.pID      , "ICQ", ci.status );
-				tnode.SelectedImageIndex = tnode.ImageIndex;
-
-				tnode.Tag = ci;
-				
-				si.ci = tnode;
-				if (gi != null)
-					si.group = gi.tn;
-				else
-					si.group = null;
-				
-				ci.iface = si;
-				tnode.Text  = ci.nickname;
-				
-				// Hidden offline contacts still get a node, an iface and a clist entry. Only
-				// Visible stays false, and the node is not added to the tree.
-				if (HideOffline)
+			tn.Nodes.Clear ();
+			bool groups = !ConfigParser.Instance.settings_disablegroups;
+			ArrayList names = new ArrayList(glist.Keys);
+			names.Sort();
+			if (groups)
+				foreach (string name in names)
 				{
-					if (ci.status != mChatProtocolStatus.Offline)
-					{
-						if (gi == null) 
-							tn.Nodes.Add(tnode); 
-						else
-							gi.tn.Nodes.Add(tnode); 
-						si.Visible = true;
-					}
-				} else 
-				{
-					if (gi == null)
-						tn.Nodes.Add(tnode);
-					else
-						gi.tn.Nodes.Add(tnode);					
-					si.Visible = true;
+					GroupNode gi = (GroupNode) glist [name];
+					bool collapsed = gi.tn != null && gi.tn.Collapsed;
+					gi.tn = NewGroupNode(gi.Text);
+					gi.tn.Collapsed = collapsed;
+					tn.Nodes.Add (gi.tn);
 				}
-					
-					
-				// Contacts are keyed by the tree node's hash code, so a lookup needs the same
-				// TreeNode instance that was created here.
-				clist.Add (tnode.GetHashCode(), ci); 
-			}
 			
+			ArrayList elems = Contacts();
 			if ( ConfigParser.Instance.settings_enablecontactsorting )
-			    SortContactList ( tn );
-			
-			tn.Visible = true;
-		}
-		
-		/// <summary>
-		/// Resorts nodes in contact list in background (onlne and offline)
-		/// </summary>
-		/// <param name="tnc">TreeNodeCollection to sort</param>
-		public void ReSortNodesBackground ( TreeNodeCollection tnc ) {
-		    SortNodes sn = new SortNodes ( ReSortNodes );
-		    // The sort runs on a thread-pool thread through BeginInvoke and edits the
-		    // TreeNodeCollection from there. Nothing waits for it to finish.
-		    sn.BeginInvoke ( tnc, null, null );
-		}
-		
-		/// <summary>
-		/// Sorting all contacts in TreeView (settings are applying)
-		/// </summary>
-		/// <param name="tv">TreeView to sort</param>
-		public void SortContactList ( TreeView tv ) {
-		    // Each group's children are sorted first, then the top level, which holds both groups
-		    // and ungrouped contacts.
-		    foreach ( TreeNode tn  in tv.Nodes ) {
-		        if ( tn.Nodes.Count > 0 )
-		            ReSortNodes ( tn.Nodes );
-		    }
-		    ReSortNodes ( tv.Nodes );
-		}
-		
-		/// <summary>
-		/// Sorts one contactt TreeView level (settings are applying)
-		/// </summary>
-		/// <param name="tnc">TreeNodeCollection to sort</param>
-		public void ReSortNodes ( TreeNodeCollection tnc ) {
-		    int i;
-		    TreeNode ciT;
-		    for ( i = 0; i < tnc.Count; i ++ ) {
-		        // Offline contacts are recognised by image index 0, the first status image, and
-		        // are moved towards the end, so the online ones end up first. Removing at i shifts
-		        // the next node into slot i, and i still advances, so two offline nodes in a row
-		        // can leave one behind.
-		        if ( tnc[i].ImageIndex == 0 )
-		        {
-		            ciT = tnc [ i ];
-		            tnc.RemoveAt ( i );
-		            tnc.Insert ( tnc.Count - 1, ciT );
-		        }
-		    }
-		    // traverse is the index of the first offline node, and the online block before it is
-		    // sorted. If there is no offline node it stays 0, and the online pass sorts nothing.
-		    int traverse = 0;
-		    for ( i = 0; i < tnc.Count; i ++ ) {
-		        if ( tnc[i].ImageIndex == 0 )
-		        {
-		            traverse = i;
-		            break;
-		        }
-		    }
-		    int j;
-		    // This is a bubble sort on the first letter of the nickname only, upper-cased, so
-		    // "Bob" and "Bill" keep their relative order. An empty nickname sorts as a space,
-		    // ahead of letters.
-		    for ( i = 0; i < traverse; i ++ ) {
-	            for ( j = 0; j < traverse - 1; j ++ ) {
-	                TreeNode ci1 = tnc [ j + 0 ];
-	                TreeNode ci2 = tnc [ j + 1 ];
-	                ContactItem cI1 = (ContactItem ) ci1.Tag;
-	                ContactItem cI2 = (ContactItem ) ci2.Tag;
-	                char uc1 = ' ', uc2 = ' ';
-	                
-	                if ( cI1.nickname.Length > 0 ) uc1 = cI1.nickname.ToUpper () [ 0 ];
-	                if ( cI2.nickname.Length > 0 ) uc2 = cI2.nickname.ToUpper () [ 0 ];
-	                
-	                if ( uc1 > uc2 ) {
-	                    tnc.RemoveAt ( j + 1 );
-	                    tnc.Insert ( j, ci2 );
-	                }
-	            }
-		    }
-		    // This pass sorts the offline block from traverse to the end. When traverse is 0 it
-		    // sorts the whole level, groups included.
-		    for ( i = traverse + 0; i < tnc.Count; i ++ ) {
-		        for ( j = traverse + 0; j < tnc.Count - 1; j ++ ) {
-	                TreeNode ci1 = tnc [ j + 0 ];
-	                TreeNode ci2 = tnc [ j + 1 ];
-	                ContactItem cI1 = (ContactItem ) ci1.Tag;
-	                ContactItem cI2 = (ContactItem ) ci2.Tag;
-	                char uc1 = ' ', uc2 = ' ';	                
-	                // Group nodes carry an int tag, not a ContactItem, so at the top level their
-	                // caption text is compared instead. Text must be non-empty here or indexing
-	                // [0] throws.
-	                if ( cI1 == null ) {
-	                    uc1 = ci1.Text.ToUpper () [ 0 ];
-	                    uc2 = ci2.Text.ToUpper () [ 0 ];
-	                } else {
-	                    if ( cI1.nickname.Length > 0 ) uc1 = cI1.nickname.ToUpper () [ 0 ];
-	                    if ( cI2.nickname.Length > 0 ) uc2 = cI2.nickname.ToUpper () [ 0 ];
-	                }
-	                
-	                if ( uc1 > uc2 ) {
-	                    tnc.RemoveAt ( j + 1 );
-	                    tnc.Insert ( j, ci2 );
-	                }
-		        }
-		    }
+			    elems.Sort(new OnlineFirst());
+			foreach (ContactItem ci in elems)
+			{
+				GroupNode gi = null;
+				string group = ci.options["GroupName"];
+				// When groups are disabled, gi stays null and every contact goes straight under
+				// the tree root.
+				if (groups && !String.IsNullOrEmpty(group))
+				{
+					gi = (GroupNode) glist [group];
+					if (gi == null)
+					{
+						gi = AddNewGroup(group, ToTag(ci.options["ServerGrpID"]));
+						glist.Add(group, gi);
+						tn.Nodes.Add (gi.tn);
+					}
+				}
+				
+				ContactIFace si = ci["interface"] as ContactIFace;
+				if (si == null)
+					si = new ContactIFace ();
+				fenlerenViewTreeNode tnode = new fenlerenViewTreeNode ();
+				tnode.ImageIndex = (int) ci.status + ci.ImageIndex;
+				tnode.Tag = ci;
+				tnode.Text  = ci.DisplayName;
+				
+				si.node = tnode;
+				si.group = (gi != null) ? gi.tn : null;
+				si.group_node = gi;
+				ci["interface"] = si;
+				
+				// Hidden offline contacts still get a node; only Visible is false.
+				si.Visible = !(HideOffline && ci.status == mChatProtocolStatus.Offline);
+				tnode.Visible = si.Visible;
+				if (gi == null) 
+					tn.Nodes.Add(tnode); 
+				else
+					gi.tn.Add(tnode); 
+			}
+			if (refresh)
+				tn.ForceRefreshItems();
 		}
 
 		/// <summary>
-		/// Adds new group to the list
+		/// Online contacts before offline ones, each part by name.
+		/// </summary>
+		private class OnlineFirst : IComparer
+		{
+			public int Compare(object x, object y)
+			{
+				ContactItem a = (ContactItem) x, b = (ContactItem) y;
+				int c = (a.status == mChatProtocolStatus.Offline).CompareTo(b.status == mChatProtocolStatus.Offline);
+				return c != 0 ? c : String.Compare(a.DisplayName, b.DisplayName, StringComparison.CurrentCultureIgnoreCase);
+			}
+		}
+
+		private static UInt64 ToTag(string s)
+		{
+			UInt64 tag;
+			return UInt64.TryParse(s, out tag) ? tag : 0;
+		}
+
+		private static fenlerenViewTreeNode NewGroupNode(string caption)
+		{
+			fenlerenViewTreeNode node = new fenlerenViewTreeNode();
+			node.IsGroup = true;
+			node.Text = "<b>" + caption + "</b>";
+			return node;
+		}
+
+		/// <summary>
+		/// Makes a new group; the caller registers it in Groups and adds its node to the tree.
 		/// </summary>
 		/// <param name="caption">Group name</param>
 		/// <param name="gtag">Group tag</param>
-		/// <returns>TreeNode, that represents this group</returns>
-		public TreeNode AddNewGroup (string caption, int gtag)
+		/// <returns>the group</returns>
+		public GroupNode AddNewGroup (string caption, UInt64 gtag)
 		{
 			GroupNode gNode = new GroupNode ();
-			gNode.tn = new TreeNode ();
-			gNode.tn.ImageIndex = Global.Images ["INTF_EMPTY"];
-			gNode.tn.SelectedImageIndex = Global.Images ["INTF_EMPTY"];
-			gNode.tn.Text = caption;
+			gNode.tn = NewGroupNode(caption);
+			gNode.Key = caption;
+			gNode.Text = caption;
 			gNode.gtag = gtag;
-			gNode.tn.Tag = gtag;
-			// The group is only registered here. The caller has to add the returned node to the
-			// tree, and a duplicate gtag makes Hashtable.Add throw.
-			glist.Add (gtag, gNode);
-
-			return gNode.tn;
+			return gNode;
 		}
 
         /// <summary>
@@ -386,70 +367,14 @@ namespace mChat
             }
         }
 
-        public void CreateMoveToGroupMenu(MenuItem parent)
-        {
-            if ( ConfigParser.Instance.settings_disablegroups ) 
-            {
-                parent.Enabled = false;
-                return;
-            }
-            parent.Enabled = true;
-            parent.MenuItems.Clear();
-            IDictionaryEnumerator ide = glist.GetEnumerator();
-            while ( ide.MoveNext () )
-            {
-                GSMenuItem item = new GSMenuItem();
-                item.Click += new EventHandler(MoveToGroupMenuClick);
-                GroupNode gNode = (GroupNode) ide.Value;
-                item.Text = gNode.tn.Text;
-                // The menu item's Tag holds the group tag, which MoveToGroupMenuClick reads back
-                // to find the target group.
-                item.Tag = (int) ide.Key;
-                parent.MenuItems.Add(item);
-            }
-        }
-
-        public void MoveToGroupMenuClick(object sender, EventArgs args)
-        {
-            TreeNode selected = cControl.SelectedNode;
-        	if (selected == null) return;
-        	// A group node's Tag is an int, so this check stops groups from being moved. A node
-        	// with a null Tag would throw here.
-        	if (selected.Tag.GetType() != typeof(ContactItem)) return;
-        	
-        	ContactItem ci = (ContactItem) selected.Tag;
-        	
-        	int grouptag = ((GSMenuItem) sender).Tag;
-        	GroupNode gNode = (GroupNode) glist [grouptag];
-        	TreeNode dest = null;
-        	if (gNode != null)
-			{
-				dest = gNode.tn;
-				ci.grouptag = gNode.gtag;
-			} else return;
-        	
-        	// The node is detached from its current parent, a group or the root, before it is
-        	// attached to the destination. A node cannot belong to two collections.
-        	TreeNode src = ci.iface.group;
-        	if (src != null)
-				src.Nodes.Remove(selected);
-			else
-				cControl.Nodes.Remove(selected);
-			
-			dest.Nodes.Add(selected);
-			ci.group = dest.Text;
-			ci.iface.group = dest;
-        }
-
         /// <summary>
         /// Loads Contacts from the specifed filename
         /// </summary>
         /// <param name="filename">Filename</param>
-        public void LoadContactsFromFile(string filename)
+        public void Load(string filename)
         {
             string l = null;
             string[] cf = null;
-            string uin = null;
             StreamReader f = null;
 
             try { f = new StreamReader(filename, System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage)); l = f.ReadLine(); }
@@ -460,7 +385,7 @@ namespace mChat
             
             // The existing list is only cleared once the file has opened. If the open fails, the
             // old contacts are kept.
-            ConfigParser.Instance.cList.Clear();
+            Clear();
             
             while (l != null)
             {
@@ -469,44 +394,49 @@ namespace mChat
 
                     try
                     {
-                        // The line format is group;uin;nickname;grouptag[;invList[;ID]]. A line
-                        // with 2 or 3 fields fails at cf[2] or cf[3] and is skipped by the catch.
+                        // The line format is group;uin;nickname;grouptag[;invList[;ID[;AutoAdded]]].
+                        // A line with 2 or 3 fields fails at cf[2] or cf[3] and is skipped by the
+                        // catch.
                         cf = l.Split(';');
                         ContactItem ci;
                         if (cf.Length > 1)
                         {
                             ci = new ContactItem();
-                            ci.group = cf[0];
-                            ci.nickname = cf[2];
-                            ci.uin = cf[1];
+                            ci.options["GroupName"] = cf[0];
+                            ci.DisplayName = cf[2];
+                            ci.ID = cf[1];
+                            ci.options["Proto"] = "ICQ";
                             // A uin containing "@" is treated as JABBER. If it contains "@icq",
-                            // ICQ status icons are used through icoPrefix.
-                            if ( ci.uin.IndexOf ( "@" ) != -1 ) {
-                                ci.pID = "JABBER";
-                                if ( ci.uin.IndexOf ( "@icq" ) != -1 )
-                                    ci.icoPrefix = "ICQ";
+                            // ICQ status icons are used through IPrefix.
+                            if ( ci.ID.IndexOf ( "@" ) != -1 ) {
+                                ci.options["Proto"] = "JABBER";
+                                if ( ci.ID.IndexOf ( "@icq" ) != -1 )
+                                    ci.options["IPrefix"] = "ICQ";
                                 
                             }
-                            ci.grouptag = Convert.ToInt32(cf[3]);
+                            ci.options["ServerGrpID"] = Convert.ToUInt64(cf[3]).ToString();
                             if (cf.Length >= 5) 
                             {
-                                ci.invList = cf[4] == "1";
+                                ci.nsave["InvList"] = (cf[4] == "1").ToString();
                             }
                             if (cf.Length >= 6) 
                             {
-                                ci.ID = Convert.ToInt32(cf[5]);
+                                ci.options["ServerID"] = Convert.ToInt32(cf[5]).ToString();
+                                // settings_max_contact_id tracks the highest ID read, so new IDs
+                                // can be assigned above it.
+                                if (Convert.ToInt32(cf[5]) > ConfigParser.Instance.settings_max_contact_id)
+                                {
+                                    ConfigParser.Instance.settings_max_contact_id = Convert.ToInt32(cf[5]);
+                                }
                             }
-                            // settings_max_contact_id tracks the highest ID read, so new IDs can
-                            // be assigned above it.
-                            if (ci.ID > ConfigParser.Instance.settings_max_contact_id)
-                            {
-                                ConfigParser.Instance.settings_max_contact_id = ci.ID;
-                            }
+                            ci.options["AutoAdded"] = (cf.Length >= 7 && cf[6] == "1").ToString();
                             ci.status = mChatProtocolStatus.Offline;
-                            uin = cf[1];
+                            ci.owner = Global.InstalledProtocols[ci.options["Proto"]] as mChatProtocolPlugin;
                             // A duplicate uin makes Add throw, so only the first line with that
                             // uin is kept.
-                            ConfigParser.Instance.cList.Add(uin, ci);
+                            Add(ci);
+                            if (cf[0] != "" && glist[cf[0]] == null)
+                                glist.Add(cf[0], AddNewGroup(cf[0], Convert.ToUInt64(cf[3])));
                         }
                     }
                     catch
@@ -524,7 +454,8 @@ namespace mChat
         /// Saves contacts to the specified filename
         /// </summary>
         /// <param name="filename">Filename</param>
-        public void SaveContactsToFile(string filename)
+        /// <param name="saveAutoAdded">If false - contacts added by an incoming message are left out</param>
+        public void Save(string filename, bool saveAutoAdded)
         {
             string l = "";
             StreamWriter f = null;
@@ -534,24 +465,25 @@ namespace mChat
                 return;
             }
 
-            IDictionaryEnumerator ide = ConfigParser.Instance.cList.GetEnumerator();
-            while ( ide.MoveNext () )
+            foreach (ContactItem ci in Contacts())
             {
                 try
                 {
-                    ContactItem ci = (ContactItem) ide.Value;
+                    if (ci.options.AsBool("DenySave") || (!saveAutoAdded && ci.options.AsBool("AutoAdded")))
+                        continue;
 
                     // Semicolons are stripped from the nickname because they would split the field
                     // on reload. Group and uin are written as they are.
-                    l = ci.group + ";" + ci.uin + ";" + ci.nickname.Replace (";", "") + ";" + ci.grouptag + ";";
-                    if (ci.invList) 
+                    l = ci.options["GroupName"] + ";" + ci.ID + ";" + ci.DisplayName.Replace (";", "") + ";" + ToTag(ci.options["ServerGrpID"]) + ";";
+                    if (ci.nsave.AsBool("InvList")) 
                     {
                         l += "1;";
                     } else 
                     {
                         l += "0;";
                     }
-                    l += ci.ID;
+                    l += ci.options["ServerID"] ?? "0";
+                    l += ci.options.AsBool("AutoAdded") ? ";1" : ";0";
                     f.WriteLine(l);
                 }
                 catch

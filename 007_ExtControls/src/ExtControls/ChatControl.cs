@@ -44,7 +44,7 @@ namespace ExtControls
 		
 		private ArrayList			items			= new ArrayList();
 
-		private	int					curr_item_index;
+		private	int					curr_item_index	= -1;
 
 		private bool				paint_locked;
 
@@ -151,6 +151,8 @@ namespace ExtControls
 		public ChatControl()
 		{
 			sel_type	= ChatSelectType.Message;
+			// No press is in progress; desktop Windows Forms reports mouse moves without one too.
+			click_sel_pos.message	= -1;
 
 			// colors
 			colors	= new ChatColors(new ChatColorChangedD(OnColorsChanged));
@@ -350,7 +352,11 @@ namespace ExtControls
 
 			cur_mess	= (new_mess ? new Message(type) : GetItem(items.Count - 1));
 
-			last_smiles_enabled	= smiles_enabled;
+			// System lines always come without smileys, which says nothing of the user's setting.
+			if(type != ChatMessageType.SysInfo && type != ChatMessageType.AuthReq)
+			{
+				last_smiles_enabled	= smiles_enabled;
+			}
 			if(time != null && time.Length != 0)
 			{
 				string time_str	= "[" + time + "] ";
@@ -516,8 +522,9 @@ namespace ExtControls
 				switch(sel_type)
 				{
 					case ChatSelectType.Text:
+						// Relative to the text, which Paint draws inside the margins.
 						bool have_click			= GetItem(item_index).CalcSelData(this.CreateGraphics(),
-							xp, real_y - coords1[item_index], this, ref click_sel_pos);
+							xp - horiz_ident, real_y - coords1[item_index] - indent_size, this, ref click_sel_pos);
 						if(have_click)
 						{
 							click_sel_pos.message	= item_index;
@@ -778,6 +785,17 @@ namespace ExtControls
 			last_mouse_x	= last_mouse_y = -1;
 		}
 
+		/// <summary>
+		/// Shows the text of a touched object (a smiley's code) in a hint at the touch point until
+		/// the pointer is released.
+		/// </summary>
+		public void OnShowText(int left, int top, int x, int y, string text)
+		{
+			hint_text	= text;
+			hint_point	= new Point(x, y);
+			BufferedInvalidate();
+		}
+
 		public Font GetElemFont(ChatMessageType mess_type, Element.ElType ext_type)
 		{
 			switch(ext_type)
@@ -881,7 +899,7 @@ namespace ExtControls
 				cur_pos		= new SelectionData();
 				bool have_data	= GetItem(item_index).CalcSelData(
 					this.CreateGraphics(),
-					xp, real_y - coords1[item_index], this, ref cur_pos);
+					xp - horiz_ident, real_y - coords1[item_index] - indent_size, this, ref cur_pos);
 
 				if(have_data)
 				{
@@ -1241,6 +1259,8 @@ namespace ExtControls
 			{
 				g.FillRectangle(ctrl_back_brush, i1, item_end_ypos, col_wid, col_hei - item_end_ypos);
 			}
+
+			ShowHint(g);
 		}
 
 		/// <summary>
@@ -1332,10 +1352,16 @@ namespace ExtControls
 
 		/// <summary>
 		/// Scrolls by SmallChange every 200 ms while the last pointer position is outside the
-		/// control vertically, then re-extends the selection at that position.
+		/// control vertically, then re-extends the selection at that position. Stops at either
+		/// end of the scroll range.
 		/// </summary>
 		private void SelTimerTick(object sender, EventArgs e)
 		{
+			if(!scroll_bar.Enabled)
+			{
+				return;
+			}
+
 			int new_val	= scroll_bar.Value;
 			if(last_mouse_y < 0)
 			{
@@ -1345,6 +1371,8 @@ namespace ExtControls
 			{
 				new_val	+= scroll_bar.SmallChange;
 			}
+			new_val	= Math.Max(scroll_bar.Minimum,
+				Math.Min(new_val, scroll_bar.Maximum - scroll_bar.LargeChange + 1));
 			if(scroll_bar.Value != new_val)
 			{
 				scroll_bar.Value	= new_val;

@@ -19,12 +19,15 @@ public enum ChatMessageType
 	AuthReq = 3,						// Запрос на авторизацию.
 	HistIncoming = 4,					// Входящее сообщение из истории.
 	HistOutgouing = 5,					// Исходящее сообщение из истории.
+	HistInc = HistIncoming,				// Other names of the history types (as ChatColorType spells them).
+	HistOutg = HistOutgouing,
 };
 
 public enum ChatSelectType
 {
 	Text = 0,
-	Message = 1
+	Message = 1,
+	Range = Text						// Another name of Text: a range of characters is selected.
 };
 
 

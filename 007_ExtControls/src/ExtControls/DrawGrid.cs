@@ -87,9 +87,9 @@ namespace ExtControls
 
         /// <summary>
         /// The brush used when drawing the background of a currently
-        /// selected cell
+        /// selected cell (light gray; opaque, as desktop GDI+ honours alpha)
         /// </summary>
-        private Brush brshSelectedCellBG = new SolidBrush(Color.FromArgb(0xE0E0E0));
+        private Brush brshSelectedCellBG = new SolidBrush(Color.FromArgb(0xE0, 0xE0, 0xE0));
 
         /// <summary>
         /// The vertical scrollbar of the grid
@@ -793,6 +793,8 @@ namespace ExtControls
 
                         if (isSelected)
                         {
+                            // Runs on every paint of the current cell, not only when it changes.
+                            this.OnSmileChange_IxriLor(c, r);
                             selCellRect = cellRect;
                             selectedCellVisible = true;
                         }
@@ -820,26 +822,26 @@ namespace ExtControls
 
             // Draw horizontal gridlines
             yPos = 0;
-            for (int r = this.topRow; r < this.rowCount; r++)
+            for (int r = this.topRow; r < this.rowCount && this.showGridLines; r++)
             {
                 yPos += this.rowHeights[r];
                 if (this.showGridLines) yPos++;
 
                 if (yPos > visHeight) break;
 
-                g.DrawLine(ExtGraphics.grayPen, 0, yPos - 1, visColWidth - 1, yPos - 1);
+                g.DrawLine(this.linesPen, 0, yPos - 1, visColWidth - 1, yPos - 1);
             }
 
             // Draw vertical gridlines
             xPos = 0;
-            for (int c = this.leftCol; c < this.colCount; c++)
+            for (int c = this.leftCol; c < this.colCount && this.showGridLines; c++)
             {
                 xPos += this.colWidths[c];
                 if (this.showGridLines) xPos++;
 
                 if (xPos > visWidth) break;
 
-                g.DrawLine(ExtGraphics.grayPen, xPos - 1, 0, xPos - 1, visRowsHeight - 1);
+                g.DrawLine(this.linesPen, xPos - 1, 0, xPos - 1, visRowsHeight - 1);
             }
 
             // Draw the selection rectangle

@@ -632,7 +632,7 @@ namespace mChat.Interface
 		private void CreateCLScreen()
 		{
 			fenlerenTabItem ati = tabControl.AddItem(ConfigParser.Instance.GetLangValue("[tab]CL"),
-			                                    Utils.ColorFromString(ConfigParser.Instance.ReadConfigValue("interface_tab_contacts_page_unselectedcolor","200,200,200")));
+			                                    mChat.Core.Utils.ColorFromString(ConfigParser.Instance.ReadConfigValue("interface_tab_contacts_page_unselectedcolor","200,200,200")));
 			// The list is one pixel shorter than the tab sheet.
 			Rectangle cll = new Rectangle(0, 0, ati.tabsheet.ClientRectangle.Width, ati.tabsheet.ClientRectangle.Height - 1);
 			this.twContactList = new fenlerenViewTree(cll, 16);
@@ -1179,7 +1179,7 @@ namespace mChat.Interface
 				{
 					if ( protocol == pc.protocol.GetProtocolID() )
 					{
-						pc.status = ( temp ) ? ProtocolStatus.Connected : ProtocolStatus.NotConnected;
+						pc.status = ( temp ) ? ProtocolStatus.Connected : ProtocolStatus.Disconnected;
 					}
 				}
 				if (status == mChatProtocolStatus.Offline )
