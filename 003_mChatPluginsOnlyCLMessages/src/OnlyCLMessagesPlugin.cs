@@ -33,13 +33,13 @@ namespace mChat.Plugins.OnlyCLMessages
 
             // Only automatically added senders are refused; the sender's entry is removed from the
             // contact list.
-            if (msg.frommsg.AutoAdded)
+            if (msg.frommsg.options.AsBool("AutoAdded"))
             {
                 msg.ShowStatus = true;
                 msg.SendStatus = true;
-                ConfigParser.Instance.cList.Remove(msg.frommsg.uin);
+                Global.Contacts.Remove(msg.frommsg);
 
-                ConfigParser.Instance.Log("refuse message from " + msg.frommsg.uin);
+                ConfigParser.Instance.Log("refuse message from " + msg.frommsg.ID);
             }
         }
     }

@@ -50,6 +50,9 @@ namespace mChat.Plugins.Profiles
 
 		private void RefreshMenu()
 		{
+			// The menu exists only where the toolbar has a settings button (not on MSP).
+			if (plist == null)
+				return;
 			// Cleared first so repeated calls do not add duplicate entries.
 			plist.MenuItems.Clear();
 			foreach (string pname in _profiles.Values)
@@ -82,7 +85,7 @@ namespace mChat.Plugins.Profiles
 
 		Hashtable controls=new Hashtable();
 		Hashtable _profiles =new Hashtable();
-		public void StartConfig(mChat.Controls.fenlerenTab tabControl)
+		public fenlerenViewTreeSettings_Section StartConfig(mChat.Controls.fenlerenTab tabControl)
 		{
 			_tabcontrol=tabControl;
 			controls.Clear();
@@ -151,6 +154,7 @@ namespace mChat.Plugins.Profiles
 			item.tabsheet.Controls.Add(bt);
 			t+=bt.Height;	
 
+			return null;
 		}
 		#endregion
 
@@ -203,8 +207,7 @@ namespace mChat.Plugins.Profiles
 			// Set after Load because Load replaces the in-memory settings with the copied profile
 			// file.
 			ConfigParser.Instance["profiles_current"]=pname;
-			ContactList lst=new ContactList();
-			lst.LoadContactsFromFile(ConfigParser.Instance.settings_apppath +pname+".cdb");
+			Global.Contacts.Load(ConfigParser.Instance.settings_apppath +pname+".cdb");
 			mChatProtocolStatusMessage cpsm=new mChatProtocolStatusMessage();
 			cpsm.status=mChatProtocolState.ONLINE;
 			Global.NotifyQueue.onProtocolNotify(cpsm);
@@ -266,8 +269,7 @@ namespace mChat.Plugins.Profiles
 		{
 			string pname=ConfigParser.Instance["profiles_current"];
 			ConfigParser.Instance.Save();
-			ContactList lst=new ContactList();
-			lst.SaveContactsToFile(ConfigParser.Instance.settings_apppath + pname+".cdb");			
+			Global.Contacts.Save(ConfigParser.Instance.settings_apppath + pname+".cdb", true);			
 			// File.Copy does not overwrite, so the profile's old copy is removed before the
 			// current config is copied over it.
 			File.Delete(ConfigParser.Instance.settings_apppath + pname+".config");			

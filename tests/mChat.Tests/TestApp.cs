@@ -62,3 +62,75 @@ namespace mChat.Tests
 		}
 	}
 }
+
+namespace mChat.Tests
+{
+	/// <summary>Drives the window as a user does: menus, keys, message boxes.</summary>
+	public static class Ui
+	{
+		static readonly System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance;
+
+		/// <summary>The item under parent with this text, its submenu opened first.</summary>
+		public static MenuItem Item(Menu parent, string text)
+		{
+			if (parent is MenuItem)
+				typeof(MenuItem).GetMethod("OnPopup", Any).Invoke(parent, new object[] { EventArgs.Empty });
+			foreach (MenuItem mi in parent.MenuItems)
+				if (mi.Text == text)
+					return mi;
+			return null;
+		}
+
+		/// <summary>Follows a path of item texts from the form's menu and clicks the last one.</summary>
+		public static void Click(Form form, params string[] path)
+		{
+			Menu m = form.Menu;
+			foreach (string text in path)
+			{
+				m = Item(m, text);
+				Assert.True(m != null, "no menu item " + text);
+			}
+			((MenuItem)m).PerformClick();
+			Application.DoEvents();
+		}
+
+		public static void Key(Control c, Keys key)
+		{
+			typeof(Control).GetMethod("OnKeyDown", Any).Invoke(c, new object[] { new KeyEventArgs(key) });
+			Application.DoEvents();
+		}
+
+		/// <summary>
+		/// Runs action; the first message box it shows is answered with answer. Returns the box's
+		/// text, or null when none was shown.
+		/// </summary>
+		public static string Answer(DialogResult answer, Action action)
+		{
+			string text = null;
+			int ticks = 0;
+			Timer t = new Timer();
+			t.Interval = 50;
+			t.Tick += (s, e) =>
+			{
+				foreach (Form f in Application.OpenForms)
+				{
+					System.Reflection.FieldInfo fi = f.GetType().GetField("msgbox_text", Any);
+					if (fi != null)
+					{
+						text = (string)fi.GetValue(f);
+						f.DialogResult = answer;
+						t.Stop();
+						return;
+					}
+				}
+				if (++ticks > 100)
+					t.Stop();
+			};
+			t.Start();
+			action();
+			t.Stop();
+			t.Dispose();
+			return text;
+		}
+	}
+}

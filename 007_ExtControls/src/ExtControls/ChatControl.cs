@@ -506,6 +506,21 @@ namespace ExtControls
 			base.OnClick(e);
 		}
 
+		/// <summary>
+		/// Up and Down move the current message (OnKeyDown), so desktop Windows Forms must hand
+		/// them to the control instead of moving the focus with them.
+		/// </summary>
+		protected override bool IsInputKey(Keys keyData)
+		{
+			switch(keyData & Keys.KeyCode)
+			{
+				case Keys.Up:
+				case Keys.Down:
+					return true;
+			}
+			return base.IsInputKey(keyData);
+		}
+
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
 			last_mouse_x	= e.X;

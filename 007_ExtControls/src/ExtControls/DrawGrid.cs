@@ -885,6 +885,9 @@ namespace ExtControls
             // Subclasses overriding this must call the base so the bars follow the new size.
             base.OnResize(e);
 
+            // How many rows and columns fit, and so which bars are needed, depends on the size.
+            this.setVertScrollBarValues(false);
+            this.setHorizScrollBarValues(false);
             this.rearangeScrollBars();
         }
 

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Windows.Forms;
 
 namespace ExtControls
 {
@@ -73,6 +74,23 @@ namespace ExtControls
             }
 
             rect = new Rectangle(x0, y0, x1 - x0, y1 - y0);
+        }
+
+        /// <summary>
+        /// The arrow keys move the current cell (OnKeyDown), so desktop Windows Forms must hand
+        /// them to the grid instead of moving the focus to the next control with them.
+        /// </summary>
+        protected override bool IsInputKey(Keys keyData)
+        {
+            switch (keyData & Keys.KeyCode)
+            {
+                case Keys.Up:
+                case Keys.Down:
+                case Keys.Left:
+                case Keys.Right:
+                    return true;
+            }
+            return base.IsInputKey(keyData);
         }
 
         /// <summary>

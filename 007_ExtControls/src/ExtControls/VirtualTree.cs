@@ -25,6 +25,9 @@ namespace ExtControls
         public VirtualTree()
         {
             this.rootNode = new VirtualTreeNode(this);
+            // Rows stand for visible nodes, and there are none yet (the grid starts with 500 rows);
+            // a paint before buildTree must find no rows.
+            this.RowCount = 0;
             // Rows are 12/10 of the text height, so text gets a little vertical padding.
             this.configureRowHeight(12, 10);
             // Each tree level is indented by half a row height.

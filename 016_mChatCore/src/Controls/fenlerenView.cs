@@ -47,6 +47,12 @@ namespace mChat.Controls.fenlerenView
 	/// </summary>
 	public class fenlerenViewScrollBar : VScrollBar
 	{
+		public fenlerenViewScrollBar()
+		{
+			// A click on it leaves the focus where it is (the chat input).
+			SetStyle(ControlStyles.Selectable, false);
+		}
+
 		public new int Value
 		{
 			get { return base.Value; }

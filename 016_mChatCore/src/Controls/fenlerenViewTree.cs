@@ -174,7 +174,7 @@ namespace mChat.Controls.fenlerenView
 		private Color defaultBackColor = Color.White;
 		protected List<Slot> slots = new List<Slot>();
 		private int rowCount, topRow;
-		private VScrollBar scroll = new VScrollBar();
+		private VScrollBar scroll = new fenlerenViewScrollBar();
 		private bool scrolling, scrollShown;
 		private Timer animTimer = new Timer();
 		private List<fenlerenViewTreeNode> animated = new List<fenlerenViewTreeNode>();
@@ -261,8 +261,25 @@ namespace mChat.Controls.fenlerenView
 			return true;
 		}
 
+		/// <summary>
+		/// After the rows were made anew (a reload), the selection moves to the new row of the
+		/// same contact (Tag) or group (text).
+		/// </summary>
+		private void KeepSelection()
+		{
+			if (selectedNode == null || Nodes.GetIndex(selectedNode) >= 0)
+				return;
+			foreach (fenlerenViewTreeNode node in Nodes.Values)
+				if (node.IsGroup == selectedNode.IsGroup && (selectedNode.Tag != null ? node.Tag == selectedNode.Tag : node.Text == selectedNode.Text))
+				{
+					selectedNode = node;
+					return;
+				}
+		}
+
 		protected void UpdateLayout()
 		{
+			KeepSelection();
 			slots.Clear();
 			int cols = Math.Max(1, ColumnsCount);
 			int row = 0, col = 0;

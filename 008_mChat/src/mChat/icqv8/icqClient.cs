@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using mChat.Core;
 using mChat.common;
 
-namespace mChat.icqv8
+namespace mChat.Plugins.icq
 {
 	/// <summary>
 	/// Summary description for icqClient.
@@ -75,6 +75,11 @@ namespace mChat.icqv8
     private int recvBytes;
 
     public bool settings_changestatus = false;
+    // send as Unicode (UCS-2) to contacts that show the UTF-8 capability; show that capability
+    public bool settings_use_utf8_if_possible = true;
+    public bool settings_public_utf8_property = true;
+
+    private ushort privacy_item_id = 0;
 
     public Hashtable groups = new Hashtable();
 
@@ -630,6 +635,10 @@ namespace mChat.icqv8
       while(true);
     }
     public void SendMessage(string uin, string msg)
+    {
+      SendMessage(uin, msg, false);
+    }
+    public void SendMessage(string uin, string msg, bool unicode)
     { // посылка сообщения
 
       if (this.isOnline==false) return;
@@ -648,7 +657,9 @@ namespace mChat.icqv8
       bindata.WriteString(pck,uin);
       bindata.WriteWord(pck,2); 
 
-      ushort plen = (ushort) (msg.Length + 13);
+      // conversion from Unicode to codepage (or UCS-2, charset 2)
+      byte[] tpt = unicode ? System.Text.Encoding.BigEndianUnicode.GetBytes(msg) : System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage),System.Text.Encoding.Unicode.GetBytes(msg));      
+      ushort plen = (ushort) (tpt.Length + 13);
 
       bindata.WriteWord(pck, plen);
 
@@ -656,10 +667,8 @@ namespace mChat.icqv8
       bindata.WriteWord(pck, 0x0101);
       pck.WriteByte(0x01);
 
-      bindata.WriteWord(pck, (ushort) (msg.Length + 4));
-      bindata.WriteDWord(pck, 0x00);
-      // conversion from Unicode to codepage
-      byte[] tpt = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage),System.Text.Encoding.Unicode.GetBytes(msg));      
+      bindata.WriteWord(pck, (ushort) (tpt.Length + 4));
+      bindata.WriteDWord(pck, unicode ? 0x00020000 : 0x00);
       pck.Write(tpt, 0, tpt.Length);
 
       bindata.WriteDWord(pck, 0x00060000);
@@ -1012,12 +1021,21 @@ namespace mChat.icqv8
       this.SNACAppend(rpck, 0x02, 0x04);
       byte[] bx = {0x09, 0x46, 0x13, 0x49, 0x4c, 0x7f, 0x11, 0xd1, 0x82, 0x22, 0x44, 0x45, 0x53, 0x54, 0x00,0x00, 
                    0x09, 0x46, 0x13, 0x44, 0x4c, 0x7f, 0x11, 0xd1, 0x82, 0x22, 0x44, 0x45, 0x53, 0x54, 0x00, 0x00};
+      if (this.settings_public_utf8_property)
+      {
+        // and the UTF-8 messages capability {0946134E-4C7F-11D1-8222-444553540000}
+        byte[] bu = {0x09, 0x46, 0x13, 0x4e, 0x4c, 0x7f, 0x11, 0xd1, 0x82, 0x22, 0x44, 0x45, 0x53, 0x54, 0x00, 0x00};
+        byte[] bc = new byte[bx.Length + bu.Length];
+        bx.CopyTo(bc, 0);
+        bu.CopyTo(bc, bx.Length);
+        bx = bc;
+      }
       this.TLVAdd(rpck,0x05,bx);
       this.PacketSend(rpck);
 
       // receive contact list
       rpck = this.CreateFLAP(0x02);
-      if (ConfigParser.Instance.cList.Count>0)
+      if (Global.Contacts.clist.Count>0)
         // if contact list  not <> 0
         SendContactList(0x03, 0x04);
 
@@ -1059,7 +1077,7 @@ namespace mChat.icqv8
 
         if (this.settings_disablesrvlist==false) this.RequestServerList();
         // re-set status if need
-        if (this.settings_autostatus_set!=mChatProtocolStatus.Online) this.settings_changestatus=true;
+        if (this.settings_changestatus==false) this.settings_autostatus_set=mChatProtocolStatus.Online;
         this.SendStatus(this.settings_autostatus_set);
 
         this.isOnline=true;
@@ -1099,12 +1117,13 @@ namespace mChat.icqv8
         Ltlv = bindata.ReadWord(pck);
         Ltlv = bindata.ReadWord(pck);
         Ltlv -= 4;
-        pck.Seek(4,SeekOrigin.Current);
+        ushort charset = bindata.ReadWord(pck);
+        pck.Seek(2,SeekOrigin.Current);
         byte[] mb = new byte[Ltlv];
         pck.Read(mb,0,Ltlv);
         string amsg = System.Text.Encoding.ASCII.GetString(mb,0,Ltlv);
-        // conversion from codepage to Unicode
-        byte[] tpt = System.Text.Encoding.Convert(System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage), System.Text.Encoding.Unicode, mb);
+        // conversion from codepage (or UCS-2, charset 2) to Unicode
+        byte[] tpt = System.Text.Encoding.Convert(charset == 2 ? System.Text.Encoding.BigEndianUnicode : System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage), System.Text.Encoding.Unicode, mb);
         string msg = System.Text.Encoding.Unicode.GetString(tpt, 0, tpt.Length); 
 
         this.SendMessageEvent(uin,msg,false);
@@ -1200,7 +1219,7 @@ namespace mChat.icqv8
       string uin = bindata.ReadString(pck); 
       pck.Seek(-2,SeekOrigin.End);
       type = bindata.ReadWord(pck);
-      ContactItem uit = (ContactItem) ConfigParser.Instance.cList[uin];
+      ContactItem uit = Global.Contacts.Find(uin, "ICQ");
       string rs = "Message undelivered:";
       if (type == 0x01 )
       rs +="too large";
@@ -1283,15 +1302,17 @@ namespace mChat.icqv8
     private void SendMessageEvent(string uin, string msg, bool arequest, params int[] data)
     {
       // find contact item or create fake
-      ContactItem ci = (ContactItem) ConfigParser.Instance.cList[uin];
+      ContactItem ci = Global.Contacts.Find(uin, "ICQ");
       if (ci==null)
       {
         ci = new ContactItem();
-        ci.nickname = uin;
-        ci.uin = uin;
+        ci.DisplayName = uin;
+        ci.ID = uin;
         ci.status = mChatProtocolStatus.Offline;
-        ci.AutoAdded = true;
-        ConfigParser.Instance.cList.Add(uin, ci);
+        ci.options["AutoAdded"] = "True";
+        ci.options["Proto"] = "ICQ";
+        ci.owner = Global.InstalledProtocols["ICQ"] as mChatProtocolPlugin;
+        Global.Contacts.Add(ci);
       }
       if (data.Length != 0) ci.RequestID = data[0];
       // signal mChatEvent
@@ -1305,14 +1326,16 @@ namespace mChat.icqv8
     private void SendMessageEvent(string uin, string msg, string time, bool arequest)
     {
       // find contact item or create fake
-      ContactItem ci = (ContactItem) ConfigParser.Instance.cList[uin];
+      ContactItem ci = Global.Contacts.Find(uin, "ICQ");
       if (ci==null)
       {
         ci = new ContactItem();
-        ci.nickname = uin;
-        ci.uin = uin;
-        ci.AutoAdded = true;
-        ConfigParser.Instance.cList.Add(uin, ci);
+        ci.DisplayName = uin;
+        ci.ID = uin;
+        ci.options["AutoAdded"] = "True";
+        ci.options["Proto"] = "ICQ";
+        ci.owner = Global.InstalledProtocols["ICQ"] as mChatProtocolPlugin;
+        Global.Contacts.Add(ci);
       }
       // signal mChatEvent
       mChatMessage recv_msg = new mChatMessage();
@@ -1336,13 +1359,19 @@ namespace mChat.icqv8
         ushort si = bindata.ReadWord(pck);
         if (si == 0x00) SetIndex(uin, mChatProtocolStatus.Online);
         if (si == 0x01) SetIndex(uin, mChatProtocolStatus.Away);
-        if (si == 0x10) SetIndex(uin, mChatProtocolStatus.DND);
-        if (si == 0x11) SetIndex(uin, mChatProtocolStatus.DND);
-        if (si == 0x02) SetIndex(uin, mChatProtocolStatus.Busy);
-        if (si == 0x13) SetIndex(uin, mChatProtocolStatus.Busy);
+        if (si == 0x10) SetIndex(uin, mChatProtocolStatus.Occupied);
+        if (si == 0x11) SetIndex(uin, mChatProtocolStatus.Occupied);
+        if (si == 0x02) SetIndex(uin, mChatProtocolStatus.DoNotDisturb);
+        if (si == 0x13) SetIndex(uin, mChatProtocolStatus.DoNotDisturb);
         if (si == 0x100) SetIndex(uin, mChatProtocolStatus.Invisible);
-        if (si == 0x04) SetIndex(uin, mChatProtocolStatus.NA);
-        if (si == 0x05) SetIndex(uin, mChatProtocolStatus.NA);
+        if (si == 0x04) SetIndex(uin, mChatProtocolStatus.NotAvailable);
+        if (si == 0x05) SetIndex(uin, mChatProtocolStatus.NotAvailable);
+        if (si == 0x20) SetIndex(uin, mChatProtocolStatus.FreeForChat);
+        if (si == 0x2001) SetIndex(uin, mChatProtocolStatus.AWAY_EAT);
+        if (si == 0x3000) SetIndex(uin, mChatProtocolStatus.AWAY_EVIL);
+        if (si == 0x4000) SetIndex(uin, mChatProtocolStatus.AWAY_DEPRES);
+        if (si == 0x5000) SetIndex(uin, mChatProtocolStatus.AWAY_HOME);
+        if (si == 0x6000) SetIndex(uin, mChatProtocolStatus.AWAY_WORK);
       }
     }
     private void SetStatusOffline(MemoryStream pck)
@@ -1352,7 +1381,7 @@ namespace mChat.icqv8
     }
     private void SetIndex(string uin, mChatProtocolStatus index)
     {
-      ContactItem ci = (ContactItem) ConfigParser.Instance.cList[uin];
+      ContactItem ci = Global.Contacts.Find(uin, "ICQ");
       if (ci == null) 
         ConfigParser.Instance.Log("#unknown contact="+uin+", status="+index.ToString());
       else 
@@ -1364,8 +1393,10 @@ namespace mChat.icqv8
     public void SendStatus(mChatProtocolStatus st)
     {
       if(last_status == st) return;
-      int stn = (int) st;
-      ushort[] stncode = {0xffff, 0x00, 0x01, 0x02, 0x04, 0x10, 0x20, 0x100};
+      mChatProtocolStatus[] stnames = {mChatProtocolStatus.Offline, mChatProtocolStatus.Online, mChatProtocolStatus.Away, mChatProtocolStatus.DoNotDisturb, mChatProtocolStatus.NotAvailable, mChatProtocolStatus.Occupied, mChatProtocolStatus.FreeForChat, mChatProtocolStatus.Invisible,
+                                       mChatProtocolStatus.AWAY_EAT, mChatProtocolStatus.AWAY_EVIL, mChatProtocolStatus.AWAY_DEPRES, mChatProtocolStatus.AWAY_HOME, mChatProtocolStatus.AWAY_WORK};
+      int stn = Array.IndexOf(stnames, st);
+      ushort[] stncode = {0xffff, 0x00, 0x01, 0x02, 0x04, 0x10, 0x20, 0x100, 0x2001, 0x3000, 0x4000, 0x5000, 0x6000};
       ushort status = stncode[stn];
       MemoryStream pck = this.CreateFLAP(0x02);
       this.SNACAppend(pck,0x01,0x1e);
@@ -1406,7 +1437,7 @@ namespace mChat.icqv8
       this.ireq.Add(this.info_req_id_gen,ci);
       this.info_req_id_gen++;
       bindata.WriteWord(pck,0xb204);
-      wuin = (uint) System.Convert.ToInt32(ci.uin);
+      wuin = (uint) System.Convert.ToInt32(ci.ID);
       bindata.WriteRDWord(pck,wuin);
 
       this.PacketSend(pck);
@@ -1414,7 +1445,7 @@ namespace mChat.icqv8
       pck = this.CreateFLAP(0x02);
       this.SNACAppend(pck,0x02,0x05);
       bindata.WriteWord(pck,0x04);
-      bindata.WriteString(pck,ci.uin);
+      bindata.WriteString(pck,ci.ID);
 
       this.PacketSend(pck);
     }
@@ -1491,15 +1522,15 @@ namespace mChat.icqv8
       ConfigParser.Instance.Log(">sending cl family="+family.ToString()+", subtype="+subtype.ToString());
       MemoryStream pck = this.CreateFLAP(0x02);
       this.SNACAppend(pck,family,subtype);
-      IDictionaryEnumerator cie = ConfigParser.Instance.cList.GetEnumerator();
+      IDictionaryEnumerator cie = Global.Contacts.clist.GetEnumerator();
       int cnt = 0;
       ContactItem ci = null;
       while (cie.MoveNext())
       {
         ci = (ContactItem) cie.Value;
-        if (ci.invList == invList) 
+        if (ci.nsave.AsBool("InvList") == invList) 
         {
-          bindata.WriteString(pck,ci.uin);
+          bindata.WriteString(pck,ci.ID);
           cnt++;
         }
         if (cnt==50)
@@ -1517,13 +1548,13 @@ namespace mChat.icqv8
     {
       MemoryStream pck = this.CreateFLAP(0x02);
       this.SNACAppend(pck,family,subtype);
-      IDictionaryEnumerator cie = ConfigParser.Instance.cList.GetEnumerator();
+      IDictionaryEnumerator cie = Global.Contacts.clist.GetEnumerator();
       int cnt = 0;
       ContactItem ci = null;
       while (cie.MoveNext())
       {
         ci = (ContactItem) cie.Value;
-        bindata.WriteString(pck,ci.uin);
+        bindata.WriteString(pck,ci.ID);
         cnt++;
         if (cnt==50)
         {
@@ -1600,25 +1631,27 @@ namespace mChat.icqv8
             }
             if (l > 0) pck.Seek(l,SeekOrigin.Current);
             // try to find contact item
-            ContactItem ci = (ContactItem) ConfigParser.Instance.cList[name];
+            ContactItem ci = Global.Contacts.Find(name, "ICQ");
             if (ci==null)
             {
               ci = new ContactItem();
               ci.status = mChatProtocolStatus.Offline;
-              ci.nickname = mn;
-              ci.uin      = name;
-              ci.group    = (string) this.groups[gid];
-              ci.grouptag    = gid;
-              ci.ID = uid;
-              if (ci.group == null) ci.group = "";
-              ConfigParser.Instance.cList.Add(name, ci);
+              ci.DisplayName = mn;
+              ci.ID      = name;
+              ci.options["GroupName"]    = (string) this.groups[gid];
+              ci.options["ServerGrpID"]    = gid.ToString();
+              ci.options["ServerID"] = uid.ToString();
+              if (ci.options["GroupName"] == null) ci.options["GroupName"] = "";
+              ci.options["Proto"] = "ICQ";
+              ci.owner = Global.InstalledProtocols["ICQ"] as mChatProtocolPlugin;
+              Global.Contacts.Add(ci);
             }
             else
             {
-              if (ci.grouptag != gid)
+              if (ci.options["ServerGrpID"] != gid.ToString())
               {
-                ci.grouptag = gid;
-                ci.group = (string) this.groups[gid];
+                ci.options["ServerGrpID"] = gid.ToString();
+                ci.options["GroupName"] = (string) this.groups[gid];
               }
             }
           }
@@ -1701,8 +1734,8 @@ namespace mChat.icqv8
           lt = bindata.ReadWord(pck);
           if (itype == 0x03)
           {
-            ContactItem ci = (ContactItem) ConfigParser.Instance.cList[name];
-            if (ci != null) ci.invList = true;
+            ContactItem ci = Global.Contacts.Find(name, "ICQ");
+            if (ci != null) ci.nsave["InvList"] = "True";
           }
           if (lt>0) pck.Seek(lt,SeekOrigin.Current);
         }
@@ -1719,57 +1752,70 @@ namespace mChat.icqv8
     public void SaveContact(ContactItem ci)
     {
       MemoryStream pck2;
-      if (ci.grouptag<=0)
+      // The contact's group (by name) carries the group's server id in gtag; a group made in the
+      // window has the tag Int32.MaxValue until it is created on the server here.
+      GroupNode gn = (GroupNode) Global.Contacts.Groups[ci.options["GroupName"] ?? ""];
+      int grouptag = (gn != null) ? (int) gn.gtag : Convert.ToInt32(ci.options["ServerGrpID"] ?? "0");
+      if (grouptag<=0 || grouptag==Int32.MaxValue)
       {
-        int e = -ci.grouptag;
-        if (ci.iface.group != null)
+        int e = -grouptag;
+        if (grouptag==Int32.MaxValue)
         {
-          ci.iface.group.Tag = e;
-          ci.grouptag = e;
+          ConfigParser.Instance.settings_max_contact_id ++;
+          e = ConfigParser.Instance.settings_max_contact_id;
         }
+        if (gn != null)
+        {
+          gn.gtag = (UInt64) e;
+          grouptag = e;
+          ci.options["ServerGrpID"] = e.ToString();
         // new group
         pck2 = this.CreateFLAP(0x02);
         this.SNACAppend(pck2, 0x13, 0x08);
-        bindata.WriteWord(pck2, (ushort) ci.iface.group.Text.Length);
-        byte[] gpt = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage),System.Text.Encoding.Unicode.GetBytes(ci.iface.group.Text));
+        bindata.WriteWord(pck2, (ushort) gn.Text.Length);
+        byte[] gpt = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage),System.Text.Encoding.Unicode.GetBytes(gn.Text));
         pck2.Write(gpt,0,gpt.Length);
-        bindata.WriteWord(pck2, (ushort) ci.grouptag);
+        bindata.WriteWord(pck2, (ushort) grouptag);
         bindata.WriteWord(pck2, 0x0000);
         bindata.WriteWord(pck2, 0x0001);
         bindata.WriteWord(pck2, 0x0000);
         this.PacketSend(pck2);
+        }
       }
       pck2 = this.CreateFLAP(0x02);
-      if (ci.ID == 0)
+      int id = Convert.ToInt32(ci.options["ServerID"] ?? "0");
+      if (id == 0)
       {
         ConfigParser.Instance.settings_max_contact_id ++;
-        ci.ID = ConfigParser.Instance.settings_max_contact_id;
+        id = ConfigParser.Instance.settings_max_contact_id;
+        ci.options["ServerID"] = id.ToString();
         this.SNACAppend(pck2, 0x13, 0x08);
       }
       else
         this.SNACAppend(pck2, 0x13, 0x09);
-      bindata.WriteWord(pck2, (ushort) ci.uin.Length);
-      byte[] nkt = System.Text.Encoding.ASCII.GetBytes(ci.uin);
+      bindata.WriteWord(pck2, (ushort) ci.ID.Length);
+      byte[] nkt = System.Text.Encoding.ASCII.GetBytes(ci.ID);
       pck2.Write(nkt,0,nkt.Length);
-      bindata.WriteWord(pck2, (ushort) ci.grouptag);// id of group
-      bindata.WriteWord(pck2, (ushort) ci.ID);
+      bindata.WriteWord(pck2, (ushort) grouptag);// id of group
+      bindata.WriteWord(pck2, (ushort) id);
       bindata.WriteWord(pck2, 0x0000);
-      bindata.WriteWord(pck2, (ushort) (ci.nickname.Length+4)); // bytes in TLV
+      bindata.WriteWord(pck2, (ushort) (ci.DisplayName.Length+4)); // bytes in TLV
       // TLV with nick name
-      byte[] nicn = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage),System.Text.Encoding.Unicode.GetBytes(ci.nickname));
+      byte[] nicn = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage),System.Text.Encoding.Unicode.GetBytes(ci.DisplayName));
       this.TLVAdd(pck2, 0x131, nicn);
       this.PacketSend(pck2);
     }
     public void RemoveContact(ContactItem ci)
     {
-      if (ci.ID == 0) return;
+      int id = Convert.ToInt32(ci.options["ServerID"] ?? "0");
+      if (id == 0) return;
       MemoryStream pck2 = this.CreateFLAP(0x02);
       this.SNACAppend(pck2, 0x13, 0x0a);
-      bindata.WriteWord(pck2, (ushort) ci.uin.Length);
-      byte[] nkt2 = System.Text.Encoding.ASCII.GetBytes(ci.uin);
+      bindata.WriteWord(pck2, (ushort) ci.ID.Length);
+      byte[] nkt2 = System.Text.Encoding.ASCII.GetBytes(ci.ID);
       pck2.Write(nkt2,0,nkt2.Length);
-      bindata.WriteWord(pck2, (ushort) ci.grouptag);// id of group
-      bindata.WriteWord(pck2, (ushort) ci.ID);
+      bindata.WriteWord(pck2, (ushort) Convert.ToInt32(ci.options["ServerGrpID"] ?? "0"));// id of group
+      bindata.WriteWord(pck2, (ushort) id);
       bindata.WriteWord(pck2, 0x0000);
       bindata.WriteWord(pck2, 0x0000); // bytes in TLV
       this.PacketSend(pck2);
@@ -2034,7 +2080,7 @@ namespace mChat.icqv8
       MemoryStream pck = this.CreateFLAP(0x02);
       SNACAppend(pck, 0x13, 0x18);
       // Target UIN
-      bindata.WriteString(pck,ci.uin);
+      bindata.WriteString(pck,ci.ID);
       // Reason
       byte[] h = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage),System.Text.Encoding.Unicode.GetBytes(reason));
       bindata.WriteWord(pck,(ushort)h.Length);
@@ -2048,7 +2094,7 @@ namespace mChat.icqv8
       if (this.isOnline == false) return;
       MemoryStream pck = this.CreateFLAP(0x02);
       this.SNACAppend(pck, 0x13, 0x1b, 0, ci.RequestID);
-      bindata.WriteString(pck, ci.uin);
+      bindata.WriteString(pck, ci.ID);
       if (auth_ok)
         pck.WriteByte(0x01);
       else

@@ -3,8 +3,6 @@ using System.IO;
 using System.Windows.Forms;
 using System.Net.Sockets;
 
-using mChat.Common;
-using mChat.Contacts;
 
 namespace mChat.Plugins.icq
 {

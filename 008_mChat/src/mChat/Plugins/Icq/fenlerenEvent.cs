@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using mChat.Protocol;
 
 namespace mChat.Plugins.Icq
 {

@@ -1,11 +1,6 @@
 using System.Net.Sockets;
 using System.Security.Cryptography;
 
-using mChat.Common;
-using mChat.Contacts;
-using mChat.Messages;
-using mChat.Session;
-using mChat.I18N;
 
 
 namespace mChat.Plugins.icq
