@@ -158,16 +158,16 @@ namespace mChat.Plugins.Smiles
 				{
 					try
 					{
-						string tmps=ci.iface.stb.Text;
-						int tmpbos = ci.iface.stb.SelectionStart;
+						string tmps=((ContactIFace)ci["interface"]).stb.Text;
+						int tmpbos = ((ContactIFace)ci["interface"]).stb.SelectionStart;
 						// The surrounding spaces keep the code apart from neighbouring words.
 						string _sText = " " + smileys_def[j-1] + " ";
 
-						ci.iface.stb.Text+= _sText;
+						((ContactIFace)ci["interface"]).stb.Text+= _sText;
 						
 						// Puts the caret at the end so that the next typed text follows the code.
-						ci.iface.stb.SelectionStart = ci.iface.stb.Text.Length;
-						ci.iface.stb.ScrollToCaret();
+						((ContactIFace)ci["interface"]).stb.SelectionStart = ((ContactIFace)ci["interface"]).stb.Text.Length;
+						((ContactIFace)ci["interface"]).stb.ScrollToCaret();
 					}
 					catch(Exception ex)
 					{

@@ -105,12 +105,12 @@ namespace mChat.Plugins.Smiles
 			if (citem != null)
 			{
 				// Focus returns to the message box of the tab selected now.
-				citem.iface.stb.Focus();
-				citem.iface.stb.SelectionLength = 0;
-				if (citem.iface.stb.Text.Length>0)
-					citem.iface.stb.SelectionStart = citem.iface.stb.Text.Length-1;
+				((ContactIFace)citem["interface"]).stb.Focus();
+				((ContactIFace)citem["interface"]).stb.SelectionLength = 0;
+				if (((ContactIFace)citem["interface"]).stb.Text.Length>0)
+					((ContactIFace)citem["interface"]).stb.SelectionStart = ((ContactIFace)citem["interface"]).stb.Text.Length-1;
 				else
-					citem.iface.stb.SelectionStart = 0;
+					((ContactIFace)citem["interface"]).stb.SelectionStart = 0;
 			}
 
 			if (_iPanel!=null)

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using mChat.Core;
 using mChat.Controls;
+using fenlerenView = mChat.Controls.fenlerenView;
 
 namespace mChat.Plugins.Vibrate
 {

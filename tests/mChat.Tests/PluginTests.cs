@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using mChat.Core;
 using Xunit;
 
@@ -86,6 +87,88 @@ namespace mChat.Tests
 				Ui.Click(form, "Menu", "Cancel");
 				Assert.Equal("Exit mChat?", Ui.Answer(System.Windows.Forms.DialogResult.Yes, () => Ui.Click(form, "Menu", "Close")));
 				Assert.Equal(new[] { "Work", "Home" }, File.ReadAllLines(app.Dir + "profiles.txt", System.Text.Encoding.Unicode));
+			}
+		}
+	
+		[System.Runtime.InteropServices.DllImport("libdl.so.2")]
+		static extern IntPtr dlopen(string file, int mode);
+		[System.Runtime.InteropServices.DllImport("libdl.so.2")]
+		static extern IntPtr dlsym(IntPtr handle, string name);
+		delegate int Played(byte[] name, int size);
+
+		static void WaitFor(Func<bool> done)
+		{
+			for (int i = 0; i < 200 && !done(); i++)
+				System.Threading.Thread.Sleep(25);
+		}
+
+		[Fact]
+		public void VibratePlaysThePatternOnTheLed()
+		{
+			using (TestApp app = new TestApp("Vibrate"))
+			{
+				File.WriteAllLines(app.Dir + "contacts.cdb", new[] { ";111;Ann;0" });
+				ConfigParser.Instance["vibration_config_Force"] = "v30 p20 v10";
+				ConfigParser.Instance["vibration_config_Standart"] = "v5";
+				var form = app.Start();
+				Ui.Click(form, "Menu", "Fast options", "Vibration");
+				Assert.Equal("True", ConfigParser.Instance["vibration_enabled"]);
+				OpenNETCF.WindowsCE.Forms.Led.ClearLog();
+				mChatMessage m = Incoming(Global.Contacts.Find("ICQ:111"), "hi");
+				m.InterfaceNotification = mChatMessageNotificationType.Silent;
+				Global.NotifyQueue.onReceiveMessage(m);
+				m = Incoming(Global.Contacts.Find("ICQ:111"), "hi");
+				m.InterfaceNotification = mChatMessageNotificationType.Balloon;
+				Global.NotifyQueue.onReceiveMessage(m);
+				WaitFor(() => OpenNETCF.WindowsCE.Forms.Led.Log.Length == 4);
+				var log = OpenNETCF.WindowsCE.Forms.Led.Log;
+				Assert.Equal(new[] { "1 On", "1 Off", "1 On", "1 Off" }, Array.ConvertAll(log, e => e.Led + " " + e.State));
+
+				// The Samsung type vibrates through the shell's sound call instead.
+				ConfigParser.Instance["vibration_type"] = "Samsung";
+				((mChatConfigControlPlugin)Global.Plugins._plugins["mChat.Plugins.Vibrate.VibratePlugin"]).ReadConfig();
+				Global.NotifyQueue.onReceiveMessage(Incoming(Global.Contacts.Find("ICQ:111"), "hi"));
+				Played played = (Played)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(
+					dlsym(dlopen(app.Dir + "Plugins/libaygshell.so", 2), "aygshell_played"), typeof(Played));
+				byte[] name = new byte[32];
+				WaitFor(() => played(name, 32) == 1);
+				Assert.Equal(1, played(name, 32));
+				Assert.Equal("*vibrate*", System.Text.Encoding.UTF8.GetString(name).TrimEnd('\0'));
+			}
+		}
+	
+		[Fact]
+		public void VibrateSettingsAreSavedOnOk()
+		{
+			using (TestApp app = new TestApp("Vibrate", "Smiles"))
+			{
+				var form = app.Start();
+				var menu = form.Menu;
+				Ui.Click(form, "Menu", "Fast options", "Options");
+				var tree = ((mChat.CfgView.ConfigView)typeof(mChat.Interface.gsForm).GetField("cfview", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).treeSettings;
+				foreach (var node in tree.Nodes.Values)
+				{
+					var d = node.Tag as mChat.Controls.fenlerenView.fenlerenViewTreeSettingsData;
+					if (d == null)
+						continue;
+					tree.SelectedNode = node;
+					if (d.value[1] == "vibration_config_Standart")
+					{
+						Ui.Key(tree, System.Windows.Forms.Keys.Return);
+						var editor = tree.Controls.OfType<System.Windows.Forms.TextBox>().First();
+						editor.Text = "v7 p7 v7";
+						Ui.Key(editor, System.Windows.Forms.Keys.Return);
+					}
+					if (d.value[1] == "vibration_type")
+						Ui.Key(tree, System.Windows.Forms.Keys.Right);
+				}
+				Ui.Click(form, "Ok");
+				Assert.Equal("v7 p7 v7", ConfigParser.Instance["vibration_config_Standart"]);
+				Assert.Equal("Toshiba G900", ConfigParser.Instance["vibration_type"]);
+				Assert.Contains("vibration_config_Standart=v7 p7 v7", File.ReadAllText(app.Dir + "mChat.config"));
+				// The Smiles plugin found no toolbar to join and the window kept its menus.
+				Assert.Same(menu, form.Menu);
+				Assert.Contains("mChat.Plugins.Smiles.SmilesPlugin failed to start", File.ReadAllText(app.Dir + "mChat.log"));
 			}
 		}
 	}

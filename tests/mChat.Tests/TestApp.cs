@@ -26,8 +26,12 @@ namespace mChat.Tests
 			Directory.CreateDirectory(Dir + "Plugins");
 			foreach (string f in Directory.GetFiles(Path.Combine(Out, "../017_mChat/app")))
 				File.Copy(f, Dir + Path.GetFileName(f));
-			foreach (string p in plugins)
-				File.Copy(Out + "Plugins/mChat.Plugins." + p + ".dll", Dir + "Plugins/mChat.Plugins." + p + ".dll");
+			foreach (string f in Directory.GetFiles(Out + "Plugins"))
+			{
+				string name = Path.GetFileName(f);
+				if (!name.StartsWith("mChat.Plugins.") || Array.Exists(plugins, p => name.StartsWith("mChat.Plugins." + p + ".dll")))
+					File.Copy(f, Dir + "Plugins/" + name);
+			}
 			Global.RegisteredDialogs = new mChatDialogs();
 			Global.NotifyQueue = new mChatNotifyQueue();
 			Global.Plugins = new mChatPlugins();

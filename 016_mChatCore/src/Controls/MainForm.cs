@@ -23,6 +23,9 @@ namespace mChat.Controls
 			Global.MainToolBar = new ToolBar();
 		}
 
+		/// <summary>The device's soft keyboard.</summary>
+		public Microsoft.WindowsCE.Forms.InputPanel iPanel = new Microsoft.WindowsCE.Forms.InputPanel();
+
 		/// <summary>The contact of the selected list row or chat tab, or null.</summary>
 		public abstract ContactItem CurrentContact { get; }
 
