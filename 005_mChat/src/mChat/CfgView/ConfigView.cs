@@ -273,7 +273,7 @@ namespace mChat.CfgView
 					sect2 + "|interface_CL_back_pic|[s]CL_back_pic|30|3|1.png|{0}",
 					sect3 + "|interface_msgfontsize|[s]msgfontsize|10|2|8",
 					sect3 + "|interface_logname|[s]logname|30|2|You",
-					sect3 + "|interface_showtime_in_log|[s]showtimeinlog|10|1|True",
+					sect3 + "|interface_showtime|[s]showtimeinlog|10|1|True",
 					sect3 + "|interface_animate_smileys|[s]animate_smileys|10|1|True",
 					sect3 + "|interface_viewstyle_current|[s]viewstyle|30|3|New Chat|{0}",
 					sect4 + "|interface_SwitchToIncMsg|[s]SwitchToIncMsg|10|1|False",
