@@ -600,6 +600,13 @@ namespace ExtControls
 			last_mouse_x	= e.X;
 			last_mouse_y	= e.Y;
 
+			// The device reported moves only while pressed; desktop Windows Forms reports hovering
+			// too, and a press whose release went to a menu (link or long-press) never ends here.
+			if((e.Button & MouseButtons.Left) == 0)
+			{
+				return;
+			}
+
 			switch(sel_type)
 			{
 				case ChatSelectType.Text:

@@ -30,8 +30,20 @@ namespace mChat.Controls.fenlerenView
 	{
 		public string Text = "";
 		public string BeforeText = "";
-		public int ImageIndex;
+		private int imageIndex;
 		public object Tag;
+
+		/// <summary>The row's icon in the tree's image strip; a new one is drawn at once.</summary>
+		public int ImageIndex
+		{
+			get { return imageIndex; }
+			set
+			{
+				imageIndex = value;
+				if (owner != null && owner.tree != null)
+					owner.tree.Invalidate();
+			}
+		}
 		public bool Visible = true;
 		public bool IsGroup;
 		public bool Collapsed;

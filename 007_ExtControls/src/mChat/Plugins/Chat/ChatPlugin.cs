@@ -59,7 +59,9 @@ namespace mChat.Plugins.Chat
             // current options to open dialogs, without reformatting text.
             if (_isFirstStart)
             {
-                Global.RegisteredDialogs.Add("New Chat", new fenlerenDialogCreate(this.OnNewDialogCreate));
+                mChatDialogInfo diinfo = new mChatDialogInfo();
+                diinfo.DialogCreator = new fenlerenDialogCreate(this.OnNewDialogCreate);
+                Global.RegisteredDialogs.Add("New Chat", diinfo);
                 Global.NotifyQueue.OnAfterInitPlugins+=new mChatEvent(NotifyQueue_OnAfterInitPlugins);
             }
             else
@@ -75,7 +77,7 @@ namespace mChat.Plugins.Chat
         /// Every dialog receives the same shared smiley data, so reloading it affects all open
         /// chats.
         /// </summary>
-        private ImgsChatDialogControl OnNewDialogCreate()
+        private ImgsChatDialogControl OnNewDialogCreate(ContactItem owner)
         {
             return new NewChatDialog(this.smiles);
         }
@@ -211,7 +213,7 @@ namespace mChat.Plugins.Chat
                 mChat.Core.ContactItem contact = ti.Tag as mChat.Core.ContactItem;
                 if (contact!=null)
                 {
-                    NewChatDialog dlog = contact.iface.dialog.messagelog as NewChatDialog;
+                    NewChatDialog dlog = ((ContactIFace)contact["interface"]).dialog.messagelog as NewChatDialog;
                     if (dlog!=null)
                     {
                         dlog.ConfigureChat(reformat_text);
@@ -303,7 +305,7 @@ namespace mChat.Plugins.Chat
 
         }
 
-        public void StartConfig(fenlerenTab tab_control)
+        public fenlerenViewTreeSettings_Section StartConfig(fenlerenTab tab_control)
         {
             // Presets are kept in this table and copied into the tree only. Config changes only
             // when ReadConfig reads the tree back.
@@ -364,6 +366,8 @@ namespace mChat.Plugins.Chat
 
             // The handler is attached last, so the setup above does not fire it.
             this.cbx_preset.SelectedIndexChanged += new EventHandler(this.cbxPreset_SelectedIndexChanged);
+            // The options are on this plugin's own tab, so no rows go to the settings tree.
+            return null;
         }
 
         private void cbxPreset_SelectedIndexChanged(object sender, EventArgs e)

@@ -17,9 +17,10 @@ namespace mChat.Plugins.Chat
         /// <returns></returns>
         static public Color GetColor(string name)
         {
-            // The stored value is one packed ARGB integer, so alpha comes from the same number as
-            // the colour channels.
-            return Color.FromArgb(Convert.ToInt32(ConfigParser.Instance[name]));
+            // The stored value is one packed ARGB integer. Alpha is forced to 255, as the presets
+            // do: defaults such as 15138526 are bare RGB numbers (alpha 0), which the device
+            // ignored and desktop GDI+ would paint as nothing.
+            return Color.FromArgb(Convert.ToInt32(ConfigParser.Instance[name]) | (255<<24));
         }
 
         /// <summary>

@@ -69,10 +69,10 @@ namespace mChat.Plugins.Chat
                 // The sender's nickname is preferred; the recipient's is used only when there is
                 // no sender. When the option is off, nickname stays null.
                 if (msg.frommsg != null)
-                    nickname = msg.frommsg.nickname;
+                    nickname = msg.frommsg.DisplayName;
                 else
                     if (msg.tomsg != null)
-                    nickname = msg.tomsg.nickname;
+                    nickname = msg.tomsg.DisplayName;
             }
 
             // Painting is locked while the message is added and the current index moves, so the
@@ -135,6 +135,17 @@ namespace mChat.Plugins.Chat
 
         public void ScrollToMessage(int msg)
         {
+        }
+
+        /// <summary>
+        /// Moves the current message one up or down, as the control's own Up/Down keys do; the
+        /// control scrolls it into view.
+        /// </summary>
+        public void ScrollView(fenlerenChatDialogScrollDirection dir)
+        {
+            int ci = control.CurrentIndex + (dir == fenlerenChatDialogScrollDirection.Up ? -1 : 1);
+            if (ci >= 0 && ci < control.Count)
+                control.CurrentIndex = ci;
         }
 
         // настраиваем параметры контрола
