@@ -61,10 +61,10 @@ namespace mChat.common
 			return Encoding.ASCII.GetString(ReadBytes(ms, ms.ReadByte()));
 		}
 
-		/// <summary>A two-byte (big-endian) length, then the text as UTF-8.</summary>
+		/// <summary>A two-byte (big-endian) length, then the text in the code page.</summary>
 		public static string ReadWString(MemoryStream ms)
 		{
-			return Encoding.UTF8.GetString(ReadBytes(ms, ReadWord(ms)));
+			return Encoding.GetEncoding(ConfigParser.Instance.settings_codepage).GetString(ReadBytes(ms, ReadWord(ms)));
 		}
 
 		/// <summary>

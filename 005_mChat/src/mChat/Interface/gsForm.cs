@@ -1017,6 +1017,9 @@ namespace mChat.Interface
 					
 					
 					String dlgview = ConfigParser.Instance.ReadConfigValue("interface_viewstyle_current", "default");
+					// A contact's own view style (a Jabber group chat's "JABBERGC") comes first.
+					if (ci.options["viewstyle"] != null)
+						dlgview = ci.options["viewstyle"];
 					// The view style comes from configuration. "default" is the creator registered
 					// in the constructor.
 					ImgsChatDialogControl control = Global.RegisteredDialogs.CreateDialog(dlgview, ci); //!!!
@@ -1365,6 +1368,7 @@ namespace mChat.Interface
 				mChatNetworkErrorMessage mm = (mChatNetworkErrorMessage) param;
 				switch (mm.status)
 				{
+					case mChatNetworkStatus.ProtocolError:
 					case mChatNetworkStatus.WrongIPPortCombination:
 						MessageBox.Show(mChat.Core.ConfigParser.Instance.GetLangValue("[error]"+mm.ErrorString),
 						                mm.protocol, MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);

@@ -148,20 +148,24 @@ namespace mChat.Plugins.icq
     public void SrvDisconnect(bool normal, params int[] code) 
     { 
       // отключение соединения с сервером
+      // the socket is let go before it is closed, so the receive that the close ends is taken
+      // for one on a socket given up (receiveSrvCallback) and does not count as an error
+      Socket s0 = this.ss;
+      this.ss = null;
       try 
       {
-        if (this.ss != null)
-          if (this.ss.Connected == true)
+        if (s0 != null)
+          if (s0.Connected == true)
           {
-            this.ss.Shutdown(System.Net.Sockets.SocketShutdown.Both); 
-            this.ss.Close();
-            if (this.ss.Connected == true) 
+            s0.Shutdown(System.Net.Sockets.SocketShutdown.Both); 
+            s0.Close();
+            if (s0.Connected == true) 
               ConfigParser.Instance.Log("Winsock error: "+Convert.ToString(Marshal.GetLastWin32Error()));
           }
           else
           {
-            this.ss.Close();
-            if (this.ss.Connected == true) 
+            s0.Close();
+            if (s0.Connected == true) 
               ConfigParser.Instance.Log("Winsock error: "+Convert.ToString(Marshal.GetLastWin32Error()));
           }
        } 
@@ -209,6 +213,7 @@ namespace mChat.Plugins.icq
         mChatProtocolStatusMessage mco = new mChatProtocolStatusMessage();
         mco.status = mChatProtocolState.Message;
         mco.message = "[plug.icq]connecting";
+        mco.protocol = "ICQ";
         Global.NotifyQueue.onProtocolNotify(mco);
         pck_counter  = 0;
         errorCnt  = 1;
@@ -219,6 +224,7 @@ namespace mChat.Plugins.icq
         {
           if (settings_proxytype.ToLower() =="socks5") ConnectViaSocksProxy(this.loginServer, Convert.ToInt32(this.loginPort));
           if (settings_proxytype.ToLower() =="http") ConnectViaHTTPProxy(this.loginServer, Convert.ToInt32(this.loginPort));
+          this.isConnecting = true;
         }
         else
         {
@@ -273,6 +279,12 @@ namespace mChat.Plugins.icq
       else 
       {
         s.Close();
+        // nobody answered at that address
+        mChatNetworkErrorMessage mce0 = new mChatNetworkErrorMessage();
+        mce0.status = mChatNetworkStatus.NetworkError;
+        mce0.message = "[error]network";
+        mce0.protocol = "ICQ";
+        Global.NotifyQueue.onNetworkError(mce0); // ошибка сети
         return;
       }
     }
@@ -282,6 +294,9 @@ namespace mChat.Plugins.icq
       if (this.isReconnectToMainServer == true) return;
       StateObject so = (StateObject) ar.AsyncState;
       Socket s = so.s;
+      // a receive left on a socket already given up (the login server's, or one before a
+      // reconnect) ends here, so that it does not touch the current connection
+      if (s != this.ss) return;
       int bytes = 0;
       try 
       {
@@ -297,6 +312,13 @@ namespace mChat.Plugins.icq
         ConfigParser.Instance.ALog("! Recv exception[230] : "+e.Message);
         if (this.errorCnt<=0) this.SrvDisconnect(false);
         this.errorCnt--;
+        return;
+      }
+      if (bytes == 0 & (isHDR==true | needBytes > 0))
+      {
+        // nothing more comes: the server closed the connection
+        ConfigParser.Instance.ALog("! server closed the connection");
+        this.SrvDisconnect(false);
         return;
       }
       if (isHDR==true)
@@ -1351,6 +1373,21 @@ namespace mChat.Plugins.icq
       string uin = bindata.ReadString(pck);
       ushort mLen = bindata.ReadWord(pck);
       mLen = bindata.ReadWord(pck);
+      // the UTF-8 messages capability in TLV 0x0D: the contact reads Unicode messages
+      long tlvs = pck.Position;
+      ContactItem uci = Global.Contacts.Find(uin, "ICQ");
+      if (uci != null)
+      {
+        uci.ClientSupportUnicode = false;
+        if (SeekTLV(pck, 0x0D, mLen)==true)
+        {
+          byte[] caps = new byte[bindata.ReadWord(pck)];
+          pck.Read(caps, 0, caps.Length);
+          for (int i = 0; i + 16 <= caps.Length; i += 16)
+            if (BitConverter.ToString(caps, i, 16) == "09-46-13-4E-4C-7F-11-D1-82-22-44-45-53-54-00-00") uci.ClientSupportUnicode = true;
+        }
+        pck.Seek(tlvs, SeekOrigin.Begin);
+      }
       // newuser
       if (SeekTLV(pck, 0x06, mLen)==true)
       {
@@ -1666,7 +1703,10 @@ namespace mChat.Plugins.icq
         {
           
           // reset byte length TLV, don't support, skip
-          pck.Seek(0x06,SeekOrigin.Current);
+          pck.Seek(0x02,SeekOrigin.Current);
+          uid = bindata.ReadWord(pck);
+          // the permit/deny settings item: its id is kept for SendPrivacyStatus
+          if (bindata.ReadWord(pck) == 0x04) this.privacy_item_id = (ushort) uid;
           ushort mt = bindata.ReadWord(pck);
           pck.Seek(mt,SeekOrigin.Current);
         }
@@ -1675,7 +1715,8 @@ namespace mChat.Plugins.icq
       this.PSL_SetInvisible(pck);
 
       mChatProtocolStatusMessage mco = new mChatProtocolStatusMessage();
-      mco.status = mChatProtocolState.LoginComplete;
+      mco.status = mChatProtocolState.RosterReceived;
+      mco.protocol = "ICQ";
       Global.NotifyQueue.onProtocolNotify(mco);
       SendContactList(0x03,0x04);
     }
@@ -1803,6 +1844,28 @@ namespace mChat.Plugins.icq
       // TLV with nick name
       byte[] nicn = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.GetEncoding(ConfigParser.Instance.settings_codepage),System.Text.Encoding.Unicode.GetBytes(ci.DisplayName));
       this.TLVAdd(pck2, 0x131, nicn);
+      this.PacketSend(pck2);
+    }
+    public void SendPrivacyStatus(icqPrivacyStatus st)
+    {
+      // the permit/deny settings item (type 4): TLV 0xCA holds the mode, 1 allow all .. 5 allow the buddy list
+      if (this.isOnline == false) return;
+      MemoryStream pck2 = this.CreateFLAP(0x02);
+      if (this.privacy_item_id == 0)
+      {
+        ConfigParser.Instance.settings_max_contact_id ++;
+        this.privacy_item_id = (ushort) ConfigParser.Instance.settings_max_contact_id;
+        this.SNACAppend(pck2, 0x13, 0x08);
+      }
+      else
+        this.SNACAppend(pck2, 0x13, 0x09);
+      bindata.WriteWord(pck2, 0x0000); // no name
+      bindata.WriteWord(pck2, 0x0000); // group 0
+      bindata.WriteWord(pck2, this.privacy_item_id);
+      bindata.WriteWord(pck2, 0x0004);
+      bindata.WriteWord(pck2, 0x000D); // bytes in TLVs
+      this.TLVAdd(pck2, 0xCA, new byte[] {(byte) st});
+      this.TLVAddDWord(pck2, 0xCB, 0xFFFFFFFF);
       this.PacketSend(pck2);
     }
     public void RemoveContact(ContactItem ci)

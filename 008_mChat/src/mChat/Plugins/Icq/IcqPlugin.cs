@@ -143,7 +143,7 @@ namespace mChat.Plugins.icq
 
 		#region mChatConfigControlPlugin Members
 
-		public void StartConfig(fenlerenTab tabControl)
+		public fenlerenViewTreeSettings_Section StartConfig(fenlerenTab tabControl)
 		{
 
              // The lookup table is cleared because each StartConfig rebuilds every control, and
@@ -446,6 +446,8 @@ namespace mChat.Plugins.icq
             mtabitem.tabsheet.Controls.Add(tname);
             controls.Add("[plug.icq]settings_proxy_password", tname);
             curheight += tname.Height;
+            // both tabs are built here, so there are no rows for the settings tree
+            return null;
         }
 
         /// <summary>
@@ -571,19 +573,19 @@ namespace mChat.Plugins.icq
             }
 
             mChatProtocolStatus[] acttext = {
-                                                mChatProtocolStatus.ONLINE,
-                                                mChatProtocolStatus.AWAY,
-                                                mChatProtocolStatus.FREEFORCHAT,
-                                                mChatProtocolStatus.DND,
-                                                mChatProtocolStatus.NA,
-                                                mChatProtocolStatus.INVISIBLE,
-                                                mChatProtocolStatus.OCCUPIED,
+                                                mChatProtocolStatus.Online,
+                                                mChatProtocolStatus.Away,
+                                                mChatProtocolStatus.NotAvailable,
+                                                mChatProtocolStatus.Occupied,
+                                                mChatProtocolStatus.DoNotDisturb,
+                                                mChatProtocolStatus.Invisible,
+                                                mChatProtocolStatus.FreeForChat,
                                                 mChatProtocolStatus.AWAY_EAT,
                                                 mChatProtocolStatus.AWAY_EVIL,
                                                 mChatProtocolStatus.AWAY_DEPRES,
                                                 mChatProtocolStatus.AWAY_HOME,
                                                 mChatProtocolStatus.AWAY_WORK,
-                                                mChatProtocolStatus.OFFLINE
+                                                mChatProtocolStatus.Offline
                                             };
 
             int mslevel = 0;
@@ -654,15 +656,15 @@ namespace mChat.Plugins.icq
         private void menuStatus_Click(object sender, EventArgs e)
         {
             GSMenuItem mitem = (GSMenuItem)sender;
-            // Choosing Offline always disconnects and posts a DISCONNECTED notice with status
-            // UNKNOWN for "ICQ", whether or not the client was online, so the UI resets even when
-            // no connection existed.
-            if (mitem.SCode == mChatProtocolStatus.OFFLINE)
+            // Choosing Offline always disconnects and posts a status change to Offline for "ICQ",
+            // whether or not the client was online, so the UI resets even when no connection
+            // existed.
+            if (mitem.SCode == mChatProtocolStatus.Offline)
             {
                 ic.SrvDisconnect(true);
                 mChatProtocolStatusMessage data = new mChatProtocolStatusMessage();
-                data.status = mChatProtocolState.DISCONNECTED;
-                data.data = mChatProtocolStatus.UNKNOWN;
+                data.status = mChatProtocolState.StatusChanged;
+                data.data = mChatProtocolStatus.Offline;
                 data.protocol = "ICQ";
 
                 Global.NotifyQueue.onProtocolNotify(data);
@@ -672,7 +674,7 @@ namespace mChat.Plugins.icq
                 ic.Connect();
                 // Online is the state a fresh login already reaches, so the pending status change
                 // is turned off rather than left over from an earlier menu choice.
-                if (mitem.SCode != mChatProtocolStatus.ONLINE)
+                if (mitem.SCode != mChatProtocolStatus.Online)
                 {
                      ic.settings_autostatus_set = mitem.SCode;
                      ic.settings_changestatus = true;
@@ -701,13 +703,13 @@ namespace mChat.Plugins.icq
 
             // Messages for other protocols share this queue, so anything not addressed to "ICQ" is
             // ignored.
-            if (mdata.tomsg.pID != "ICQ") return; //not me
+            if (mdata.tomsg.options["Proto"] != "ICQ") return; //not me
 
             // Entries flagged SendStatus are skipped and never sent as text.
             if (mdata.SendStatus) return;
             //status
 
-            ic.SendMessage(mdata.tomsg.uin, mdata.msgtext, mdata.tomsg.ClientSupportUnicode & ic.settings_use_utf8_if_possible);
+            ic.SendMessage(mdata.tomsg.ID, mdata.msgtext, mdata.tomsg.ClientSupportUnicode & ic.settings_use_utf8_if_possible);
         }
 
         private void NotifyQueue_OnAddContact(object eventdata)
@@ -716,9 +718,9 @@ namespace mChat.Plugins.icq
 
             // Only contacts whose protocol ID is "ICQ" are registered with the network, and only
             // by their uin.
-            if (mydata.pID == GetProtocolID()) //contact for me
+            if (mydata.options["Proto"] == GetProtocolID()) //contact for me
             {
-                ic.SendAddedcontact(mydata.uin);
+                ic.SendAddedcontact(mydata.ID);
             }
         }
         #endregion

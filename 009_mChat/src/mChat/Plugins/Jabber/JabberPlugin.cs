@@ -3,11 +3,9 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Reflection;
+using System.Collections.Generic;
 using mChat.Core;
 using mChat.Controls;
-using agsXMPP;
-using agsXMPP.Xml;
-using agsXMPP.Xml.Dom;
 
 
 namespace mChat.Plugins.Jabber
@@ -18,17 +16,20 @@ namespace mChat.Plugins.Jabber
 	/// </summary>
 	public class JabberPlugin: mChatProtocolPlugin, mChatConfigControlPlugin
 	{
-		private jabberClient jc = new jabberClient();
+		public ServerConnector jc = new ServerConnector();
 		private System.Collections.Hashtable controls = new System.Collections.Hashtable();
 		private bool _firstrun = true;
+		private bool discovered = false;
 		private int top_agents = 0;
 		private fenlerenTabItem services_tab = null;
 		private fenlerenList services_list = null;
 		private System.Collections.Hashtable services_data = new System.Collections.Hashtable();
-		private agsXMPP.Xml.Dom.NodeList di = null;
+		private List<DoubleTextList> di = null;
 
 		public JabberPlugin()
 		{
+			jc.owner = this;
+			jc.OnRegistrationCompleted += new AJabberEvent(jc_OnRegistrationCompleted);
 		}
 
 		public void Start()
@@ -41,6 +42,7 @@ namespace mChat.Plugins.Jabber
 				// Registration, icons and the menu happen only on the first Start, so Stop
 				// followed by Start does not register the protocol again.
 				Global.InstalledProtocols.Add("JABBER",this);
+				new fenlerenGroupChatDialogCreator(GetProtocolID()+"GC");
 				_firstrun = false;
 			}
 			// Start adds one handler on every call, not only the first. Stop removes one handler
@@ -48,6 +50,7 @@ namespace mChat.Plugins.Jabber
 			// compare equal, so each Start must be paired with one Stop to avoid sending messages
 			// twice.
 			Global.NotifyQueue.OnOutgoingMessage+=new mChatEvent(NotifyQueue_OnOutgoingMessage);
+			Global.NotifyQueue.OnProtocolNotify+=new mChatEvent(NotifyQueue_OnProtocolNotify);
 		}
 
 		public string Name()
@@ -58,38 +61,42 @@ namespace mChat.Plugins.Jabber
 		public void Stop()
 		{
 			Global.NotifyQueue.OnOutgoingMessage-=new mChatEvent(NotifyQueue_OnOutgoingMessage);
-			jc.SrvDisconnect(true);
+			Global.NotifyQueue.OnProtocolNotify-=new mChatEvent(NotifyQueue_OnProtocolNotify);
+			jc.Interrupt();
 		}
 
 		public bool Connected()
 		{
-			return jc.isOnline;
+			return jc.Online;
 		}
 
 		public void Connect()
 		{
-			if (!jc.isOnline)
+			if (!jc.Online)
+			{
+				SetOptions();
                 jc.Connect();
+			}
 		}
 
 		public void SrvDisconnect(bool normal)
 		{
-			jc.SrvDisconnect(normal);
+			jc.Interrupt();
 		}
 
 		public void RequestInfo(ContactItem ci)
 		{
-			jc.RequestInfo(ci);
+			jc.InfoRequest(ci.ID);
 		}
 
 		public void RequestAuth(ContactItem ci, string reason)
 		{
-			jc.RequestAuth(ci);
+			jc.SubscribeRequest(ci.ID);
 		}
 
 		public void SendAuthReply(ContactItem ci,string reason, bool val)
 		{
-			jc.SendAuthReply(ci);
+			jc.SubscribeAnswer(ci.ID, val);
 		}
 
 		
@@ -102,16 +109,16 @@ namespace mChat.Plugins.Jabber
 	
 		public void SaveContact(ContactItem ci)
 		{
-			jc.SaveContact(ci);
+			jc.AddRosterItem(ci.ID, ci.DisplayName, ci.options["GroupName"]);
 		}
 
 		public void RemoveContact(ContactItem ci)
 		{
-			jc.RemoveContact(ci);
+			jc.DeleteRosterItem(ci.ID);
 		}
 
 
-		public void StartConfig(fenlerenTab tabControl)
+		public fenlerenViewTreeSettings_Section StartConfig(fenlerenTab tabControl)
 		{
 			controls.Clear();
 
@@ -120,6 +127,10 @@ namespace mChat.Plugins.Jabber
 			int mult = (ConfigParser.Instance.settings_vgamode && !ConfigParser.Instance.settings_force_qvgamode) ? 2: 1;
 
 			int top = 2;
+			// jabber_username holds the account as user@domain: the user box shows the part
+			// before '@', the server box the domain after it.
+			string jid = ConfigParser.Instance.ReadConfigValue("jabber_username", "");
+			int at = jid.IndexOf('@');
 			fenlerenTabItem tbi = tabControl.AddItem(ConfigParser.Instance.GetLangValue("[plug.jabber]jabbertab"),Color.LightGray);
 			tbi.Tag = this;
 
@@ -149,7 +160,7 @@ namespace mChat.Plugins.Jabber
 			tb.Left = 2;
 			tb.Top = top;
 			tb.Width = 100*mult;
-			tb.Text = ConfigParser.Instance.ReadConfigValue("jabber_username", "");
+			tb.Text = at >= 0 ? jid.Substring(0, at) : jid;
 			tbi.tabsheet.Controls.Add(tb);
 			controls.Add("jabber_username",tb);
 
@@ -191,7 +202,7 @@ namespace mChat.Plugins.Jabber
 			tb.Left = 2;
 			tb.Top = top;
 			tb.Width = tbi.tabsheet.ClientRectangle.Width-4;
-			tb.Text = ConfigParser.Instance.ReadConfigValue("jabber_servername", "");
+			tb.Text = at >= 0 ? jid.Substring(at + 1) : "";
 			tb.Height *= mult;
 			controls.Add("jabber_servername", tb);
 			tbi.tabsheet.Controls.Add(tb);
@@ -233,22 +244,23 @@ namespace mChat.Plugins.Jabber
 			top += cb.Height;
 
 			CreateAgentsInterface(tabControl);
+			// The plugin builds its own tab, so it adds no rows to the settings tree.
+			return null;
 		}
 
 		public void ReadConfig()
 		{
 			TextBox tb = (TextBox)controls["jabber_username"];
-			ConfigParser.Instance["jabber_username"] = tb.Text;
+			TextBox server = (TextBox)controls["jabber_servername"];
+			ConfigParser.Instance["jabber_username"] = tb.Text + "@" + server.Text;
 			tb = (TextBox)controls["jabber_userpass"];
 			ConfigParser.Instance["jabber_userpass"] = tb.Text;
-			tb = (TextBox)controls["jabber_servername"];
-			ConfigParser.Instance["jabber_servername"] = tb.Text;
 			tb = (TextBox)controls["jabber_connectservername"];
 			ConfigParser.Instance["jabber_connectservername"] = tb.Text;
 			// The create-account choice is not saved to the config. It goes only to jc, and the
 			// box always opens unchecked.
 			CheckBox cb = (CheckBox)controls["jabber_createaccount"];
-			jc.RegisterAccount = cb.Checked;
+			jc.CreateAccount = cb.Checked;
 
 			cb = (CheckBox)controls["jabber_disablesrvlist"];
 			ConfigParser.Instance["jabber_disablesrvlist"] = cb.Checked.ToString();
@@ -271,8 +283,7 @@ namespace mChat.Plugins.Jabber
 		{
 			// The services tab exists only when the agent list is non-empty. Without it there is
 			// no "services_cb" in controls.
-			if (jc.agents == null) return;
-			if (jc.agents.Length == 0) return;
+			if (jc.DTL.Count == 0) return;
 
 			top_agents = 0;
 
@@ -292,9 +303,9 @@ namespace mChat.Plugins.Jabber
 			top_agents += cb.Height;
 
 			int i;
-			for (i=0;i<jc.agents.Length;i++)
+			for (i=0;i<jc.DTL.Count;i++)
 			{
-				cb.Items.Add(jc.agents[i].Jid.ToString());
+				cb.Items.Add(jc.DTL[i].text1);
 			}
 
 			// Two buttons share each row, each half the tab width.
@@ -363,19 +374,18 @@ namespace mChat.Plugins.Jabber
 		private void btn_Click(object sender, EventArgs e)
 		{
 			// The handler is attached before the request is sent so the reply cannot arrive
-			// unhandled. ReadServiceParam clears the event, which makes it fire once per click.
-			jc.OnServicesParams += new mChatEvent(ReadServiceParam);
+			// unhandled. ReadServiceParam removes it, which makes it fire once per click.
+			jc.OnServiceRegistrationForm += new AJabberEvent(ReadServiceParam);
 			ComboBox cb = (ComboBox)controls["services_cb"];
-			jc.RegisterService(new Jid(cb.Text));
+			jc.ServiceRegisterRequest(cb.Text);
 		}
 
-		private void ReadServiceParam(object eventdata)
+		private void ReadServiceParam(object Sender, object args)
 		{
-			// Assigning null removes every subscriber, not only this one.
-			jc.OnServicesParams = null;
-			di = (NodeList)eventdata;
+			jc.OnServiceRegistrationForm -= new AJabberEvent(ReadServiceParam);
+			di = jc.DTL2;
 			// Controls are built through Invoke so they are created on the main form's thread,
-			// whatever thread raised the event. di carries the node list across.
+			// whatever thread raised the event. di carries the field list across.
 			Global.MainForm.Invoke(new EventHandler(ReadServiceParam_CreateControls));
 		}
 
@@ -391,16 +401,16 @@ namespace mChat.Plugins.Jabber
 			int i;
 			for (i=0;i<di.Count;i++)
 			{
-				Element el = (Element)di.Item(i);
-				if (el.TagName == "registered") continue;
-				if (el.TagName=="key") 
+				DoubleTextList el = di[i];
+				if (el.text1 == "registered") continue;
+				if (el.text1=="key") 
 				{
-					services_data.Add(el.TagName,el.Value);
+					services_data.Add(el.text1,el.text2);
 					continue;
 				}
-				if (el.TagName=="instructions")
+				if (el.text1=="instructions")
 				{
-					li = services_list.AddItem(el.Value,Color.LightGreen);
+					li = services_list.AddItem(el.text2,Color.LightGreen);
 					top += li.Height;
 					continue;
 				}
@@ -408,7 +418,7 @@ namespace mChat.Plugins.Jabber
 				// Each field takes two rows: a caption row, then an empty row that holds the
 				// TextBox laid over it. top tracks the y offset, so with 20-pixel rows a field's
 				// caption sits at 0, its box at 20, and the next caption at 40.
-				li = services_list.AddItem(el.TagName,Color.LightGray);
+				li = services_list.AddItem(el.text1,Color.LightGray);
 				top += li.Height;
 				li = services_list.AddItem("",Color.LightGray);
 
@@ -416,11 +426,11 @@ namespace mChat.Plugins.Jabber
 				tb.Location=new Point(0,top);
 				tb.Width = li.Width;
 				tb.Height = li.Height-1;
-				tb.Text = el.Value;
+				tb.Text = el.text2;
 				top+=li.Height;
 				
 				services_list.Messages.contents.Controls.Add(tb);
-				services_data.Add(el.TagName,tb);
+				services_data.Add(el.text1,tb);
 			}
 
 			// The apply button goes in a final empty row below the last field.
@@ -437,21 +447,24 @@ namespace mChat.Plugins.Jabber
 
 		private void btRegisterApply_Click(object sender, EventArgs e)
 		{
-			System.Collections.Hashtable ht = new System.Collections.Hashtable();
+			List<DoubleTextList> ht = new List<DoubleTextList>();
 			
 			System.Collections.IDictionaryEnumerator ie = services_data.GetEnumerator();
 			while (ie.MoveNext())
 			{
+				DoubleTextList field = new DoubleTextList();
+				field.text1 = (string)ie.Key;
 				// A string value is the hidden "key" and is sent as is. Any other value is a
 				// TextBox whose current text is sent.
 				if (ie.Value.GetType()==typeof(string))
 				{
-					ht.Add(ie.Key,ie.Value);
+					field.text2 = (string)ie.Value;
 				} else
 				{
 					TextBox tb = (TextBox)ie.Value;
-					ht.Add(ie.Key,tb.Text);
+					field.text2 = tb.Text;
 				}
+				ht.Add(field);
 			}
 
 			// Cleared before sending, so a second apply click sends an empty table until the form
@@ -459,26 +472,26 @@ namespace mChat.Plugins.Jabber
 			services_data.Clear();
 
 			ComboBox cb = (ComboBox)controls["services_cb"];
-			jc.SendServiceData(new Jid(cb.Text),ht);
+			jc.ServiceRegister(cb.Text,ht);
 
 		}
 
 		private void btnUnregister_Click(object sender, EventArgs e)
 		{
 			ComboBox cb = (ComboBox)controls["services_cb"];
-			jc.UnRegisterService(new Jid(cb.Text));
+			jc.ServiceUnRegister(cb.Text);
 		}
 
 		private void btnLogin_Click(object sender, EventArgs e)
 		{
 			ComboBox cb = (ComboBox)controls["services_cb"];
-			jc.LogonService(new Jid(cb.Text));
+			jc.ServiceStart(cb.Text);
 		}
 
 		private void btnLogoff_Click(object sender, EventArgs e)
 		{
 			ComboBox cb = (ComboBox)controls["services_cb"];
-			jc.LogoffService(new Jid(cb.Text));
+			jc.ServiceStop(cb.Text);
 		}
 
 
@@ -508,7 +521,7 @@ namespace mChat.Plugins.Jabber
 											  ConfigParser.Instance.GetLangValue("[ST]OFFLINE")};
 			mChatProtocolStatus[] mStatus = new mChatProtocolStatus[] {mChatProtocolStatus.Online,
 																		  mChatProtocolStatus.Away,
-																		  mChatProtocolStatus.DND,
+																		  mChatProtocolStatus.DoNotDisturb,
 																		  mChatProtocolStatus.Offline};
 
 			int i=0;
@@ -561,7 +574,7 @@ namespace mChat.Plugins.Jabber
 			// offline.
 			if (menu.SCode==mChatProtocolStatus.Offline)
 			{
-				jc.SrvDisconnect(true);
+				jc.Interrupt();
 				mChatProtocolStatusMessage msg = new mChatProtocolStatusMessage();
 				msg.status = mChatProtocolState.Notify;
 				msg.data = mChatProtocolStatus.Offline;
@@ -571,8 +584,9 @@ namespace mChat.Plugins.Jabber
 			}
 			// When not online, any non-offline choice only connects, and the selected status is
 			// not sent.
-			if (!jc.isOnline) 
+			if (!jc.Online) 
 			{
+				SetOptions();
 				jc.Connect();
 			} else
 			{
@@ -584,9 +598,44 @@ namespace mChat.Plugins.Jabber
 		{
 			mChatMessage msg = (mChatMessage)eventdata;
 			// Handles only messages addressed to this protocol that have not already been sent.
-			if (msg.tomsg.pID != "JABBER") return;
+			if (msg.tomsg.options["Proto"] != "JABBER") return;
 			if (msg.SendStatus) return;
-			jc.SendMessage(msg.tomsg,msg.msgtext);
+			jc.SendMessage(msg.tomsg,msg.msgtext,false);
+		}
+
+		/// <summary>
+		/// Once the account is made, later logins log in instead of registering it again.
+		/// </summary>
+		private void jc_OnRegistrationCompleted(object Sender, object args)
+		{
+			jc.CreateAccount = false;
+		}
+
+		/// <summary>
+		/// The settings jc reads when it connects: the server list is loaded unless
+		/// jabber_disablesrvlist says otherwise (any value but "False").
+		/// </summary>
+		private void SetOptions()
+		{
+			jc.LoadRoster = ConfigParser.Instance.ReadConfigValue("jabber_disablesrvlist","False")=="False";
+		}
+
+		/// <summary>
+		/// Once logged in (jc tells its first status), the server's items are discovered for the
+		/// services tab.
+		/// </summary>
+		private void NotifyQueue_OnProtocolNotify(object eventdata)
+		{
+			mChatProtocolStatusMessage msg = (mChatProtocolStatusMessage)eventdata;
+			if (msg.protocol != GetProtocolID() || msg.status != mChatProtocolState.StatusChanged) return;
+			if (msg.data == mChatProtocolStatus.Offline)
+			{
+				discovered = false;
+				return;
+			}
+			if (discovered) return;
+			discovered = true;
+			jc.ServiceDiscovery(jc.servername);
 		}
 	}
 }

@@ -1286,6 +1286,7 @@ namespace mChat.Plugins.Jabber
                         if (cont != null)
                         {
                             mChat.Core.mChatMessage msg = new mChat.Core.mChatMessage();
+                            msg.frommsg = cont;
                             msg.msgtime = ConfigParser.Instance.GetLangValue("[plug.jabber]deliveryerror") + " " + dataForCall5;
                             msg.type = mChat.Core.mChatMessageType.Notification;
                             msg.direction = mChat.Core.mChatMessageDirection.In;
