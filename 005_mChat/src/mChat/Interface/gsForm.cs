@@ -646,7 +646,7 @@ namespace mChat.Interface
 				this.twContactList.ColumnsCount = 1;
 
 			//Animation
-			String anim_image = mChat.Core.ConfigParser.Instance.settings_apppath + "anim\\online_contact16.png";
+			String anim_image = mChat.Core.ConfigParser.Instance.settings_apppath + "anim" + Path.DirectorySeparatorChar + "online_contact16.png";
 			if (File.Exists(anim_image))
 			{
 				fenlerenAnimatedSmile obj1		= new mChat.Core.fenlerenAnimatedSmile();
