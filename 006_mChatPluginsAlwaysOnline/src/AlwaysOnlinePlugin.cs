@@ -13,7 +13,7 @@ namespace mChat.Plugins.AlwaysOnline
 	/// </summary>
 	public class AlwaysOnlinePlugin : mChatPlugin
 	{
-		private	Timer tmr = null;
+		private	System.Timers.Timer tmr = null;
 		private bool _isFirstStart = true;
 		private Hashtable _serverlist = new Hashtable();
 		private int _current_server_id = 0;
@@ -35,9 +35,12 @@ namespace mChat.Plugins.AlwaysOnline
 				mChat.Core.Global.NotifyQueue.OnProtocolNotify+=new mChatEvent(NotifyQueue_OnProtocolNotify);
 				mChat.Core.Global.NotifyQueue.OnNetworkError+=new mChatEvent(NotifyQueue_OnNetworkError);
 
-				tmr = new Timer();
+				// The queue's events come on the ICQ client's socket thread: this timer may be
+				// started there, and it ticks on the window's thread.
+				tmr = new System.Timers.Timer();
+				tmr.SynchronizingObject = Global.MainForm;
 				tmr.Interval = 5000;
-				tmr.Tick+=new EventHandler(tmr_Tick);
+				tmr.Elapsed+=new System.Timers.ElapsedEventHandler(tmr_Tick);
 
 				_isFirstStart = false;
 			}
@@ -77,7 +80,7 @@ namespace mChat.Plugins.AlwaysOnline
 			if(pe.protocol != "ICQ") return;
 			// A disconnect switches servers only when idata[2] is positive; any other disconnect
 			// leaves the timer off.
-			if(pe.data == mChat.Core.mChatProtocolStatus.DISCONNECTED & pe.idata[2] > 0) {
+			if(pe.data == mChat.Core.mChatProtocolStatus.Offline & pe.idata[2] > 0) {
 				// not wait enabled = false, switch server immedatly
 				tmr.Enabled = true;
 			} 
@@ -129,7 +132,7 @@ namespace mChat.Plugins.AlwaysOnline
 			string readline = null;
 
 			try {
-				sr = new System.IO.StreamReader(ConfigParser.Instance.settings_apppath + @"\Plugins\icqservers.txt");
+				sr = new System.IO.StreamReader(ConfigParser.Instance.settings_apppath + "Plugins" + System.IO.Path.DirectorySeparatorChar + "icqservers.txt");
 				readline = sr.ReadLine();
 			} catch { 
 				return;

@@ -41,6 +41,20 @@ namespace mChat.Plugins.OffMes
 
         private void CreateOffMessMenu() {
             Menu.MenuItemCollection menu = null;
+            // The MSP window has no toolbar: its ICQ menu is built from Global.ConnectMenu keys
+            // "ICQ0".."ICQ31", so the menu goes in at the next free key, as IcqPlugin's items do.
+            if (Global.RunningDevice == "MSP")
+            {
+                int n = 0;
+                while (Global.ConnectMenu.ContainsKey("ICQ" + n)) n++;
+                if (n == 14) {
+                    GSMenuItem mnusep = new GSMenuItem();
+                    mnusep.Text = "-";
+                    Global.ConnectMenu.Add("ICQ" + n++, mnusep);
+                }
+                Global.ConnectMenu.Add("ICQ" + n, CreateOffMessSubMenu());
+                return;
+            }
             foreach (ToolBarButton btn in Global.MainToolBar.Buttons)
             {
                 gsToolBarButton mybtn = (gsToolBarButton)(object)btn;
@@ -53,46 +67,49 @@ namespace mChat.Plugins.OffMes
                         mnusep.Text = "-";
                         mybtn.DropDownMenu.MenuItems.Add(mnusep);
                     }
-                    GSMenuItem OfMesMenu = new GSMenuItem();
-                    OfMesMenu.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]menu1");
-                    mybtn.DropDownMenu.MenuItems.Add(OfMesMenu);
-
-                    GetOM = new GSMenuItem();
-                    GetOM.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]item1");
-                    GetOM.Click += new EventHandler(GetOM_Click);
-                    OfMesMenu.MenuItems.Add(GetOM);
-
-                    GSMenuItem DelOM = new GSMenuItem();
-                    DelOM.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]item2");
-                    DelOM.Click += new EventHandler(DelOM_Click);
-                    OfMesMenu.MenuItems.Add(DelOM);
-
-                    GSMenuItem sep = new GSMenuItem();
-                    sep.Text = "-";
-                    OfMesMenu.MenuItems.Add(sep);
-
-                    AutoGet = new GSMenuItem();
-                    AutoGet.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]item3");
-                    AutoGet.Click += new EventHandler(AutoGet_Click);
-                    OfMesMenu.MenuItems.Add(AutoGet);
-
-                    ManualGet = new GSMenuItem();
-                    ManualGet.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]item4");
-                    ManualGet.Click += new EventHandler(ManualGet_Click);
-                    OfMesMenu.MenuItems.Add(ManualGet);
-
-                    // In auto mode the manual fetch item is disabled; AutoGet_Click and
-                    // ManualGet_Click keep Checked, Enabled and the setting in step.
-                    if (AutoRequest)
-                    {
-                        AutoGet.Checked = true;
-                        GetOM.Enabled = false;
-                    }
-                    else
-                        ManualGet.Checked = true;
+                    mybtn.DropDownMenu.MenuItems.Add(CreateOffMessSubMenu());
                     break;
                 }
             }
+        }
+        private GSMenuItem CreateOffMessSubMenu() {
+            GSMenuItem OfMesMenu = new GSMenuItem();
+            OfMesMenu.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]menu1");
+
+            GetOM = new GSMenuItem();
+            GetOM.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]item1");
+            GetOM.Click += new EventHandler(GetOM_Click);
+            OfMesMenu.MenuItems.Add(GetOM);
+
+            GSMenuItem DelOM = new GSMenuItem();
+            DelOM.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]item2");
+            DelOM.Click += new EventHandler(DelOM_Click);
+            OfMesMenu.MenuItems.Add(DelOM);
+
+            GSMenuItem sep = new GSMenuItem();
+            sep.Text = "-";
+            OfMesMenu.MenuItems.Add(sep);
+
+            AutoGet = new GSMenuItem();
+            AutoGet.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]item3");
+            AutoGet.Click += new EventHandler(AutoGet_Click);
+            OfMesMenu.MenuItems.Add(AutoGet);
+
+            ManualGet = new GSMenuItem();
+            ManualGet.Text = ConfigParser.Instance.GetLangValue("[plug.OffMes]item4");
+            ManualGet.Click += new EventHandler(ManualGet_Click);
+            OfMesMenu.MenuItems.Add(ManualGet);
+
+            // In auto mode the manual fetch item is disabled; AutoGet_Click and
+            // ManualGet_Click keep Checked, Enabled and the setting in step.
+            if (AutoRequest)
+            {
+                AutoGet.Checked = true;
+                GetOM.Enabled = false;
+            }
+            else
+                ManualGet.Checked = true;
+            return OfMesMenu;
         }
         /// <summary>
         /// Writes the 10-byte SNAC header after the FLAP header, which puts family at bytes 6–7 and

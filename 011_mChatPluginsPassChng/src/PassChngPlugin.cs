@@ -66,6 +66,21 @@ namespace mChat.Plugins.PassChng
         {
 
             Menu.MenuItemCollection menuSubscribe=null;
+            // The MSP window has no toolbar: its ICQ menu is built from Global.ConnectMenu keys
+            // "ICQ0".."ICQ31", so the menu goes in at the next free key, as IcqPlugin's items do.
+            if (Global.RunningDevice == "MSP")
+            {
+                int n = 0;
+                while (Global.ConnectMenu.ContainsKey("ICQ" + n)) n++;
+                if (n == 14)
+                {
+                    GSMenuItem delimiter_tt = new GSMenuItem();
+                    delimiter_tt.Text = "-";
+                    Global.ConnectMenu.Add("ICQ" + n++, delimiter_tt);
+                }
+                Global.ConnectMenu.Add("ICQ" + n, CreatePassChngSubMenu());
+                return;
+            }
             foreach (ToolBarButton b in Global.MainToolBar.Buttons)
             {
                 gsToolBarButton tbb = (gsToolBarButton)b;
@@ -83,16 +98,20 @@ namespace mChat.Plugins.PassChng
                        b.DropDownMenu.MenuItems.Add(delimiter_tt);
                    }
 
-                    GSMenuItem menu_PassChngTab = new GSMenuItem();
-                    menu_PassChngTab.Text = ConfigParser.Instance.GetLangValue("[plug.PassChng]menu1");
-                    b.DropDownMenu.MenuItems.Add(menu_PassChngTab);
-                    GSMenuItem menu_PassChngUp;
-                    menu_PassChngUp = new GSMenuItem();
-                    menu_PassChngUp.Text = ConfigParser.Instance.GetLangValue("[plug.PassChng]item3");
-                    menu_PassChngUp.Click += new EventHandler(PassChngUp_Click);
-                    menu_PassChngTab.MenuItems.Add(menu_PassChngUp);
+                    b.DropDownMenu.MenuItems.Add(CreatePassChngSubMenu());
                 }
             }
+        }
+        private GSMenuItem CreatePassChngSubMenu()
+        {
+            GSMenuItem menu_PassChngTab = new GSMenuItem();
+            menu_PassChngTab.Text = ConfigParser.Instance.GetLangValue("[plug.PassChng]menu1");
+            GSMenuItem menu_PassChngUp;
+            menu_PassChngUp = new GSMenuItem();
+            menu_PassChngUp.Text = ConfigParser.Instance.GetLangValue("[plug.PassChng]item3");
+            menu_PassChngUp.Click += new EventHandler(PassChngUp_Click);
+            menu_PassChngTab.MenuItems.Add(menu_PassChngUp);
+            return menu_PassChngTab;
         }
 
 

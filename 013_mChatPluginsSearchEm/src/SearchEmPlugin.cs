@@ -56,6 +56,22 @@ namespace mChat.Plugins.SearchEm
 
 			MenuItem.MenuItemCollection mic = null;
 
+			// The MSP window has no toolbar: its ICQ menu is built from Global.ConnectMenu keys
+			// "ICQ0".."ICQ31", so the menu goes in at the next free key, as IcqPlugin's items do.
+			if (Global.RunningDevice == "MSP")
+			{
+				int n = 0;
+				while (Global.ConnectMenu.ContainsKey("ICQ" + n)) n++;
+				if (n == 14)
+				{
+					GSMenuItem mD = new GSMenuItem();
+					mD.Text = "-";
+					Global.ConnectMenu.Add("ICQ" + n++, mD);
+				}
+				Global.ConnectMenu.Add("ICQ" + n, CreateSearchEmSubMenu());
+				return;
+			}
+
 			foreach (ToolBarButton tb in Global.MainToolBar.Buttons)
 			{
 				gsToolBarButton button = (gsToolBarButton)tb;
@@ -68,22 +84,27 @@ namespace mChat.Plugins.SearchEm
 						mD.Text = "-";
 						button.DropDownMenu.MenuItems.Add(mD);
 					}
-					GSMenuItem mUp = new GSMenuItem();
-					mUp.Text = ConfigParser.Instance.GetLangValue("[plug.SearchEm]menu1");
-					button.DropDownMenu.MenuItems.Add(mUp);
-
-					GSMenuItem mSend = new GSMenuItem();
-					mSend.Text = ConfigParser.Instance.GetLangValue("[plug.SearchEm]item3");
-					mSend.Click += new EventHandler(this.SearchEmUp_Click);
-					mUp.MenuItems.Add(mSend);
-
-					GSMenuItem mQf = new GSMenuItem();
-					mQf.Text = ConfigParser.Instance.GetLangValue("[plug.SearchEm]item2");
-					mQf.Click += new EventHandler(this.mSearchCancel_Click);
-					mUp.MenuItems.Add(mQf);
+					button.DropDownMenu.MenuItems.Add(CreateSearchEmSubMenu());
 					break;
 				}
 			}
+		}
+
+		private GSMenuItem CreateSearchEmSubMenu(){
+
+			GSMenuItem mUp = new GSMenuItem();
+			mUp.Text = ConfigParser.Instance.GetLangValue("[plug.SearchEm]menu1");
+
+			GSMenuItem mSend = new GSMenuItem();
+			mSend.Text = ConfigParser.Instance.GetLangValue("[plug.SearchEm]item3");
+			mSend.Click += new EventHandler(this.SearchEmUp_Click);
+			mUp.MenuItems.Add(mSend);
+
+			GSMenuItem mQf = new GSMenuItem();
+			mQf.Text = ConfigParser.Instance.GetLangValue("[plug.SearchEm]item2");
+			mQf.Click += new EventHandler(this.mSearchCancel_Click);
+			mUp.MenuItems.Add(mQf);
+			return mUp;
 		}
 
 		private void SNACAppend(MemoryStream pck, ushort Family, ushort Subtype){
@@ -296,6 +317,7 @@ namespace mChat.Plugins.SearchEm
 			if (fullsnac_size > 12){
 
 				bInSearch = true;
+				bFirst = true;
 
 				cl.PacketSend(pck);
 				cl.OnIncomingPacket += new mChatEvent(this.Aht_OnIncomingPacket);
@@ -544,14 +566,16 @@ namespace mChat.Plugins.SearchEm
 
 		private void SendResults(ICQ_Search_Result res){
 
-			ContactItem contact = (ContactItem)ConfigParser.Instance.cList["1"];
+			ContactItem contact = Global.Contacts.Find("1", "history");
 			if (contact == null)
 			{
 				contact = new ContactItem();
-				contact.uin = "1";
-				contact.nickname = ConfigParser.Instance.GetLangValue("[plug.SearchEm]results_tab");
-				contact.pID = "history";
-				ConfigParser.Instance.cList.Add("1", contact);
+				contact.ID = "1";
+				contact.DisplayName = ConfigParser.Instance.GetLangValue("[plug.SearchEm]results_tab");
+				contact.options["Proto"] = "history";
+				// the results chat is not a contact of any list: it is left out of the contact file
+				contact.options["DenySave"] = Boolean.TrueString;
+				Global.Contacts.Add(contact);
 			}
 
 			mChatMessage rmsg = new mChatMessage();

@@ -333,6 +333,9 @@ namespace mChat.Interface
 					twContactList.Focus();
 				} else {
 					//Переводим фокус на поле ввода
+					// a plugin's own tab (its Tag is no contact) has nothing of a chat to update
+					if(tabControl.Selected.Tag == null || tabControl.Selected.Tag.GetType() != typeof(ContactItem))
+						return;
 					ContactItem ci = (ContactItem) tabControl.Selected.Tag;
 					ContactIFace ii = (ContactIFace) ci["interface"];
 					ci.nsave["Unread"] = Boolean.FalseString;

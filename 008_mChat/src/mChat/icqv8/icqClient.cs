@@ -279,7 +279,9 @@ namespace mChat.Plugins.icq
       else 
       {
         s.Close();
-        // nobody answered at that address
+        // nobody answered at that address: the attempt is over, so the next Connect tries anew
+        this.ss = null;
+        this.isConnecting = false;
         mChatNetworkErrorMessage mce0 = new mChatNetworkErrorMessage();
         mce0.status = mChatNetworkStatus.NetworkError;
         mce0.message = "[error]network";
