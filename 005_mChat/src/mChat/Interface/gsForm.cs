@@ -830,7 +830,7 @@ namespace mChat.Interface
 				return;
 			}
 			//*** Обрабатываем Счетчик в группе
-			if ( this.opt_showcounters && ( !this.opt_DisableGroups ) )
+			if ( this.opt_showcounters && ( !this.opt_DisableGroups ) && ii.group_node != null )
 			{
 				ii.group_node.Total = ii.group.ChildCount;
 				ii.group_node.Online = 0;
