@@ -10,6 +10,7 @@ using mChat.Interface;
 using mChat.Plugins.icq;
 using mChat.Stubs;
 using Xunit;
+using static mChat.Tests.Ui;
 
 namespace mChat.Tests
 {
@@ -127,28 +128,6 @@ namespace mChat.Tests
 				App.Dispose();
 				foreach (string d in dirs)
 					try { Directory.Delete(d, true); } catch { }
-			}
-		}
-
-		/// <summary>Pumps the window (protocol events reach it through Invoke) until cond holds.</summary>
-		static void Until(Func<bool> cond, int ms = 8000, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
-		{
-			Stopwatch sw = Stopwatch.StartNew();
-			while (!cond() && sw.ElapsedMilliseconds < ms)
-			{
-				Application.DoEvents();
-				Thread.Sleep(10);
-			}
-			Assert.True(cond(), "timed out at line " + line);
-		}
-
-		static void Wait(int ms)
-		{
-			Stopwatch sw = Stopwatch.StartNew();
-			while (sw.ElapsedMilliseconds < ms)
-			{
-				Application.DoEvents();
-				Thread.Sleep(10);
 			}
 		}
 

@@ -229,15 +229,9 @@ namespace mChat.Tests
 			}
 		}
 
-		static void Until(Func<bool> condition)
+		static void Until(Func<bool> condition, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
 		{
-			DateTime end = DateTime.Now.AddSeconds(15);
-			while (!condition())
-			{
-				Assert.True(DateTime.Now < end, "timed out");
-				Application.DoEvents();
-				Thread.Sleep(20);
-			}
+			Ui.Until(condition, 15000, line);
 		}
 
 		static string Lang(string key) { return ConfigParser.Instance.GetLangValue("[plug.jabber]" + key); }

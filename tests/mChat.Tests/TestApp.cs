@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 using mChat.Core;
@@ -102,6 +103,28 @@ namespace mChat.Tests
 		{
 			typeof(Control).GetMethod("OnKeyDown", Any).Invoke(c, new object[] { new KeyEventArgs(key) });
 			Application.DoEvents();
+		}
+
+		/// <summary>Pumps the window (protocol events reach it through Invoke) until cond holds.</summary>
+		public static void Until(Func<bool> cond, int ms = 8000, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
+		{
+			Stopwatch sw = Stopwatch.StartNew();
+			while (!cond() && sw.ElapsedMilliseconds < ms)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(10);
+			}
+			Assert.True(cond(), "timed out at line " + line);
+		}
+
+		public static void Wait(int ms)
+		{
+			Stopwatch sw = Stopwatch.StartNew();
+			while (sw.ElapsedMilliseconds < ms)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(10);
+			}
 		}
 
 		/// <summary>

@@ -180,9 +180,6 @@ namespace mChat.Core
 			Save();
 		}
 
-		private bool GetBool(string key, bool def) { return ReadBoolValue(key, def); }
-		private int GetInt(string key, int def) { return ReadIntValue(key, def); }
-
 		public string settings_contactsdb { get { return ReadConfigValue("settings_contactsdb", ""); } set { this["settings_contactsdb"] = value; } }
 		public string settings_disabledplugins
 		{
@@ -192,13 +189,13 @@ namespace mChat.Core
 		public string settings_languagefile { get { return ReadConfigValue("interface_langfile", "english.lang"); } set { this["interface_langfile"] = value; } }
 		public string settings_HistoryPath { get { return ReadConfigValue("settings_HistoryPath", "History"); } set { this["settings_HistoryPath"] = value; } }
 		public string settings_LogPath { get { return ReadConfigValue("settings_LogPath", ""); } set { this["settings_LogPath"] = value; } }
-		public int settings_codepage { get { return GetInt("settings_codepage", 1251); } set { this["settings_codepage"] = value.ToString(); } }
-		public int settings_max_contact_id { get { return GetInt("settings_max_contact_id", 0); } set { this["settings_max_contact_id"] = value.ToString(); } }
-		public int settings_GMTOffset { get { return GetInt("settings_GMTOffset", (int)TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalHours); } set { this["settings_GMTOffset"] = value.ToString(); } }
-		public bool settings_vgamode { get { return GetBool("settings_vgamode", false); } set { this["settings_vgamode"] = value.ToString(); } }
-		public bool settings_force_qvgamode { get { return GetBool("interface_force_qvgamode", false); } set { this["interface_force_qvgamode"] = value.ToString(); } }
-		public bool settings_WriteDebugLog { get { return GetBool("settings_WriteDebugLog", false); } set { this["settings_WriteDebugLog"] = value.ToString(); } }
-		public bool settings_enablecontactsorting { get { return GetBool("interface_enablecontactsorting", true); } set { this["interface_enablecontactsorting"] = value.ToString(); } }
-		public bool settings_disablegroups { get { return GetBool("interface_disablegroups", false); } set { this["interface_disablegroups"] = value.ToString(); } }
+		public int settings_codepage { get { return ReadIntValue("settings_codepage", 1251); } set { this["settings_codepage"] = value.ToString(); } }
+		public int settings_max_contact_id { get { return ReadIntValue("settings_max_contact_id", 0); } set { this["settings_max_contact_id"] = value.ToString(); } }
+		public int settings_GMTOffset { get { return ReadIntValue("settings_GMTOffset", (int)TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalHours); } set { this["settings_GMTOffset"] = value.ToString(); } }
+		public bool settings_vgamode { get { return ReadBoolValue("settings_vgamode", false); } set { this["settings_vgamode"] = value.ToString(); } }
+		public bool settings_force_qvgamode { get { return ReadBoolValue("interface_force_qvgamode", false); } set { this["interface_force_qvgamode"] = value.ToString(); } }
+		public bool settings_WriteDebugLog { get { return ReadBoolValue("settings_WriteDebugLog", false); } set { this["settings_WriteDebugLog"] = value.ToString(); } }
+		public bool settings_enablecontactsorting { get { return ReadBoolValue("interface_enablecontactsorting", true); } set { this["interface_enablecontactsorting"] = value.ToString(); } }
+		public bool settings_disablegroups { get { return ReadBoolValue("interface_disablegroups", false); } set { this["interface_disablegroups"] = value.ToString(); } }
 	}
 }

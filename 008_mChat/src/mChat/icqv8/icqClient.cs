@@ -122,6 +122,15 @@ namespace mChat.Plugins.icq
       mc1.idata[1] = KA_downcounter;
       Global.NotifyQueue.onProtocolNotify(mc1);
     }
+    private void SendNetworkError()
+    {
+      // посылка ошибки сети
+      mChatNetworkErrorMessage mce0 = new mChatNetworkErrorMessage();
+      mce0.status = mChatNetworkStatus.NetworkError;
+      mce0.message = "[error]network";
+      mce0.protocol = "ICQ";
+      Global.NotifyQueue.onNetworkError(mce0);
+    }
     private void SendProtocolError(ushort code)
     {
       // посылка ошибки протокола
@@ -238,11 +247,7 @@ namespace mChat.Plugins.icq
           catch
           {
             this.disableAutoReconnect = true;
-            mChatNetworkErrorMessage mce0 = new mChatNetworkErrorMessage();
-            mce0.status = mChatNetworkStatus.NetworkError;
-            mce0.message = "[error]network";
-            mce0.protocol = "ICQ";
-            Global.NotifyQueue.onNetworkError(mce0); // ошибка сети
+            SendNetworkError(); // ошибка сети
             return;
           }
           // Создание экземпляра сокета для соединения с хостом.
@@ -282,11 +287,7 @@ namespace mChat.Plugins.icq
         // nobody answered at that address: the attempt is over, so the next Connect tries anew
         this.ss = null;
         this.isConnecting = false;
-        mChatNetworkErrorMessage mce0 = new mChatNetworkErrorMessage();
-        mce0.status = mChatNetworkStatus.NetworkError;
-        mce0.message = "[error]network";
-        mce0.protocol = "ICQ";
-        Global.NotifyQueue.onNetworkError(mce0); // ошибка сети
+        SendNetworkError(); // ошибка сети
         return;
       }
     }
