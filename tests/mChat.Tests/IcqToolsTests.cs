@@ -135,6 +135,8 @@ namespace mChat.Tests
 		/// Clicks the button and answers OK to the message box it leads to, at once or when the
 		/// server's reply comes within ms; returns the box's text, or null when none came.
 		/// </summary>
+		static readonly HashSet<Form> answered = new HashSet<Form>();
+
 		static string Press(Control button, int ms = 0)
 		{
 			string text = null;
@@ -145,10 +147,11 @@ namespace mChat.Tests
 				foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
 				{
 					System.Reflection.FieldInfo fi = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-					if (fi != null && text == null)
+					// A box the plugin shows from the connection's thread is closed on that thread.
+					if (fi != null && text == null && answered.Add(f))
 					{
 						text = (string)fi.GetValue(f);
-						f.DialogResult = DialogResult.OK;
+						f.BeginInvoke(new MethodInvoker(() => f.DialogResult = DialogResult.OK));
 					}
 				}
 			};

@@ -150,7 +150,7 @@ namespace mChat.Tests
 				if (login)
 				{
 					Status("Online");
-					Until(() => Jabber.Connected());
+					Until(() => Jabber.Connected() && Menu() == "[JABBER]");
 				}
 			}
 
@@ -193,9 +193,19 @@ namespace mChat.Tests
 				ConfigParser cfg = ConfigParser.Instance;
 				string mine = cfg["jabber_username"];
 				cfg["jabber_username"] = jid;
-				P = new Peer();
-				P.jc.Connect(mChatProtocolStatus.Online);
-				Until(() => P.jc.Online);
+				// The test's own client gets a second try when its login has not ended in 10 s.
+				Peer peer = null;
+				for (int attempt = 0; peer == null || !peer.jc.Online; attempt++)
+				{
+					Assert.True(attempt < 2, "the second account did not log in");
+					if (peer != null)
+						peer.jc.Interrupt();
+					P = peer = new Peer();
+					peer.jc.Connect(mChatProtocolStatus.Online);
+					Stopwatch sw = Stopwatch.StartNew();
+					while (!peer.jc.Online && sw.ElapsedMilliseconds < 10000)
+						Ui.Wait(10);
+				}
 				cfg["jabber_username"] = mine;
 				return P;
 			}
