@@ -135,37 +135,9 @@ namespace mChat.Tests
 		/// Clicks the button and answers OK to the message box it leads to, at once or when the
 		/// server's reply comes within ms; returns the box's text, or null when none came.
 		/// </summary>
-		static readonly HashSet<Form> answered = new HashSet<Form>();
-
 		static string Press(Control button, int ms = 0)
 		{
-			string text = null;
-			System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
-			t.Interval = 50;
-			t.Tick += (s, e) =>
-			{
-				foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-				{
-					System.Reflection.FieldInfo fi = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-					// A box the plugin shows from the connection's thread is closed on that thread.
-					if (fi != null && text == null && answered.Add(f))
-					{
-						text = (string)fi.GetValue(f);
-						f.BeginInvoke(new MethodInvoker(() => f.DialogResult = DialogResult.OK));
-					}
-				}
-			};
-			t.Start();
-			((Button)button).PerformClick();
-			Stopwatch sw = Stopwatch.StartNew();
-			while (text == null && sw.ElapsedMilliseconds < ms)
-			{
-				Application.DoEvents();
-				Thread.Sleep(10);
-			}
-			t.Stop();
-			t.Dispose();
-			return text;
+			return Answer(DialogResult.OK, () => ((Button)button).PerformClick(), ms);
 		}
 
 		/// <summary>Opens the box's context menu and clicks the item.</summary>

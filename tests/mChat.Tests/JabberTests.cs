@@ -210,20 +210,6 @@ namespace mChat.Tests
 				return P;
 			}
 
-			/// <summary>
-			/// Runs action and returns the text of the message box the client then shows from its
-			/// connection thread, closing the box.
-			/// </summary>
-			public string Box(Action action)
-			{
-				action();
-				Form box = null;
-				Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance) != null)) != null);
-				string text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
-				box.BeginInvoke(new MethodInvoker(() => box.DialogResult = DialogResult.OK));
-				return text;
-			}
-
 			public void Dispose()
 			{
 				if (P != null)
@@ -423,7 +409,7 @@ namespace mChat.Tests
 			using (Rig r = new Rig(srv, a, false))
 			{
 				ConfigParser.Instance["jabber_userpass"] = "wrong";
-				Assert.Equal(Lang("wrongcred"), r.Box(() => r.Status("Online")));
+				Assert.Equal(Lang("wrongcred"), Ui.Answer(DialogResult.OK, () => r.Status("Online"), 15000));
 				Until(() => !r.Jabber.Connected());
 				Assert.Equal("JABBER", r.Menu());
 			}

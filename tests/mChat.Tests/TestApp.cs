@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using mChat.Core;
 using mChat.Interface;
@@ -127,34 +128,38 @@ namespace mChat.Tests
 			}
 		}
 
+		static readonly System.Collections.Generic.HashSet<Form> answered = new System.Collections.Generic.HashSet<Form>();
+
 		/// <summary>
-		/// Runs action; the first message box it shows is answered with answer. Returns the box's
-		/// text, or null when none was shown.
+		/// Runs action, then pumps the window up to ms more until a message box shows; the first
+		/// box is answered with answer on the thread that shows it (a protocol shows some from its
+		/// connection's thread). Returns the box's text, or null when none was shown.
 		/// </summary>
-		public static string Answer(DialogResult answer, Action action)
+		public static string Answer(DialogResult answer, Action action, int ms = 0)
 		{
 			string text = null;
-			int ticks = 0;
 			Timer t = new Timer();
 			t.Interval = 50;
 			t.Tick += (s, e) =>
 			{
-				foreach (Form f in Application.OpenForms)
+				foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
 				{
 					System.Reflection.FieldInfo fi = f.GetType().GetField("msgbox_text", Any);
-					if (fi != null)
+					if (fi != null && text == null && answered.Add(f))
 					{
 						text = (string)fi.GetValue(f);
-						f.DialogResult = answer;
-						t.Stop();
-						return;
+						f.BeginInvoke(new MethodInvoker(() => f.DialogResult = answer));
 					}
 				}
-				if (++ticks > 100)
-					t.Stop();
 			};
 			t.Start();
 			action();
+			Stopwatch sw = Stopwatch.StartNew();
+			while (text == null && sw.ElapsedMilliseconds < ms)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(10);
+			}
 			t.Stop();
 			t.Dispose();
 			return text;
