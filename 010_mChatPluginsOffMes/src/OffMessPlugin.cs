@@ -41,18 +41,9 @@ namespace mChat.Plugins.OffMes
 
         private void CreateOffMessMenu() {
             Menu.MenuItemCollection menu = null;
-            // The MSP window has no toolbar: its ICQ menu is built from Global.ConnectMenu keys
-            // "ICQ0".."ICQ31", so the menu goes in at the next free key, as IcqPlugin's items do.
             if (Global.RunningDevice == "MSP")
             {
-                int n = 0;
-                while (Global.ConnectMenu.ContainsKey("ICQ" + n)) n++;
-                if (n == 14) {
-                    GSMenuItem mnusep = new GSMenuItem();
-                    mnusep.Text = "-";
-                    Global.ConnectMenu.Add("ICQ" + n++, mnusep);
-                }
-                Global.ConnectMenu.Add("ICQ" + n, CreateOffMessSubMenu());
+                Global.AddToConnectMenu("ICQ", CreateOffMessSubMenu());
                 return;
             }
             foreach (ToolBarButton btn in Global.MainToolBar.Buttons)

@@ -66,19 +66,9 @@ namespace mChat.Plugins.PassChng
         {
 
             Menu.MenuItemCollection menuSubscribe=null;
-            // The MSP window has no toolbar: its ICQ menu is built from Global.ConnectMenu keys
-            // "ICQ0".."ICQ31", so the menu goes in at the next free key, as IcqPlugin's items do.
             if (Global.RunningDevice == "MSP")
             {
-                int n = 0;
-                while (Global.ConnectMenu.ContainsKey("ICQ" + n)) n++;
-                if (n == 14)
-                {
-                    GSMenuItem delimiter_tt = new GSMenuItem();
-                    delimiter_tt.Text = "-";
-                    Global.ConnectMenu.Add("ICQ" + n++, delimiter_tt);
-                }
-                Global.ConnectMenu.Add("ICQ" + n, CreatePassChngSubMenu());
+                Global.AddToConnectMenu("ICQ", CreatePassChngSubMenu());
                 return;
             }
             foreach (ToolBarButton b in Global.MainToolBar.Buttons)

@@ -56,19 +56,9 @@ namespace mChat.Plugins.SearchEm
 
 			MenuItem.MenuItemCollection mic = null;
 
-			// The MSP window has no toolbar: its ICQ menu is built from Global.ConnectMenu keys
-			// "ICQ0".."ICQ31", so the menu goes in at the next free key, as IcqPlugin's items do.
 			if (Global.RunningDevice == "MSP")
 			{
-				int n = 0;
-				while (Global.ConnectMenu.ContainsKey("ICQ" + n)) n++;
-				if (n == 14)
-				{
-					GSMenuItem mD = new GSMenuItem();
-					mD.Text = "-";
-					Global.ConnectMenu.Add("ICQ" + n++, mD);
-				}
-				Global.ConnectMenu.Add("ICQ" + n, CreateSearchEmSubMenu());
+				Global.AddToConnectMenu("ICQ", CreateSearchEmSubMenu());
 				return;
 			}
 

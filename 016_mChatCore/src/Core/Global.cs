@@ -23,6 +23,24 @@ namespace mChat.Core
 		/// <summary>"&lt;protocol ID&gt;&lt;0..31&gt;" → MenuItem of that protocol's menu.</summary>
 		public static Hashtable ConnectMenu = new Hashtable();
 		public static mChatImages Images = new mChatImages();
+
+		/// <summary>
+		/// Puts a tool plugin's menu into a protocol's menu of the MSP window, which has no
+		/// toolbar: at the next free ConnectMenu key after the protocol's own items, behind a
+		/// separator when those fill 14 keys, as on the Pocket PC toolbar's menu.
+		/// </summary>
+		public static void AddToConnectMenu(string protocol, MenuItem item)
+		{
+			int n = 0;
+			while (ConnectMenu.ContainsKey(protocol + n)) n++;
+			if (n == 14)
+			{
+				GSMenuItem separator = new GSMenuItem();
+				separator.Text = "-";
+				ConnectMenu.Add(protocol + n++, separator);
+			}
+			ConnectMenu.Add(protocol + n, item);
+		}
 	}
 
 	/// <summary>
