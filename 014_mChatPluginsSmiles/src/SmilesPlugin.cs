@@ -158,6 +158,9 @@ namespace mChat.Plugins.Smiles
 
 		public void Start()
 		{
+			// The MSP window has no toolbar and picks smileys itself (Edit > Smiles).
+			if (Global.RunningDevice == "MSP")
+				return;
 			// Start may run more than once, but the button and handlers are added only on the
 			// first call.
 			if (_firstrun)

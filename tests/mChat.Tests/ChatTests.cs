@@ -173,6 +173,7 @@ namespace mChat.Tests
 				Assert.Equal(46, ii.node.ImageIndex);
 				Assert.True(Ui.Item(Ui.Item(Ui.Item(form.Menu, "Menu"), "Screens"), "Ann").Checked);
 				Assert.Contains("sound " + app.Dir + "in_msg.wav", File.ReadAllText(app.Dir + "mChat.log"));
+				Assert.DoesNotContain("not played", File.ReadAllText(app.Dir + "mChat.log"));
 
 				Ui.Click(form, "Menu", "Screens", "Ann");
 				Assert.False(ii.tb.FlashEnable);

@@ -27,7 +27,10 @@ namespace mChat.Core
 			try
 			{
 				using (SoundPlayer sp = new SoundPlayer(path))
+				{
+					sp.Load();
 					sp.Play();
+				}
 				ConfigParser.Instance.Log("sound " + path);
 			}
 			catch (Exception e)
