@@ -254,6 +254,8 @@ namespace mChat.Plugins.icq
 
           // Message sending via socket is implemented using BeginSend
           // and EndSend...
+          // set before the connect starts: a refused connect calls back at once and resets it
+          this.isConnecting = true;
           try
           {
             Socket s = new Socket (epHost.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
@@ -262,7 +264,6 @@ namespace mChat.Plugins.icq
           catch
           {
           }
-          this.isConnecting = true;
         
         }
       }
