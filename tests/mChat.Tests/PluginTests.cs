@@ -96,12 +96,6 @@ namespace mChat.Tests
 		static extern IntPtr dlsym(IntPtr handle, string name);
 		delegate int Played(byte[] name, int size);
 
-		static void WaitFor(Func<bool> done)
-		{
-			for (int i = 0; i < 200 && !done(); i++)
-				System.Threading.Thread.Sleep(25);
-		}
-
 		[Fact]
 		public void VibratePlaysThePatternOnTheLed()
 		{
@@ -120,7 +114,7 @@ namespace mChat.Tests
 				m = Incoming(Global.Contacts.Find("ICQ:111"), "hi");
 				m.InterfaceNotification = mChatMessageNotificationType.Balloon;
 				Global.NotifyQueue.onReceiveMessage(m);
-				WaitFor(() => OpenNETCF.WindowsCE.Forms.Led.Log.Length == 4);
+				Ui.Until(() => OpenNETCF.WindowsCE.Forms.Led.Log.Length == 4, 5000);
 				var log = OpenNETCF.WindowsCE.Forms.Led.Log;
 				Assert.Equal(new[] { "1 On", "1 Off", "1 On", "1 Off" }, Array.ConvertAll(log, e => e.Led + " " + e.State));
 
@@ -131,7 +125,7 @@ namespace mChat.Tests
 				Played played = (Played)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(
 					dlsym(dlopen(app.Dir + "Plugins/libaygshell.so", 2), "aygshell_played"), typeof(Played));
 				byte[] name = new byte[32];
-				WaitFor(() => played(name, 32) == 1);
+				Ui.Until(() => played(name, 32) == 1, 5000);
 				Assert.Equal(1, played(name, 32));
 				Assert.Equal("*vibrate*", System.Text.Encoding.UTF8.GetString(name).TrimEnd('\0'));
 			}
