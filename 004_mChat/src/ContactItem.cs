@@ -342,8 +342,8 @@ namespace mChat.Core
                 // the fallback. Any failure is swallowed, and that image name stays unregistered.
                 if (File.Exists(filename_ + ".ico"))
                 {
-                    Global.Images.AddIcon(
-                        new Icon(File.Open(path + filename + ".ico", FileMode.Open)), pic_name);
+                    using (FileStream fs = File.Open(path + filename + ".ico", FileMode.Open))
+                        Global.Images.AddIcon(new Icon(fs), pic_name);
                     return;
                 }
                 if (File.Exists(filename_ + ".bmp"))
