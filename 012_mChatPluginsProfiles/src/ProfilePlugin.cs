@@ -99,7 +99,7 @@ namespace mChat.Plugins.Profiles
 			item.tabsheet.Controls.Add(label);
 			label.Left=2;
 			label.Top=t;
-			label.Text=ConfigParser.Instance.GetLangValue("[plug.profiles]]profilename");
+			label.Text=ConfigParser.Instance.GetLangValue("[plug.profiles]profilename");
 			label.Height=label.Height*scale;
 			label.Width=item.tabsheet.ClientRectangle.Width;
 			t+=label.Height;
@@ -177,6 +177,9 @@ namespace mChat.Plugins.Profiles
 		void ReadProfilesList()
 		{
 			string file=ConfigParser.Instance.settings_apppath + "profiles.txt";
+			// Until the first Stop writes the list, there may be none: no profiles yet.
+			if (!File.Exists(file))
+				return;
 			StreamReader sr=new StreamReader(file,Encoding.Unicode);			
 			// Names are both key and value, so a line that repeats an earlier name makes Add
 			// throw.
@@ -192,6 +195,9 @@ namespace mChat.Plugins.Profiles
 
 		void ChangeProfile(string pname)
 		{
+			// A name with no saved profile, such as one typed into the combo box, changes nothing.
+			if (!File.Exists(ConfigParser.Instance.settings_apppath +pname+".config"))
+				return;
 			foreach (mChatProtocolPlugin proto in Global.InstalledProtocols.Values)
 				proto.SrvDisconnect(true);			
 			// Saves under the name still in profiles_current, so this must run before the config

@@ -61,9 +61,11 @@ namespace mChat.Tests
 			using (TestApp app = new TestApp("Profiles", "Smiles"))
 			{
 				File.WriteAllLines(app.Dir + "contacts.cdb", new[] { ";111;Ann;0" });
+				File.Delete(app.Dir + "profiles.txt");
 				ConfigParser.Instance.settings_disabledplugins = "";
 				ConfigParser.Instance["marker"] = "work";
 				var form = app.Start();
+				Assert.False(File.Exists(app.Dir + "mChat.log") && File.ReadAllText(app.Dir + "mChat.log").Contains("failed to start"));
 				Ui.Click(form, "Menu", "Fast options", "Options");
 				Ui.Click(form, "Menu", "Profiles");
 				var sheet = SettingsTab(form, "Profiles").tabsheet;
@@ -84,6 +86,10 @@ namespace mChat.Tests
 				Assert.Equal("Work", ConfigParser.Instance["profiles_current"]);
 				Assert.NotNull(Global.Contacts.Find("ICQ:111"));
 				Assert.Equal("Ann", form.twContactList.Nodes[0].Text);
+				sheet.Controls[1].Text = "Nowhere";
+				((System.Windows.Forms.Button)sheet.Controls[2]).PerformClick();
+				Assert.True(File.Exists(app.Dir + "mChat.config"));
+				Assert.Equal("Work", ConfigParser.Instance["profiles_current"]);
 				Ui.Click(form, "Menu", "Cancel");
 				Assert.Equal("Exit mChat?", Ui.Answer(System.Windows.Forms.DialogResult.Yes, () => Ui.Click(form, "Menu", "Close")));
 				Assert.Equal(new[] { "Work", "Home" }, File.ReadAllLines(app.Dir + "profiles.txt", System.Text.Encoding.Unicode));
