@@ -68,9 +68,10 @@ namespace mChat.Plugins.Vibrate
             int s;
             foreach (string vib in _vdata)
             {
-                // Each token needs a leading letter and a number after it; "v" alone or "vx"
-                // throws on the worker thread.
-                s = Convert.ToInt32(vib.Substring(1));
+                // Each token needs a leading letter and a number after it; one without, such as
+                // "v" alone, "vx" or the empty token between two spaces, is skipped.
+                if (vib.Length == 0 || !Int32.TryParse(vib.Substring(1), out s))
+                    continue;
                 if (vib[0] == 'v')
                 {
                     oLed.SetLedStatus(_led, Led.LedState.On);

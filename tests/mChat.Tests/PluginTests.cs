@@ -108,7 +108,8 @@ namespace mChat.Tests
 			using (TestApp app = new TestApp("Vibrate"))
 			{
 				File.WriteAllLines(app.Dir + "contacts.cdb", new[] { ";111;Ann;0" });
-				ConfigParser.Instance["vibration_config_Force"] = "v30 p20 v10";
+				// A double space and a letter without its number are passed over.
+				ConfigParser.Instance["vibration_config_Force"] = "v30  p20 v10 p";
 				ConfigParser.Instance["vibration_config_Standart"] = "v5";
 				var form = app.Start();
 				Ui.Click(form, "Menu", "Fast options", "Vibration");
