@@ -64,6 +64,10 @@ namespace mChat.Plugins.Smiles
 				{
 					components.Dispose();
 				}
+				if(_bmpSmiles != null)
+				{
+					_bmpSmiles.Dispose();
+				}
 			}
 			base.Dispose( disposing );
 		}
@@ -135,6 +139,8 @@ namespace mChat.Plugins.Smiles
 			e.Graphics.DrawImage(bmp,0,0);
 			bmp.Dispose();
 			g.Dispose();
+			pen.Dispose();
+			ia.Dispose();
 			base.OnPaint (e);
 		}
 

@@ -52,8 +52,13 @@ namespace mChat.Plugins.Smiles
 				{
 					fenlerenTabItem tabitem = _mainForm.tabControl.Selected;
 
-					// ContactItem?
-					if (tabitem.Tag.GetType() != typeof(ContactItem)) return;
+					// ContactItem? If not, the button and keyboard go back as they were.
+					if (tabitem.Tag == null || tabitem.Tag.GetType() != typeof(ContactItem))
+					{
+						_toolBarButton.Pushed = false;
+						if (_iPanel!=null) _iPanel.Enabled = _wasSIPEnabled;
+						return;
+					}
 
 					ContactItem citem = tabitem.Tag as ContactItem;
 
@@ -129,8 +134,8 @@ namespace mChat.Plugins.Smiles
 					if (_iPanel!=null)
 					{
 						// Records the keyboard state before hiding the keyboard, so closing the
-						// grid can restore it.
-						_wasSIPEnabled = _iPanel.Enabled;
+						// grid can restore it; a press that closes the grid keeps the one recorded.
+						if (!_isShown) _wasSIPEnabled = _iPanel.Enabled;
 						_iPanel.Enabled = false;
 					}
 					else

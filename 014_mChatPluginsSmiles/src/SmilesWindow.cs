@@ -41,8 +41,8 @@ namespace mChat.Plugins.Smiles
 			_cols = (_scWidth/24);
 			_smWidth = 24+(_scWidth - (_cols*24))/_cols;
 			_smHeight = _smWidth;
-			// Rounds down, so 9 columns give 28/9 = 3 rows and cells from 27 onward are not drawn.
-			_rows = 28/_cols;
+			// Rows round up, so 28 cells over 9 columns need 4 rows.
+			if ((28%_cols)>0) _rows = 28/_cols+1; else _rows = 28/_cols;
 
 		}
 
@@ -80,6 +80,8 @@ namespace mChat.Plugins.Smiles
 			e.Graphics.DrawImage(bmp,0,0);
 			bmp.Dispose();
 			g.Dispose();
+			pen.Dispose();
+			ia.Dispose();
 			base.OnPaint (e);
 		}
 
