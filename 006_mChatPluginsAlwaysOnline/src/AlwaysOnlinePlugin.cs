@@ -15,6 +15,7 @@ namespace mChat.Plugins.AlwaysOnline
 	{
 		private	System.Timers.Timer tmr = null;
 		private bool _isFirstStart = true;
+		private bool _switchPending = false;
 		private Hashtable _serverlist = new Hashtable();
 		private int _current_server_id = 0;
 
@@ -23,17 +24,14 @@ namespace mChat.Plugins.AlwaysOnline
 		}
 
 		/// <summary>
-		/// Only the first call loads the server list, subscribes to the queue and builds the timer;
-		/// later calls after Stop do nothing, so the handlers stay unsubscribed.
+		/// Only the first call loads the server list and builds the timer; every call, the first
+		/// and each one after Stop, subscribes to the queue, and arms again a server switch that
+		/// Stop held back.
 		/// </summary>
 		public void Start()
 		{
 			if(_isFirstStart) {
 				LoadServersList();
-
-				//	Plugin event hooks here
-				mChat.Core.Global.NotifyQueue.OnProtocolNotify+=new mChatEvent(NotifyQueue_OnProtocolNotify);
-				mChat.Core.Global.NotifyQueue.OnNetworkError+=new mChatEvent(NotifyQueue_OnNetworkError);
 
 				// The queue's events come on the ICQ client's socket thread: this timer may be
 				// started there, and it ticks on the window's thread.
@@ -44,6 +42,11 @@ namespace mChat.Plugins.AlwaysOnline
 
 				_isFirstStart = false;
 			}
+
+			//	Plugin event hooks here
+			mChat.Core.Global.NotifyQueue.OnProtocolNotify+=new mChatEvent(NotifyQueue_OnProtocolNotify);
+			mChat.Core.Global.NotifyQueue.OnNetworkError+=new mChatEvent(NotifyQueue_OnNetworkError);
+			if(_switchPending) tmr.Enabled = true;
 		}
 
 		public string Name()
@@ -56,6 +59,9 @@ namespace mChat.Plugins.AlwaysOnline
 			//	Plugin event hooks here
 			mChat.Core.Global.NotifyQueue.OnProtocolNotify-=new mChatEvent(NotifyQueue_OnProtocolNotify);
 			mChat.Core.Global.NotifyQueue.OnNetworkError-=new mChatEvent(NotifyQueue_OnNetworkError);
+			// A server switch armed by an error waits until the plugin is started again.
+			_switchPending = tmr.Enabled;
+			tmr.Enabled = false;
 		}
 
 		private void NotifyQueue_OnNetworkError(object eventdata)
@@ -111,8 +117,7 @@ namespace mChat.Plugins.AlwaysOnline
 			mChatProtocolPlugin ICQ = (mChatProtocolPlugin)Global.InstalledProtocols["ICQ"];
 			if(ICQ == null) return;
 
-			// Each line must read host:port; a line without a colon leaves SdP one element long
-			// and the port read throws.
+			// Each line reads host:port: LoadServersList keeps no line without a colon.
 			ConfigParser.Instance["icq_server"] = SdP[0];
 			ConfigParser.Instance["icq_serverport"] = SdP[1];
 
@@ -140,9 +145,12 @@ namespace mChat.Plugins.AlwaysOnline
 
 			int id=0;
 			while(readline != null) {
-				// Keys run 0 to Count-1, matching the wrap-around in SetNextServer.
-				_serverlist.Add(id, readline);
-				id++;
+				// Keys run 0 to Count-1, matching the wrap-around in SetNextServer; a line that
+				// is not host:port (a blank one, say) is skipped.
+				if(readline.IndexOf(':') >= 0) {
+					_serverlist.Add(id, readline);
+					id++;
+				}
 				readline = sr.ReadLine();
 			};
 			sr.Close();

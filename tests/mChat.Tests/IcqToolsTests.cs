@@ -294,6 +294,10 @@ namespace mChat.Tests
 				IcqServer next = rig.Server();
 				File.WriteAllLines(rig.App.Dir + "Plugins/icqservers.txt", new[] { "127.0.0.1:1", "127.0.0.1:" + next.LoginPort });
 				rig.Start();
+				// a profile change stops and starts every plugin
+				mChatPlugin plugin = (mChatPlugin)Global.Plugins._plugins["mChat.Plugins.AlwaysOnline.AlwaysOnlinePlugin"];
+				plugin.Stop();
+				plugin.Start();
 				rig.Online();
 				Stopwatch sw = Stopwatch.StartNew();
 				rig.Srv.DropAll();
