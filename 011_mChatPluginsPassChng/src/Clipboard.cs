@@ -76,15 +76,14 @@ namespace mChat.Plugins.PassChng
         }
 
         /// <summary>
-        /// Places text on the clipboard as Unicode. text must not be null, since its Length is read
-        /// before StringToPointer.
+        /// Places text on the clipboard as Unicode, in the one block StringToPointer makes, which
+        /// the clipboard then owns.
         /// </summary>
         public static void SetClipboardText(string text)
         {
             IntPtr ret = IntPtr.Zero;
             IntPtr owner = IntPtr.Zero;
             OpenClipboard(owner);
-            ret = LocalAlloc(MemoryAllocFlags.ZeroInit, (text.Length+1)*Marshal.SystemDefaultCharSize);
             ret = StringToPointer(text);
             // The clipboard is emptied just before the new data is set, while it is open.
             EmptyClipboard();

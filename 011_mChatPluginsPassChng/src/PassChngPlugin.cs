@@ -184,10 +184,10 @@ namespace mChat.Plugins.PassChng
             WriteString(pck, snewpass1);
             pck.WriteByte((byte)0x0); 
                   
-            // Flag is set before sending so a quick reply is still matched.
+            // Flag and handler are set before sending so a quick reply is still matched.
             bInChng = true;
-            cl.PacketSend(pck);
             cl.OnIncomingPacket += new mChatEvent(Aht_OnIncomingPacket);
+            cl.PacketSend(pck);
 
         }
 

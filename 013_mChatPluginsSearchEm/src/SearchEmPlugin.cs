@@ -309,8 +309,8 @@ namespace mChat.Plugins.SearchEm
 				bInSearch = true;
 				bFirst = true;
 
-				cl.PacketSend(pck);
 				cl.OnIncomingPacket += new mChatEvent(this.Aht_OnIncomingPacket);
+				cl.PacketSend(pck);
 
 			} else {
 
