@@ -106,6 +106,56 @@ namespace mChat.Tests
 		}
 
 		[Fact]
+		public void SettingsCancelDetachesEveryControlOfAPluginTab()
+		{
+			using (TestApp app = new TestApp("Profiles"))
+			{
+				var form = StartWith(app);
+				OpenSettings(form);
+				fenlerenTab tabs = form.Controls.OfType<fenlerenTab>().First(t => t != form.tabControl);
+				Control[] held = Enumerable.Range(0, tabs.Count).SelectMany(i => tabs.GetItem(i).tabsheet.Controls.Cast<Control>()).ToArray();
+				Assert.True(held.Length > 2);
+				Ui.Click(form, "Menu", "Cancel");
+				// Each control is taken off its sheet before the tabs are disposed.
+				Assert.DoesNotContain(held, c => c.Parent != null || c.IsDisposed);
+			}
+		}
+
+		[Fact]
+		public void SmileyGridTakesAStraySpaceAndARebuild()
+		{
+			using (TestApp app = new TestApp())
+			{
+				File.WriteAllText(app.Dir + "smileys.config", ":-) 0  ;-) 1 :-( \n");
+				var form = StartWith(app);
+				object grid = typeof(gsForm).GetField("GridSmiles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+				grid.GetType().GetMethod("CalcSizes").Invoke(grid, null);
+				Assert.Equal(":-)", grid.GetType().GetMethod("GetSmiletext").Invoke(grid, null));
+				// A word with no index leaves no smiley: Enter then inserts nothing.
+				ConfigParser.Instance.settings_smileys = ":-)";
+				grid.GetType().GetMethod("CalcSizes").Invoke(grid, null);
+				Ui.Key((Control)grid, Keys.Down);
+				Assert.Null(grid.GetType().GetMethod("GetSmiletext").Invoke(grid, null));
+			}
+		}
+
+		[Fact]
+		public void ClosingAChatTabTellsThePluginsWhichContact()
+		{
+			using (TestApp app = new TestApp())
+			{
+				var form = StartWith(app, "Friends;111;Ann;1");
+				object closed = null;
+				Global.NotifyQueue.OnCloseContactDialog += o => closed = o;
+				ContactItem ann = Global.Contacts.Find("ICQ:111");
+				form.twContactList.SelectedNode = ((ContactIFace)ann["interface"]).node;
+				Ui.Click(form, "Message");
+				Ui.Click(form, "Menu", "Close");
+				Assert.Same(ann, closed);
+			}
+		}
+
+		[Fact]
 		public void AboutShowsTheVersionsAndTheLogo()
 		{
 			using (TestApp app = new TestApp())

@@ -239,7 +239,11 @@ namespace mChat.CfgView
 				pool += fi.Name;
 			}
 
-			pool += "|Empty";
+			if (pool != string.Empty)
+			{
+				pool += "|";
+			}
+			pool += "Empty";
 			dt[index] = string.Format(dt[index], pool);
 		}
 
@@ -385,7 +389,8 @@ namespace mChat.CfgView
 					(o as mChatConfigControlPlugin).CloseConfig();
 				}
 
-				foreach (Control c in tabControl.GetItem(i).tabsheet.Controls)
+				// A copy is walked, since removing from the collection being walked skips controls.
+				foreach (Control c in new ArrayList(tabControl.GetItem(i).tabsheet.Controls))
 				{
 					tabControl.GetItem(i).tabsheet.Controls.Remove(c);
 					c.Parent = null;

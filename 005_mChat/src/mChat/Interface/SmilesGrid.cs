@@ -79,17 +79,18 @@ namespace mChat.Interface
             string s = ConfigParser.Instance.settings_smileys;
 
             // The setting is pairs of text and image index separated by spaces; underscores in the
-            // text stand for spaces. An odd count of words makes the last read run past the array.
-            string[] smilelist = s.Split(new char[] { ' ' });
+            // text stand for spaces. Empty words are skipped, and a last word without an index is
+            // left out.
+            string[] smilelist = s.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
             indexes.Clear();
+            items.Clear();
 
-            for (int i = 0; i < smilelist.Length; i+=2)
+            for (int i = 0; i + 1 < smilelist.Length; i+=2)
             {
                 string smile = smilelist[i].Replace('_',' ');
                 string index = smilelist[i+1];
-                // Duplicate image indexes keep only the first text. The items table is not
-                // cleared, so indexes already seen in an earlier call are skipped.
+                // Duplicate image indexes keep only the first text.
                 if ( items.Contains(index) == false )
                 {
                     items.Add(index, smile);
@@ -118,12 +119,13 @@ namespace mChat.Interface
 
         }
         /// <summary>
-        /// Returns null when the cursor is past the last smiley.
+        /// Returns null when the cursor is past the last smiley, or on no cell (a grid without
+        /// smileys has no rows, and a key leaves its cursor on row -1).
         /// </summary>
         public string GetSmiletext()
         {
             int index = Col + Row * ColCount;
-            if (index >= indexes.Count)
+            if (index < 0 || index >= indexes.Count)
             {
                 return null;
             }

@@ -859,24 +859,27 @@ namespace mChat.Interface
 			if ( ci.options.AsBool("AuthRequired") )
 			{
 				String BeforeText = ii.node.BeforeText;
-				// The marker is removed from a local copy only. The node text is then either set
-				// to the bare marker or appended to.
-				BeforeText = BeforeText.Replace("*IMG14,6","");
+				// The marker is taken out of the text first, so repeated updates keep one marker.
+				BeforeText = BeforeText.Replace(" *IMG14,6","").Replace("*IMG14,6","");
 				if (BeforeText == String.Empty)
 					ii.node.BeforeText = "*IMG14,6";
 				else
-					ii.node.BeforeText += " *IMG14,6";
+					ii.node.BeforeText = BeforeText + " *IMG14,6";
 			}
+			else
+				ii.node.BeforeText = ii.node.BeforeText.Replace(" *IMG14,6","").Replace("*IMG14,6","");
 			//Set/UnSet Birthday
 			if ( this.opt_SharikEnable && ci.nsave.AsBool("STATUS_BIRTHDAY") )
 			{
 				String BeforeText = ii.node.BeforeText;
-				BeforeText = BeforeText.Replace("*IMG12,6","");
+				BeforeText = BeforeText.Replace(" *IMG12,6","").Replace("*IMG12,6","");
 				if (BeforeText == String.Empty)
 					ii.node.BeforeText = "*IMG12,6";
 				else
-					ii.node.BeforeText += " *IMG12,6";
+					ii.node.BeforeText = BeforeText + " *IMG12,6";
 			}
+			else
+				ii.node.BeforeText = ii.node.BeforeText.Replace(" *IMG12,6","").Replace("*IMG12,6","");
 
 			mChat.Core.Global.Contacts.SetAdditionalIcons(ii.node,ci,this.opt_show_xstatus_and_client,this.opt_show_clientico,this.opt_show_xstatus, this.opt_override_status_by_xstatus );
 			// Icon priority on the contact-list node is unread (46), then typing (30), then status
@@ -2132,7 +2135,7 @@ namespace mChat.Interface
 								if(dr == DialogResult.No)
 									return;
 							}
-							mChat.Core.Global.NotifyQueue.onCloseContactDialog(eventdata);
+							mChat.Core.Global.NotifyQueue.onCloseContactDialog(ci);
 							// ii.tb is cleared so that OpenMsgTab builds a new tab and dialog the
 							// next time the contact is opened.
 							ii.tb = null;
