@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -115,6 +116,13 @@ namespace mChat.Tests
 		{
 			typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(c, new object[] { e });
 			Application.DoEvents();
+		}
+
+		/// <summary>A grid that keeps the cell its last paint showed as current.</summary>
+		class Grid : ExtControls.DrawGrid
+		{
+			public Point Current = new Point(-1, -1);
+			protected override void OnSmileChange_IxriLor(int col, int row) { Current = new Point(col, row); }
 		}
 
 		[Fact]
@@ -342,6 +350,26 @@ namespace mChat.Tests
 					Chat(ii).ColorValues[ExtControls.ChatColorType.DefaultText].ToArgb().ToString());
 				Assert.Equal(255, Chat(ii).ColorValues[ExtControls.ChatColorType.IncomingBack].A);
 				Assert.True(Convert.ToInt32(ConfigParser.Instance["newchat_inc_back_color"]) < 0);
+			}
+		}
+
+		[Fact]
+		public void GridCursorStaysOnTheLastCellWhenRowsAndColumnsGo()
+		{
+			using (Grid grid = new Grid())
+			using (Bitmap b = new Bitmap(400, 300))
+			using (Graphics g = Graphics.FromImage(b))
+			{
+				grid.Size = b.Size;
+				for (int i = 0; i < 9; i++)
+				{
+					Ui.Key(grid, Keys.Down);
+					Ui.Key(grid, Keys.Right);
+				}
+				grid.RowCount = 5;
+				grid.ColCount = 3;
+				Invoke(grid, "OnPaint", new PaintEventArgs(g, new Rectangle(Point.Empty, b.Size)));
+				Assert.Equal(new Point(2, 4), grid.Current);
 			}
 		}
 

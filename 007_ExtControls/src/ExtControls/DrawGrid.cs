@@ -212,7 +212,8 @@ namespace ExtControls
                 this.rowHeights = check_int_array_len(this.rowHeights, this.rowCount);
 
                 // This can happend after calling clear()
-                if (this.row >= this.rowCount) this.row = this.rowCount;
+                // The cursor goes to the last row, or to row 0 as in a new grid when none is left
+                if (this.row >= this.rowCount) this.row = Math.Max(this.rowCount - 1, 0);
 
                 // Apply default row height to new rows
                 if (this.rowCount > oldRowCount)
@@ -248,7 +249,7 @@ namespace ExtControls
                 this.colWidths = check_int_array_len(this.colWidths, this.colCount);
 
                 // This can happend after calling clear()
-                if (this.col >= this.colCount) this.col = this.colCount;
+                if (this.col >= this.colCount) this.col = Math.Max(this.colCount - 1, 0);
 
                 // Apply default column width to new rows
                 if (this.colCount > oldColCount)

@@ -94,7 +94,7 @@ namespace ExtControls
 				int oldRowCount = rowCount;
 				rowCount = value;
 				rowHeights = check_int_array_len(rowHeights, rowCount);
-				if (row >= rowCount) row = rowCount;
+				if (row >= rowCount) row = Math.Max(rowCount - 1, 0);
 				if (rowCount > oldRowCount) 
 				{
 					for (int i = oldRowCount; i < rowCount; ++i) rowHeights[i] = defaultRowHeight;
@@ -114,7 +114,7 @@ namespace ExtControls
 				int oldColCount = colCount;
 				colCount = value;
 				colWidths = check_int_array_len(colWidths, colCount);
-				if (col >= colCount) col = colCount;
+				if (col >= colCount) col = Math.Max(colCount - 1, 0);
 				if (colCount > oldColCount) 
 				{
 					for (int i = oldColCount; i < colCount; ++i) colWidths[i] = defaultColWidth;
@@ -148,8 +148,8 @@ namespace ExtControls
 				row = value;
 				keepCursorInView();
 
+				// Also reports the position change.
 				afterGridChange();
-				OnGridChange(ChangeState.PosChanged);
 			}
 		}
 
@@ -246,8 +246,10 @@ namespace ExtControls
 			if (x > 0 && leftCol != 0) 
 			{
 				vColCount = 0;
+				x = getVisWidth();
 				for (int i = colCount - 1; i >= 0; --i)
 				{
+					if (x <= 0) break;
 					x -= colWidths[i];
 					if (showGridLines) x--;
 					vColCount++;
@@ -522,7 +524,7 @@ namespace ExtControls
 			int gridHeight = totalHeight;
 
 			totalHeight = 0;
-			for (int r = topRow; r < rowCount; ++r)
+			for (int r = topRow; r < rowCount && showGridLines; ++r)
 			{
 				totalHeight += rowHeights[r];
 				if (showGridLines) ++totalHeight;
@@ -531,7 +533,7 @@ namespace ExtControls
 			}
 
 			totalWidth = 0;
-			for (int c = leftCol; c < colCount; ++c)
+			for (int c = leftCol; c < colCount && showGridLines; ++c)
 			{
 				totalWidth += colWidths[c];
 				if (showGridLines) ++totalWidth;
