@@ -128,9 +128,9 @@ namespace ExtControls
                 // The array only grows; shrinking the count keeps the old entries.
                 rowHeights = check_int_array_len(rowHeights, rowCount);
 
-                // Clamps to rowCount, which is one past the last row, not to the last row itself.
+                // Clamps to the last row, or to row 0 as in a new grid when none is left.
                 if (row >= rowCount)
-                    row = rowCount;
+                    row = Math.Max(rowCount - 1, 0);
 
                 // Only newly added rows get the default height; existing rows keep custom heights.
                 if (rowCount > old)
@@ -160,7 +160,7 @@ namespace ExtControls
                 colWidths = check_int_array_len(colWidths, colCount);
 
                 if (col >= colCount)
-                    col = colCount;
+                    col = Math.Max(colCount - 1, 0);
 
                 if (colCount > old)
                 {
@@ -201,9 +201,8 @@ namespace ExtControls
                 row = value;
 
                 keepCursorInView();
+                // Also reports the position change.
                 afterGridChange();
-
-                OnGridChange(ChangeState.PosChanged);
             }
         }
 
@@ -346,12 +345,17 @@ namespace ExtControls
 
                 vColCount++;
             }
-            // Unlike the row version, vw is not reset before counting back from the last column.
+            // Space is left after the last column while scrolled right: count again from the
+            // right, how many columns fit when the last column is on screen.
             if (vw > 0 && leftCol != 0)
             {
                 vColCount = 0;
+                vw = getVisWidth();
                 for (i = (colCount - 1); i >= 0; i--)
                 {
+                    if (vw <= 0)
+                        break;
+
                     vw -= colWidths[i];
                     if (showGridLines)
                         vw -= 1;
@@ -720,7 +724,7 @@ namespace ExtControls
             int end0Y = startY;
 
             startY = 0;
-            for (int i = topRow; i < rowCount; i++)
+            for (int i = topRow; i < rowCount && showGridLines; i++)
             {
                 startY += rowHeights[i];
                 if (showGridLines) startY += 1;
@@ -731,7 +735,7 @@ namespace ExtControls
                 g.DrawLine(lines_pen, 0, startY - 1, end0X - 1, startY - 1);
             }
             startX = 0;
-            for (int j = leftCol; j < colCount; j++)
+            for (int j = leftCol; j < colCount && showGridLines; j++)
             {
                 startX = startX + colWidths[j];
                 if (showGridLines)
