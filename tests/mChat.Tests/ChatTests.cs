@@ -118,6 +118,13 @@ namespace mChat.Tests
 			Application.DoEvents();
 		}
 
+		/// <summary>Presses and releases at x, y, as a tap on the device does.</summary>
+		static void Tap(Control c, int x, int y)
+		{
+			Invoke(c, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+			Invoke(c, "OnClick", EventArgs.Empty);
+		}
+
 		/// <summary>A grid that keeps the cell its last paint showed as current.</summary>
 		class Grid : ExtControls.DrawGrid
 		{
@@ -342,7 +349,15 @@ namespace mChat.Tests
 					if (c is mChat.Controls.fenlerenTab && c != form.tabControl)
 						sheet = ((mChat.Controls.fenlerenTab)c).Selected.tabsheet;
 				((ComboBox)sheet.Controls[0]).SelectedIndex = 2;
+				// A size typed in the tree's editor stays when the next tap is on a row without one.
+				ExtControls.PropertyTree tree = (ExtControls.PropertyTree)sheet.Controls[2];
+				int h = tree.DefaultRowHeight + 1;
+				Tap(tree, 4, h / 2);
+				Tap(tree, tree.Width - tree.ScrollBarWidth - 4, h + h / 2);
+				tree.Controls[2].Text = "12";
+				Tap(tree, 4, 2 * h + h / 2);
 				Ui.Click(form, "Ok");
+				Assert.Equal("12", ConfigParser.Instance["newchat_font_size"]);
 				Assert.Equal("True", ConfigParser.Instance["newchat_show_nick"]);
 				Assert.Equal("False", ConfigParser.Instance["newchat_use_smiles"]);
 				Assert.Contains("newchat_show_nick=True", File.ReadAllText(app.Dir + "mChat.config"));

@@ -127,8 +127,8 @@ public class PropertyTree : VirtualTree
 
 		// Обрабатываем клик.
 		if(!property.clickReaction(realClicked)) {
-			// When the property does not want editing, an open editor is hidden without saving its
-			// text.
+			// When the property does not want editing, an open editor is saved and hidden.
+			readEditedValue();
 			textBox.Visible = false;
 			return;
 		}
