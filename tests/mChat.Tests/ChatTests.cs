@@ -318,6 +318,9 @@ namespace mChat.Tests
 				Assert.Equal("9", ConfigParser.Instance["newchat_font_size"]);
 				ContactIFace ii = Open(form, Ann);
 				ExtControls.ChatControl chat = Chat(ii);
+				// An empty chat has no current message, so Copy copies nothing.
+				Ui.Click(form, "Menu", "Edit", "Copy");
+				Assert.Equal(-1, chat.CurrentIndex);
 				Send(form, ii, "hello :-)");
 				Receive(Msg(Ann, "yo", mChatMessageType.MESSAGE));
 				Receive(Msg(Ann, "Ann is away", mChatMessageType.statusChanged));
