@@ -386,6 +386,7 @@ namespace ExtControls
 			cur_mess.ParseAndAddText(text, gr, use_grwidth, this, Element.ElType.Other, text_font,
 				smiles_enabled);
 			cur_mess.AddLF(true);
+			gr.Dispose();
 
 			if(new_mess)
 			{
@@ -538,8 +539,10 @@ namespace ExtControls
 				{
 					case ChatSelectType.Text:
 						// Relative to the text, which Paint draws inside the margins.
-						bool have_click			= GetItem(item_index).CalcSelData(this.CreateGraphics(),
+						Graphics click_gr		= this.CreateGraphics();
+						bool have_click			= GetItem(item_index).CalcSelData(click_gr,
 							xp - horiz_ident, real_y - coords1[item_index] - indent_size, this, ref click_sel_pos);
+						click_gr.Dispose();
 						if(have_click)
 						{
 							click_sel_pos.message	= item_index;
@@ -919,9 +922,11 @@ namespace ExtControls
 				SelectionData cur_pos;	// updatable
 
 				cur_pos		= new SelectionData();
+				Graphics gr		= this.CreateGraphics();
 				bool have_data	= GetItem(item_index).CalcSelData(
-					this.CreateGraphics(),
+					gr,
 					xp - horiz_ident, real_y - coords1[item_index] - indent_size, this, ref cur_pos);
+				gr.Dispose();
 
 				if(have_data)
 				{
@@ -1006,6 +1011,7 @@ namespace ExtControls
 				mess.RefillText(gr, text_font, header_font, use_grwidth, this,
 					last_smiles_enabled);
 			}
+			gr.Dispose();
 		}
 
 		/// <summary>
@@ -1031,6 +1037,7 @@ namespace ExtControls
 					cur_coord++;
 				}
 			}
+			gr.Dispose();
 		}
 
 		/// <summary>
@@ -1078,6 +1085,18 @@ namespace ExtControls
 
 		private void CreateGraphicsData()
 		{
+			// The previous set, made all at once, is released first.
+			if(text_font != null)
+			{
+				foreach(IDisposable old in new IDisposable[] { text_font, header_font, link_font,
+					link_brush, other_text_brush, ctrl_back_brush, inc_text_brush, out_text_brush,
+					inc_header_brush, out_header_brush, delim_pen, inc_brush, out_brush, sys_info_brush,
+					auth_brush, sel_brush, hist_inc_bush, hist_out_brush, sel_pen })
+				{
+					old.Dispose();
+				}
+			}
+
 			// Fonts
 			text_font	= new Font("Tahoma", font_size, FontStyle.Regular);
 			// Headers use a font one point smaller than the message text.
@@ -1124,8 +1143,12 @@ namespace ExtControls
 
 			// Draw on buffer bitmap and then on screen
 			Bitmap buffer	= GetBitmap(GetGrWidth(), GetGrHeight());
-			PaintOnGraphics(Graphics.FromImage(buffer));
-			this.CreateGraphics().DrawImage(buffer, 0, 0);
+			Graphics buffer_gr	= Graphics.FromImage(buffer);
+			PaintOnGraphics(buffer_gr);
+			buffer_gr.Dispose();
+			Graphics screen_gr	= this.CreateGraphics();
+			screen_gr.DrawImage(buffer, 0, 0);
+			screen_gr.Dispose();
 		}
 
 		private int GetDataHeight()

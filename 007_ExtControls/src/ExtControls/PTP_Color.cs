@@ -23,7 +23,9 @@ namespace ExtControls
             int mrg = rect.Height / 8;
             Rectangle frame = new Rectangle(rect.Left + mrg, rect.Top + mrg, rect.Width - 2 * mrg - 1, rect.Height - 2 * mrg - 1);
             // A new brush is made on every draw of the swatch.
-            g.FillRectangle(new SolidBrush(color), frame);
+            Brush brush = new SolidBrush(color);
+            g.FillRectangle(brush, frame);
+            brush.Dispose();
             g.DrawRectangle(pen, frame);
 
             return true;
@@ -49,6 +51,7 @@ namespace ExtControls
                     color = diag.Color;
                     invalidateValue();
                 }
+                diag.Dispose();
             }
 
             return false;

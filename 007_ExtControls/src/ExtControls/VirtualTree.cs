@@ -79,7 +79,9 @@ namespace ExtControls
         {
             // Rounds to the nearest pixel; for example a text height of 14 with 12/10 gives 16.8 +
             // 0.5, truncated to 17.
-            this.DefaultRowHeight = (int)(numerator * this.CreateGraphics().MeasureString("#", this.textFont).Height / denominator + 0.5);
+            Graphics g = this.CreateGraphics();
+            this.DefaultRowHeight = (int)(numerator * g.MeasureString("#", this.textFont).Height / denominator + 0.5);
+            g.Dispose();
         }
 
         /// <summary>

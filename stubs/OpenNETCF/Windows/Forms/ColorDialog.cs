@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace OpenNETCF.Windows.Forms
 {
-	public class ColorDialog
+	public class ColorDialog : System.IDisposable
 	{
 		private System.Windows.Forms.ColorDialog dialog = new System.Windows.Forms.ColorDialog();
 
@@ -21,6 +21,11 @@ namespace OpenNETCF.Windows.Forms
 		public DialogResult ShowDialog()
 		{
 			return dialog.ShowDialog();
+		}
+
+		public void Dispose()
+		{
+			dialog.Dispose();
 		}
 	}
 }

@@ -318,7 +318,9 @@ namespace mChat.Plugins.Chat
 
             // The vertical gap is one third of a text line height plus one pixel, truncated. With
             // a 14-pixel line it is (14+1)/3 = 5.
-            int Ver_sep = (int)(tab_control.CreateGraphics().MeasureString("#", tab_control.Font).Height+1)/3;
+            Graphics tab_g = tab_control.CreateGraphics();
+            int Ver_sep = (int)(tab_g.MeasureString("#", tab_control.Font).Height+1)/3;
+            tab_g.Dispose();
             fenlerenTabItem ti = tab_control.AddItem(mChat.Core.ConfigParser.Instance.GetLangValue("[plug.newchat]config"), Color.LightGray);
             // The tab carries the plugin so the host can tell which plugin owns this page.
             ti.Tag = this;
@@ -328,7 +330,9 @@ namespace mChat.Plugins.Chat
 
             Label lbl_preset = new Label();
             lbl_preset.Text = ConfigParser.Instance.GetLangValue("[plug.newchat]preset")+": ";
-            lbl_preset.Width = (int)(ti.CreateGraphics().MeasureString(lbl_preset.Text, lbl_preset.Font).Width+4);
+            Graphics ti_g = ti.CreateGraphics();
+            lbl_preset.Width = (int)(ti_g.MeasureString(lbl_preset.Text, lbl_preset.Font).Width+4);
+            ti_g.Dispose();
             lbl_preset.Top = Ver_sep;
             lbl_preset.Left = Ver_sep;
 
