@@ -124,7 +124,7 @@ namespace mChat.Tests
 		[Fact]
 		public void SmileyGridTakesAStraySpaceAndARebuild()
 		{
-			using (TestApp app = new TestApp())
+			using (TestApp app = new TestApp("Chat"))
 			{
 				File.WriteAllText(app.Dir + "smileys.config", ":-) 0  ;-) 1 :-( \n");
 				var form = StartWith(app);

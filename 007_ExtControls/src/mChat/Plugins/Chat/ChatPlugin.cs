@@ -104,11 +104,11 @@ namespace mChat.Plugins.Chat
 
             // Загрузка смайлов
             this.smiles.Clear();
-            string[] smiles = ConfigParser.Instance.settings_smileys.Split(new char[] {' '});
+            string[] smiles = ConfigParser.Instance.settings_smileys.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
             // Entries come in pairs: a name with '_' standing for a space, then its index in the
-            // smiley strip. An odd count of tokens makes smiles[index+1] run past the end and
-            // throw, and a non-numeric index throws in Convert.ToInt32.
-            for (int index=0; index<smiles.Length; index+=2)
+            // smiley strip. Empty words are skipped and a last name without an index is left out;
+            // a non-numeric index throws in Convert.ToInt32.
+            for (int index=0; index+1<smiles.Length; index+=2)
             {
                 this.smiles.AddCorr(smiles[index].Replace('_', ' '), Convert.ToInt32(smiles[index+1]));
             }
