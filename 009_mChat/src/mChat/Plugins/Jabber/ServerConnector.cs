@@ -72,6 +72,8 @@ namespace mChat.Plugins.Jabber
         bool NeedToCompress;
         Inflater Inflata = new Inflater();
         Deflater Deflata = new Deflater(9);
+        // Keeps the bytes of a character that a read or chunk boundary splits for the next read.
+        Decoder Utf8Decoder = Encoding.UTF8.GetDecoder();
         ulong iID;
 
         public Hashtable ContactsHashTable = new Hashtable();
@@ -188,12 +190,14 @@ namespace mChat.Plugins.Jabber
                         client = new TcpClient();
                         System.Net.Sockets.Socket sock_connection = null;
                         string proxy_port = String.Empty;
+                        // The setting keeps its "host:port" form for the next connect.
+                        string proxy_host = String.Empty;
                         int I = this.settings_proxyaddress.IndexOf(":");
                         if (I > 0)
                         {
                             string[] proxy_split = this.settings_proxyaddress.Split(new char[] { ':' });
                             proxy_port = proxy_split[1];
-                            this.settings_proxyaddress = proxy_split[0];
+                            proxy_host = proxy_split[0];
                         }
                         else
                         {
@@ -202,12 +206,12 @@ namespace mChat.Plugins.Jabber
                         }
                         if (this.settings_proxytype.ToLower() == "socks5")
                         {
-                            sock_connection = Proxies.ConnectViaSocks5Proxy(connect_serv, serverport, this.settings_proxyaddress, Int32.Parse(proxy_port), this.settings_proxylogin, this.settings_proxypass);
+                            sock_connection = Proxies.ConnectViaSocks5Proxy(connect_serv, serverport, proxy_host, Int32.Parse(proxy_port), this.settings_proxylogin, this.settings_proxypass);
                         }
 
                         if (this.settings_proxytype.ToLower() == "http")
                         {
-                            sock_connection = Proxies.ConnectViaHTTPProxy(connect_serv, serverport, this.settings_proxyaddress, Int32.Parse(proxy_port), this.settings_proxylogin, this.settings_proxypass);
+                            sock_connection = Proxies.ConnectViaHTTPProxy(connect_serv, serverport, proxy_host, Int32.Parse(proxy_port), this.settings_proxylogin, this.settings_proxypass);
                         }
                         if (sock_connection != null)
                         {
@@ -908,6 +912,7 @@ namespace mChat.Plugins.Jabber
 
                 Deflata.Reset();
                 Inflata.Reset();
+                Utf8Decoder.Reset();
                 iID = 0;
 
                 this.sFragPacket = String.Empty;
@@ -1270,7 +1275,7 @@ namespace mChat.Plugins.Jabber
                                 XmlNode Ydelivered = root.ChildNodes[i]["delivered"];
                                 if ((dataForCall4 != "error" & dataForCall4 != "groupchat") & Ydelivered != null & !(this.DeliverySilence))
                                 {
-                                    SendToServ("<message to=\"" + dataForCall3 + "\"><x xmlns=\"jabber:x:event\"><delivered/><id>" + dataForCall5 + "</id></x></message>");
+                                    SendToServ("<message to=\"" + System.Security.SecurityElement.Escape(dataForCall3) + "\"><x xmlns=\"jabber:x:event\"><delivered/><id>" + System.Security.SecurityElement.Escape(dataForCall5) + "</id></x></message>");
                                 }
                                 break;
                             }
@@ -2150,12 +2155,12 @@ namespace mChat.Plugins.Jabber
                                         }
                                     }
 
-                                    SendToServ("<iq type=\"result\" to=\"" + dataForCall3 + "\" id=\"" + dataForCall5 + "\"><query xmlns=\"jabber:iq:version\">" + forXML_Soft + forXML_Ver + forXML_OS + "</query></iq>");
+                                    SendToServ("<iq type=\"result\" to=\"" + System.Security.SecurityElement.Escape(dataForCall3) + "\" id=\"" + System.Security.SecurityElement.Escape(dataForCall5) + "\"><query xmlns=\"jabber:iq:version\">" + forXML_Soft + forXML_Ver + forXML_OS + "</query></iq>");
                                     return;
                                 }
                                 else
                                 {
-                                    SendToServ("<iq type=\"result\" to=\"" + dataForCall3 + "\" id=\"" + dataForCall5 + "\"><query xmlns=\"jabber:iq:version\"><name>" + SoftwareName + "</name><version>" + JVer + "</version><os>" + OSVer + "</os></query></iq>");
+                                    SendToServ("<iq type=\"result\" to=\"" + System.Security.SecurityElement.Escape(dataForCall3) + "\" id=\"" + System.Security.SecurityElement.Escape(dataForCall5) + "\"><query xmlns=\"jabber:iq:version\"><name>" + SoftwareName + "</name><version>" + JVer + "</version><os>" + OSVer + "</os></query></iq>");
                                     return;
                                 }
                             }
@@ -2532,7 +2537,9 @@ namespace mChat.Plugins.Jabber
                                                                         psst = ".bmp";
                                                                         break;
                                                                     default:
-                                                                        if (tpo.IndexOf("/") > 0)
+                                                                        // Another type names an extension only when it is one of the image
+                                                                        // ones above: the saved file is opened by its extension.
+                                                                        if (tpo.IndexOf("/") > 0 && Array.IndexOf(new string[] { "jpg", "gif", "png", "bmp" }, tpo.Substring(tpo.IndexOf("/") + 1)) >= 0)
                                                                         {
                                                                             psst = "." + tpo.Substring(tpo.IndexOf("/") + 1);
                                                                         }
@@ -2734,7 +2741,8 @@ namespace mChat.Plugins.Jabber
                         if (ds > 0)
                         {
                             Temp_UnpackedSize += Convert.ToUInt64(ds);
-                            retBuffer += Encoding.UTF8.GetString(outtemp, 0, ds);
+                            char[] outchars = new char[Utf8Decoder.GetCharCount(outtemp, 0, ds)];
+                            retBuffer += new string(outchars, 0, Utf8Decoder.GetChars(outtemp, 0, ds, outchars, 0));
                         }
                     } while (ds > 0);
                 }
@@ -2748,7 +2756,8 @@ namespace mChat.Plugins.Jabber
             }
             else
             {
-                retBuffer = System.Text.Encoding.UTF8.GetString(datain, 0, count);
+                char[] inchars = new char[Utf8Decoder.GetCharCount(datain, 0, count)];
+                retBuffer = new string(inchars, 0, Utf8Decoder.GetChars(datain, 0, count, inchars, 0));
             }
 
             if (WriteLog & !IsLogin)
@@ -2871,22 +2880,27 @@ namespace mChat.Plugins.Jabber
                 msg.InterfaceNotification = mChat.Core.mChatMessageNotificationType.SilentUpdate;
                 mChat.Core.Global.NotifyQueue.onIncomingMessage(msg);
             }
-            if (NeedToCompress)
+            // The window's thread and the receive thread both send: one packet at a time goes
+            // through the compressor and onto the stream, in the same order.
+            lock (Deflata)
             {
-                byte[] unpackedBytes = System.Text.Encoding.UTF8.GetBytes(simple_packet);
-                TempBuf = CompressIt(unpackedBytes, 0, unpackedBytes.Length);
-            }
-            else
-            {
-                TempBuf = Encoding.UTF8.GetBytes(simple_packet);
-            }
-            if (netstream != null)
-            {
-                if (!(tmr.Enabled))
+                if (NeedToCompress)
                 {
-                    tmr.Enabled = true;
+                    byte[] unpackedBytes = System.Text.Encoding.UTF8.GetBytes(simple_packet);
+                    TempBuf = CompressIt(unpackedBytes, 0, unpackedBytes.Length);
                 }
-                netstream.BeginWrite(TempBuf, 0, TempBuf.Length, new AsyncCallback(StopTimerQuickly), netstream);
+                else
+                {
+                    TempBuf = Encoding.UTF8.GetBytes(simple_packet);
+                }
+                if (netstream != null)
+                {
+                    if (!(tmr.Enabled))
+                    {
+                        tmr.Enabled = true;
+                    }
+                    netstream.BeginWrite(TempBuf, 0, TempBuf.Length, new AsyncCallback(StopTimerQuickly), netstream);
+                }
             }
         }
 
@@ -4191,7 +4205,7 @@ namespace mChat.Plugins.Jabber
                     message = osdoc.DocumentElement.OuterXml;
                 }
             }
-            string mtout = "<message xmlns=\"jabber:client\" to=\"" + mjid + mto + "\" type=\"" + mtype + "\" id=\"" + this.GetNextID() + "\">" + mtopic + message + mack + "</message>";
+            string mtout = "<message xmlns=\"jabber:client\" to=\"" + System.Security.SecurityElement.Escape(mjid + mto) + "\" type=\"" + mtype + "\" id=\"" + this.GetNextID() + "\">" + mtopic + message + mack + "</message>";
             SendToServ(mtout);
             return;
         }
