@@ -290,8 +290,8 @@ namespace mChat.Plugins.Jabber
 			fenlerenTabItem tbi = tabControl.AddItem(ConfigParser.Instance.GetLangValue("[plug.jabber]jabbersrvtab"),Color.LightGray);
 			services_tab = tbi;
 			
-			// This multiplier ignores settings_force_qvgamode, unlike the one in StartConfig.
-			int multiplicator = ConfigParser.Instance.settings_vgamode ? 2: 1;
+			// Sizes double in VGA mode unless QVGA is forced, as in StartConfig.
+			int multiplicator = (ConfigParser.Instance.settings_vgamode && !ConfigParser.Instance.settings_force_qvgamode) ? 2: 1;
 
 			ComboBox cb = new ComboBox();
 			cb.Left = 0;
@@ -391,6 +391,17 @@ namespace mChat.Plugins.Jabber
 
 		private void ReadServiceParam_CreateControls(Object sender, EventArgs args)
 		{
+			// A reply that comes after the settings were closed has no list to fill.
+			if (services_list == null) return;
+			// A form built by an earlier click goes with its list: the new form starts on an
+			// empty list of the same place and size.
+			fenlerenList old = services_list;
+			services_list = new fenlerenList();
+			services_list.Bounds = old.Bounds;
+			old.Parent.Controls.Add(services_list);
+			old.Parent.Controls.Remove(old);
+			old.Dispose();
+
 			// Keys are element tag names. "key" maps to its string value and every other field
 			// maps to its TextBox. A duplicate tag name makes Hashtable.Add throw.
 			services_data.Clear();

@@ -7,7 +7,7 @@ namespace mChat.Plugins.Jabber
 {
 	/// <summary>
 	/// TreeView that raises OnDoubleClick through an application-wide message filter. It registers
-	/// in the constructor and unregisters only when finalized.
+	/// in the constructor and unregisters when disposed (or, never disposed, when finalized).
 	/// </summary>
 	public class fenlerenTreeView:TreeView,OpenNETCF.Windows.Forms.IMessageFilter
 	{
@@ -24,6 +24,13 @@ namespace mChat.Plugins.Jabber
 		~fenlerenTreeView()
 		{
 			ApplicationEx.RemoveMessageFilter( this );
+		}
+		protected override void Dispose(bool disposing)
+		{
+			// The filter list holds the tree, so the finalizer alone would never run.
+			if (disposing)
+				ApplicationEx.RemoveMessageFilter( this );
+			base.Dispose(disposing);
 		}
 		public bool PreFilterMessage(ref OpenNETCF.Windows.Forms.Message m) 
 		{
