@@ -48,9 +48,13 @@ namespace CalvaVan.GoogleToken
                     Stream requestStream = req.GetRequestStream();
                     requestStream.Write(requestBytes, 0, requestBytes.Length);
                     requestStream.Close();
-                    HttpWebResponse res = (HttpWebResponse)req.GetResponse();
-                    Stream responseStream = res.GetResponseStream();
-                    string str = new StreamReader(responseStream).ReadToEnd();
+                    string str;
+                    // Closing the response closes its stream and gives the connection back.
+                    using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
+                    {
+                        Stream responseStream = res.GetResponseStream();
+                        str = new StreamReader(responseStream).ReadToEnd();
+                    }
                     // The reply is one key=value pair per line. Splitting on both '\n' and '\r'
                     // leaves empty entries for CRLF, and those match no prefix.
                     string[] keys = str.Split('\n', '\r');
@@ -116,9 +120,12 @@ namespace CalvaVan.GoogleToken
             requestStream.Write(requestBytes, 0, requestBytes.Length);
             requestStream.Close();
 
-            HttpWebResponse res = (HttpWebResponse)req.GetResponse();
-            Stream responseStream = res.GetResponseStream();
-            string str = (new StreamReader(responseStream)).ReadToEnd();
+            string str;
+            using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
+            {
+                Stream responseStream = res.GetResponseStream();
+                str = (new StreamReader(responseStream)).ReadToEnd();
+            }
             // Trims only line breaks at the ends; the rest of the body is returned as is.
             string token = str.Trim('\n', '\r');
             return token;

@@ -391,9 +391,14 @@ namespace mChat.Plugins.Jabber
                     e.ToString();                                                      
                 }                
             }
-            else
+            // The reply's type tells the outcome, whether it carries the query or not.
+            if (iq.Type == IqType.result)
             {
                 MessageBox.Show(ConfigParser.Instance.GetLangValue("[plug.jabber]registerok"));
+            }
+            else
+            {
+                MessageBox.Show(ConfigParser.Instance.GetLangValue("[plug.jabber]registerfail"));
             }
             
         }
