@@ -5,8 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using mChat.Controls;
 using mChat.Core;
 using mChat.Interface;
 using mChat.Plugins.Jabber;
@@ -284,6 +287,10 @@ namespace mChat.Tests
 				Until(() => r.Got("PEER:" + a, "hello ben"));
 				p.jc.SendMessage(p.Contact(a), "hi ann", false);
 				Until(() => r.Got("JABBER:" + b, "hi ann"));
+				// A long text of three-byte characters reaches the client in several reads.
+				string euros = new string('\u20ac', 80000);
+				r.Jabber.jc.SendMessage(r.Contact(b), euros, false);
+				Until(() => r.Got("PEER:" + a, euros));
 			}
 		}
 
@@ -360,6 +367,7 @@ namespace mChat.Tests
 		{
 			string a = srv.Account("ann"), b = srv.Account("ben");
 			srv.Roster(a, b, "", "both");
+			srv.Roster(b, a, "Ann", "both");
 			using (Rig r = new Rig(srv, a))
 			{
 				Peer p = r.Login(b);
@@ -367,13 +375,19 @@ namespace mChat.Tests
 				ContactItem console = new ContactItem();
 				console.ID = "sayd";
 				console.options["Proto"] = "PEER";
-				p.jc.SendMessage(console, "<iq type='set' id='v1'><vCard xmlns='vcard-temp'><FN>Ben Bell</FN><NICKNAME>benny</NICKNAME></vCard></iq>", false);
+				string svg = Convert.ToBase64String(Encoding.ASCII.GetBytes("<svg xmlns='http://www.w3.org/2000/svg'/>"));
+				p.jc.SendMessage(console, "<iq type='set' id='v1'><vCard xmlns='vcard-temp'><FN>Ben Bell</FN><NICKNAME>benny</NICKNAME><PHOTO><TYPE>image/svg+xml</TYPE><BINVAL>" + svg + "</BINVAL></PHOTO></vCard></iq>", false);
 				Until(() => File.Exists(Path.Combine(srv.Data, "localhost", "vcard", b.Split('@')[0] + ".dat")));
 				ContactItem ben = r.Contact(b);
 				r.Form.OpenMsgTab(ben, true);
-				Ui.Click(r.Form, "Menu", "Contact", "Info");
+				Assert.Equal(Lang("iqview"), Ui.Answer(DialogResult.No, () => Ui.Click(r.Form, "Menu", "Contact", "Info"), 15000));
 				Until(() => r.Got("JABBER:" + b, "Full name: Ben Bell\r\nNickname: benny"));
 				Assert.Equal("benny", ben.DisplayName);
+				// A photo whose type names no image extension the client knows is saved without one.
+				Assert.Equal(new[] { b }, Directory.GetFiles(r.App.Dir, b + "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+				// Ann's client answers a version request whose id holds a quote.
+				p.jc.SendMessage(console, "<iq type='get' to='" + a + "/mChat' id='v\"1'><query xmlns='jabber:iq:version'/></iq>", false);
+				Until(() => r.Got("PEER:" + a, "Name: mChat"));
 			}
 		}
 
@@ -399,6 +413,12 @@ namespace mChat.Tests
 				Until(() => r.Got("JABBER:" + room, "From: ben\r\nhi ann"));
 				p.jc.LetsLeaveRoom(room, "ben");
 				Until(() => gc.tree.Nodes[1].Nodes.Count == 0);
+				// The occupant tree filters the application's messages until its tab is closed.
+				System.Collections.IDictionary filters = (System.Collections.IDictionary)gc.tree.GetType().GetInterface("IMessageFilter").Assembly
+					.GetType("OpenNETCF.Windows.Forms.ApplicationEx").GetField("adapters", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				Assert.True(filters.Contains(gc.tree));
+				Ui.Click(r.Form, "Menu", "Close");
+				Assert.False(filters.Contains(gc.tree));
 			}
 		}
 
@@ -413,6 +433,37 @@ namespace mChat.Tests
 				Until(() => !r.Jabber.Connected());
 				Assert.Equal("JABBER", r.Menu());
 			}
+		}
+
+		[Fact]
+		public void EveryLoginGoesThroughTheProxy()
+		{
+			string a = srv.Account("ann");
+			// An HTTP proxy that refuses the tunnel each login asks for.
+			TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+			proxy.Start();
+			new Thread(() =>
+			{
+				try
+				{
+					while (true)
+						using (Socket s = proxy.AcceptSocket())
+						{
+							s.Receive(new byte[1024]);
+							s.Send(Encoding.ASCII.GetBytes("HTTP/1.0 403 Forbidden\r\n\r\n"));
+						}
+				}
+				catch { }
+			}) { IsBackground = true }.Start();
+			using (Rig r = new Rig(srv, a, false))
+			{
+				r.Jabber.jc.UseProxy = true;
+				r.Jabber.jc.settings_proxytype = "http";
+				r.Jabber.jc.settings_proxyaddress = "127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port;
+				for (int login = 0; login < 2; login++)
+					Assert.Equal(Lang("proxyerror"), Ui.Answer(DialogResult.OK, () => r.Status("Online"), 15000));
+			}
+			proxy.Stop();
 		}
 
 		static IEnumerable<T> All<T>(Control c) where T : Control
@@ -450,6 +501,47 @@ namespace mChat.Tests
 				Until(() => !r.Jabber.Connected());
 				r.Status("Online");
 				Until(() => r.Jabber.Connected());
+			}
+		}
+
+		[Fact]
+		public void ServiceRegistrationForm()
+		{
+			string a = srv.Account("ann"), b = srv.Account("ben");
+			srv.Roster(b, a, "Ann", "both");
+			using (Rig r = new Rig(srv, a))
+			{
+				Peer p = r.Login(b);
+				Until(() => r.Jabber.jc.DTL.Count > 0);
+				// Ben answers Ann's register request as a gateway does, through his XML console.
+				ContactItem console = new ContactItem();
+				console.ID = "sayd";
+				console.options["Proto"] = "PEER";
+				Action form = () => p.jc.SendMessage(console, "<iq type='result' to='" + a + "/mChat' id='g1'><query xmlns='jabber:iq:register'><instructions>Sign in</instructions><username/><password/></query></iq>", false);
+				Ui.Click(r.Form, "Menu", "Fast options", "Options");
+				All<ComboBox>(r.Form).Single(c => c.Items.Contains("conference.localhost")).Text = "conference.localhost";
+				Button register = All<Button>(r.Form).Single(c => c.Text == Lang("regservice"));
+				fenlerenTab tabs = (fenlerenTab)register.Parent.Parent.Parent;
+				tabs.SelectedIndex = Enumerable.Range(0, tabs.Count).Single(i => tabs.GetItem(i) == register.Parent.Parent);
+				// A second click builds the form again in place of the first: two boxes, one button.
+				for (int click = 0; click < 2; click++)
+				{
+					Button apply = All<Button>(r.Form).SingleOrDefault(c => c.Text == Lang("srvapply"));
+					register.PerformClick();
+					form();
+					Until(() => All<Button>(r.Form).Any(c => c.Text == Lang("srvapply") && c != apply));
+				}
+				Control rows = All<Button>(r.Form).Single(c => c.Text == Lang("srvapply")).Parent;
+				Assert.Equal(3, rows.Controls.Count);
+				// The form that comes after the settings are closed is dropped.
+				register.PerformClick();
+				Ui.Click(r.Form, "Ok");
+				Assert.Null(Ui.Answer(DialogResult.OK, () =>
+				{
+					form();
+					p.jc.SendMessage(p.Contact(a), "sent", false);
+					Until(() => r.Got("JABBER:" + b, "sent"));
+				}));
 			}
 		}
 	}
