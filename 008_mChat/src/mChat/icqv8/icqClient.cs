@@ -181,6 +181,7 @@ namespace mChat.Plugins.icq
        catch
        {}
       isHDR = true;
+      this.recvBytes = 0;
       isAuthServer = true;
       this.isReconnectToMainServer = false;
       this.ss = null;
@@ -327,6 +328,20 @@ namespace mChat.Plugins.icq
       }
       if (isHDR==true)
       {
+        // the 6 header bytes may come in parts: the rest is read in after those already here
+        this.recvBytes = this.recvBytes + bytes;
+        if (this.recvBytes < 6)
+        {
+          try
+          {
+            s.BeginReceive(so.buffer,this.recvBytes,6-this.recvBytes,0,new AsyncCallback(receiveSrvCallback), so);
+          }
+          catch
+          {
+            SrvDisconnect(false);
+          }
+          return;
+        }
         needBytes = so.buffer[4]*256+so.buffer[5];
         if (ConfigParser.Instance.settings_WriteDebugLog==true) 
         {
@@ -383,6 +398,7 @@ namespace mChat.Plugins.icq
         else
         {
           this.isHDR = true;
+          this.recvBytes = 0;
           MemoryStream pck = new MemoryStream();
           so.pck.Write(so.buffer,0,bytes);
           this.pck_counter++;
@@ -393,7 +409,7 @@ namespace mChat.Plugins.icq
             bindata.LogBufferInHex(so.buffer,bytes);
             WritePackToLog(so.pck,true);
           }
-          PStack.Enqueue(so.pck);
+          lock (this.PStack) PStack.Enqueue(so.pck);
           so.pck = null;
           try
           {
@@ -442,8 +458,11 @@ namespace mChat.Plugins.icq
       this.CloseFLAP(pck);
       try
       {
-        OutStack.Enqueue(pck);
-        this.PSEQ++;
+        lock (this.OutStack)
+        {
+          OutStack.Enqueue(pck);
+          this.PSEQ++;
+        }
       }
       catch
       {
@@ -453,8 +472,12 @@ namespace mChat.Plugins.icq
     }
     private void ProcessOutQueue()
     {
-      if (OutStack.Count==0) return;
-      MemoryStream pck = (MemoryStream) OutStack.Dequeue();
+      MemoryStream pck;
+      lock (this.OutStack)
+      {
+        if (OutStack.Count==0) return;
+        pck = (MemoryStream) OutStack.Dequeue();
+      }
       this.pck_counter++;
       SendTick();
       pck.Seek(0,SeekOrigin.Begin);
@@ -703,32 +726,36 @@ namespace mChat.Plugins.icq
     }
     public void Process()
     {
-      if (this.busy == true) return;
-      busy = true;
-      if (PStack.Count>0)
+      // receive callbacks run on pool threads: one at a time takes the packets, in their order
+      lock (this.PStack)
       {
-        MemoryStream pck = (MemoryStream) PStack.Dequeue();
-        pck.Seek(0,SeekOrigin.Begin);
-        if (isAuthServer==true)
+        if (this.busy == true) return;
+        busy = true;
+        if (PStack.Count>0)
         {
-          ConfigParser.Instance.Log("<Auth packet "+this.pck_counter.ToString());
-          this.AuthPacket(pck);
-        }
-        else 
-        {
-          ConfigParser.Instance.Log("<work packet "+this.pck_counter.ToString());
-          if (this.OnIncomingPacket!=null) foreach (mChatEvent me in OnIncomingPacket.GetInvocationList())
+          MemoryStream pck = (MemoryStream) PStack.Dequeue();
+          pck.Seek(0,SeekOrigin.Begin);
+          if (isAuthServer==true)
           {
-            pck.Seek(0,SeekOrigin.Begin);
-            me(pck);
+            ConfigParser.Instance.Log("<Auth packet "+this.pck_counter.ToString());
+            this.AuthPacket(pck);
           }
-          if (pck.Position == 0) this.WorkPacket(pck);
+          else 
+          {
+            ConfigParser.Instance.Log("<work packet "+this.pck_counter.ToString());
+            if (this.OnIncomingPacket!=null) foreach (mChatEvent me in OnIncomingPacket.GetInvocationList())
+            {
+              pck.Seek(0,SeekOrigin.Begin);
+              me(pck);
+            }
+            if (pck.Position == 0) this.WorkPacket(pck);
+          }
+        pck.Close();
         }
-      pck.Close();
+        SendTick();
+        busy = false;
+        if (PStack.Count>0) this.Process();
       }
-      SendTick();
-      busy = false;
-      if (PStack.Count>0) this.Process();
     }
     public void AuthPacket(MemoryStream pck)
     {
@@ -1249,7 +1276,7 @@ namespace mChat.Plugins.icq
       string rs = "Message undelivered:";
       if (type == 0x01 )
       rs +="too large";
-      this.SendMessage(uin,rs);
+      this.SendMessageEvent(uin,rs,false);
     }
     private string RecvOfflineMsg(MemoryStream pck)
     {
@@ -1893,11 +1920,15 @@ namespace mChat.Plugins.icq
       IPEndPoint epHost = null;
       try
       {
-        IpHost = Dns.GetHostByAddress(this.settings_proxyaddress);
+        IpHost = Dns.Resolve(this.settings_proxyaddress);
         epHost = new IPEndPoint(IpHost.AddressList[0], Convert.ToInt32(this.settings_proxyport));
       }
       catch
-      {}
+      {
+        this.disableAutoReconnect = true;
+        SendNetworkError(); // ошибка сети
+        return;
+      }
       // Создание экземпляра сокета для соединения с хостом.
       try
       {
@@ -1918,9 +1949,17 @@ namespace mChat.Plugins.icq
       // сработал если соединение с сервером установлено
       StateObject so = (StateObject) ar.AsyncState;
       Socket s = so.s;
+      if (s.Connected == false)
+      {
+        s.Close();
+        // nobody answered at the proxy's address: the attempt is over, so the next Connect tries anew
+        this.isConnecting = false;
+        SendNetworkError(); // ошибка сети
+        return;
+      }
       this.ss = s;
       // version,number methods [2] , method 0xp{0,2}
-      byte[] data = new byte [3] {5,1,2};
+      byte[] data = new byte [4] {5,2,0,2};
       s.Send(data,0,data.Length,0);
 
       //receive version and method
@@ -1941,6 +1980,8 @@ namespace mChat.Plugins.icq
       {
       bytes = s.EndReceive(ar);
       } catch {}
+      // the proxy closed the connection without an answer: the connect timeout ends the attempt
+      if (bytes == 0) return;
       byte mp = so.buffer[1];
       if (mp == 0xff)
       { // could not find method
@@ -2005,11 +2046,15 @@ namespace mChat.Plugins.icq
       isReconnectToMainServer = false;
       try
       {
-      IPAddress ip = IPAddress.Parse(this.settings_proxyaddress);
+      IPAddress ip = Dns.Resolve(this.settings_proxyaddress).AddressList[0];
       epHost = new IPEndPoint(ip, Convert.ToInt32(this.settings_proxyport));
       }
       catch
-      {}
+      {
+        this.disableAutoReconnect = true;
+        SendNetworkError(); // ошибка сети
+        return;
+      }
       // Создание экземпляра сокета для соединения с хостом.
       try
       {
@@ -2030,6 +2075,14 @@ namespace mChat.Plugins.icq
       // сработал если соединение с сервером установлено
       StateObject so = (StateObject) ar.AsyncState;
       Socket s = so.s;
+      if (s.Connected == false)
+      {
+        s.Close();
+        // nobody answered at the proxy's address: the attempt is over, so the next Connect tries anew
+        this.isConnecting = false;
+        SendNetworkError(); // ошибка сети
+        return;
+      }
       this.ss = s;
       string ss1 = "CONNECT "+so.ConnectAddr+":"+so.ConnectPort.ToString()+" HTTP/1.1\r\n\r\n";
       byte[] btg = System.Text.Encoding.ASCII.GetBytes(ss1);
@@ -2080,7 +2133,8 @@ namespace mChat.Plugins.icq
           }
         }
       }
-      if (toR)
+      // nothing more comes once the proxy has closed the connection
+      if (toR & bytes > 0)
       s.BeginReceive(so.buffer,0,1,0,new AsyncCallback(this.HTTP_recvProxyReply), so);
 
     }

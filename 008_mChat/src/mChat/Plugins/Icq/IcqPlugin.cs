@@ -19,6 +19,9 @@ namespace mChat.Plugins.icq
 
         private bool _first_init = true;
 
+        // one font for the settings controls, however often the configuration is opened
+        private Font configfont = new Font("Tahoma", 8, FontStyle.Regular);
+
         public IcqPlugin()
 		{
 			
@@ -149,8 +152,6 @@ namespace mChat.Plugins.icq
              // The lookup table is cleared because each StartConfig rebuilds every control, and
              // Hashtable.Add throws on a duplicate key.
              controls.Clear();
-
-             Font configfont = new Font("Tahoma", 8, FontStyle.Regular);
 
             // The layout is doubled when VGA mode is on and QVGA is not forced. For example, a
             // 100-pixel field becomes 200 pixels and the second column starts at 204.
@@ -470,11 +471,12 @@ namespace mChat.Plugins.icq
             cname = (CheckBox)controls["[plug.icq]autoconnect"];
             ConfigParser.Instance["icq_autoconnect"] = (cname.Checked ? "True" : "False");
             tname = (TextBox)controls["[plug.icq]ka_interval"];
-            // Non-numeric keep-alive text throws here. That happens before any value is written to
-            // the configuration, so the later settings are not saved.
-            ic.settings_KA_interval = Convert.ToInt32(tname.Text);
+            // Non-numeric keep-alive text keeps the value the client has, so the other settings
+            // are still read and saved.
+            int ka;
+            if (int.TryParse(tname.Text, out ka)) ic.settings_KA_interval = ka;
             tname = (TextBox)controls["[plug.icq]ka_timeout"];
-            ic.settings_KA_Timeout = Convert.ToInt32(tname.Text);
+            if (int.TryParse(tname.Text, out ka)) ic.settings_KA_Timeout = ka;
 
             cname = (CheckBox)controls["[plug.icq]disablesrvlist"];
             ic.settings_disablesrvlist = cname.Checked;

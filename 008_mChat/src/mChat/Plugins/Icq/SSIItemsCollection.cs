@@ -74,17 +74,16 @@ namespace mChat.Plugins.Icq {
                 item.ToStream(pck,encoding);
         }
         /// <summary>
-        /// One counter serves both kinds: a group takes its GroupID from it and any other entry
-        /// takes its ID, so with a maximum of 7 read so far the next entry of either kind gets 8.
+        /// A group takes the GroupID after the highest group id and any other entry the ID after
+        /// the highest item id, so with a maximum of 7 read so far the next entry of that kind gets 8.
         /// The new entry is not added to Items, and past 65535 the cast wraps to 0.
         /// </summary>
         public SSI_Item CreateNewItem(string Name,icqSSIType item_type) {
             SSI_Item item=new SSI_Item(Name,item_type);
-            max_item_id++;
             if (item_type==icqSSIType.Group)
-                item.GroupID=(ushort)max_item_id;
+                item.GroupID=(ushort)++max_group_id;
             else
-                item.ID=(ushort)max_item_id;
+                item.ID=(ushort)++max_item_id;
             return item;
         }
     }

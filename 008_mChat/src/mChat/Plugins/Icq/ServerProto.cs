@@ -76,7 +76,8 @@ namespace mChat.Plugins.Icq
 					{
 						SendQueue();
 						Thread.Sleep(100);
-						if(!ServerSocket.Connected)
+						// a closed connection reads as readable with nothing to read
+						if(!ServerSocket.Connected || (ServerSocket.Poll(0, SelectMode.SelectRead) && ServerSocket.Available==0))
 						{
 							SendNetError();
 							return;
@@ -152,11 +153,11 @@ namespace mChat.Plugins.Icq
 #region SERVER_PROTOCOL_IMPLEMENTATION
 		public ulong Read_ULONG(byte[] buf, int offset)
 		{
-			return (ulong)(Read_USHORT(buf, offset)+Read_USHORT(buf, offset+2)*65536);
+			return Read_USHORT(buf, offset)+(ulong)Read_USHORT(buf, offset+2)*65536;
 		}
 		public ulong Read_ULONG(byte[] buf, ref int offset)
 		{
-			ulong ret=(ulong)(Read_USHORT(buf, offset)+Read_USHORT(buf, offset+2)*65536);
+			ulong ret=Read_USHORT(buf, offset)+(ulong)Read_USHORT(buf, offset+2)*65536;
 			offset+=4;
 			return ret;
 		}

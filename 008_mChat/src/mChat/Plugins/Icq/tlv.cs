@@ -30,13 +30,14 @@ namespace mChat.Plugins.Icq
 				tlv.value = new byte[tlv.Length];
 				// read the value to buffer
 				pck.Read(tlv.value,0,tlv.Length);
-				// put it to list
-				tlv_list.Add(tlv.ID,tlv);
+				// put it to list; a repeated ID replaces the earlier one
+				tlv_list[tlv.ID]=tlv;
 			}
 		}
 
 		public TLVList(MemoryStream pck, int tlvcount)
 		{
+			int tlvread = 0;
 			while (pck.Length-pck.Position>=4)
 			{
 				TLVData tlv = new TLVData();
@@ -47,10 +48,10 @@ namespace mChat.Plugins.Icq
 				tlv.value = new byte[tlv.Length];
 				// read the value to buffer
 				pck.Read(tlv.value,0,tlv.Length);
-				// put it to list
-				tlv_list.Add(tlv.ID,tlv);
+				// put it to list; a repeated ID replaces the earlier one
+				tlv_list[tlv.ID]=tlv;
 				// we've read requested item count, break
-				if (tlvcount==tlv_list.Count) break;
+				if (tlvcount==++tlvread) break;
 			}
 		}
 
@@ -58,7 +59,7 @@ namespace mChat.Plugins.Icq
 		{
 			int bytes_to_read = maxbytes;
 			
-			while (pck.Length-pck.Position>=4)
+			while (bytes_to_read>0 && pck.Length-pck.Position>=4)
 			{
 				TLVData tlv = new TLVData();
 				tlv.ID = bindata.ReadWord(pck);
@@ -68,8 +69,8 @@ namespace mChat.Plugins.Icq
 				tlv.value = new byte[tlv.Length];
 				// read the value to buffer
 				pck.Read(tlv.value,0,tlv.Length);
-				// put it to list
-				tlv_list.Add(tlv.ID,tlv);
+				// put it to list; a repeated ID replaces the earlier one
+				tlv_list[tlv.ID]=tlv;
 
 				bytes_to_read -= (tlv.Length+4);
 				// we've read requested byte count, break
@@ -93,8 +94,8 @@ namespace mChat.Plugins.Icq
 				tlv.value = new byte[tlv.Length];
 				// read the value to buffer
 				Array.Copy(data,offset,tlv.value,0,tlv.Length);
-				// put it to list
-				tlv_list.Add(tlv.ID,tlv);
+				// put it to list; a repeated ID replaces the earlier one
+				tlv_list[tlv.ID]=tlv;
 
 				offset+=tlv.Length;
 			}
