@@ -131,6 +131,16 @@ namespace mChat.Plugins.icq
       mce0.protocol = "ICQ";
       Global.NotifyQueue.onNetworkError(mce0);
     }
+    /// <summary>
+    /// Nobody answered at the address (the server's or the proxy's): the attempt is over, so the
+    /// next Connect tries anew.
+    /// </summary>
+    private void ConnectFailed(Socket s)
+    {
+      s.Close();
+      this.isConnecting = false;
+      SendNetworkError(); // ошибка сети
+    }
     private void SendProtocolError(ushort code)
     {
       // посылка ошибки протокола
@@ -285,11 +295,8 @@ namespace mChat.Plugins.icq
       s.BeginReceive(so.buffer,0,6,0,new AsyncCallback(receiveSrvCallback), so);
       else 
       {
-        s.Close();
-        // nobody answered at that address: the attempt is over, so the next Connect tries anew
         this.ss = null;
-        this.isConnecting = false;
-        SendNetworkError(); // ошибка сети
+        ConnectFailed(s);
         return;
       }
     }
@@ -1951,10 +1958,7 @@ namespace mChat.Plugins.icq
       Socket s = so.s;
       if (s.Connected == false)
       {
-        s.Close();
-        // nobody answered at the proxy's address: the attempt is over, so the next Connect tries anew
-        this.isConnecting = false;
-        SendNetworkError(); // ошибка сети
+        ConnectFailed(s);
         return;
       }
       this.ss = s;
@@ -2077,10 +2081,7 @@ namespace mChat.Plugins.icq
       Socket s = so.s;
       if (s.Connected == false)
       {
-        s.Close();
-        // nobody answered at the proxy's address: the attempt is over, so the next Connect tries anew
-        this.isConnecting = false;
-        SendNetworkError(); // ошибка сети
+        ConnectFailed(s);
         return;
       }
       this.ss = s;
